@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using SimpleJSON;
 using System.Collections.Generic;
 using UnityEngine;
 using OpenCL;

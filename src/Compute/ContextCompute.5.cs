@@ -14,7 +14,7 @@ namespace Diva.Compute
     // - Keep track of the compute jobs that are currently running
     //   (one job is a tupple: OpenCL event and callback).
     //
-    public class ContextCompute {
+    public partial class ContextCompute {
 
         /// <summary>
         /// Holds the single OpenCL context and queue used by all jobs.
