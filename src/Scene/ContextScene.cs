@@ -5,8 +5,6 @@ using Valve.VR;
 using Diva.Compute;
 using Diva.Volume;
 using Diva.Events;
-using Diva.Extensions;
-using Diva.Config;
 using Diva.Interface;
 using Diva.Scene.View;
 using Diva.Scene.Measure;

@@ -1,0 +1,28 @@
+using System;
+using Diva.Volume;
+
+namespace Diva.Example
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length != 1)
+            {
+                Console.WriteLine("usage: dotnet run --project example -- PATH (a .tif stack, a folder of .tif files, .dcm files or a folder of them)");
+                return 2;
+            }
+            ExampleScene scene = ExampleScene.Build(args[0]);
+            if (!scene.RunUntilLoaded())
+            {
+                Console.WriteLine("Could not load " + args[0] + ": " + scene._startup._load_status);
+                return 1;
+            }
+            VolumeData v = scene._startup._volume._volume_data;
+            Console.WriteLine("Loaded " + args[0]);
+            Console.WriteLine("  size: " + v._width + " x " + v._height + " x " + v._depth);
+            Console.WriteLine("  channels: " + v._number_of_channels + ", bits: " + v._bits_per_sample + ", frames: " + v._number_of_frames);
+            return 0;
+        }
+    }
+}

@@ -1,0 +1,72 @@
+using System;
+using System.Runtime.InteropServices;
+
+using OpenCL;
+
+namespace Diva.Compute
+{
+    /// <summary>
+    /// A volume as an OpenCL 3D image, for sampling with a linear filter. The cl_mem handle value
+    /// is pinned in _gc_handle, since clSetKernelArg takes the address of the handle.
+    /// </summary>
+    public class ComputeImageBuffer
+    {
+        public uint _size_x, _size_y, _size_z;
+        public uint _number_of_channels;
+        public ushort _bits_per_sample;
+
+        public cl_mem _cl_image;
+        public GCHandle _gc_handle;
+
+        /// <summary>
+        /// Creates the image from data with the given description and format; the data is copied
+        /// at creation. 8-bit, 3-channel data is widened to RGBA (alpha 255) first, as the
+        /// description's format and row pitch require. error receives the result of clCreateImage.
+        /// </summary>
+        public ComputeImageBuffer(uint size_x, uint size_y, uint size_z, uint number_of_channels, ushort bits_per_sample, byte[] data, cl_image_desc description, cl_image_format format, cl_context context, ref ErrorCode error)
+        {
+            _size_x = size_x;
+            _size_y = size_y;
+            _size_z = size_z;
+            _number_of_channels = number_of_channels;
+            _bits_per_sample = bits_per_sample;
+
+            byte[] host_data = data;
+            if (number_of_channels == 3 && bits_per_sample == 8)
+            {
+                long voxels = (long)size_x * size_y * size_z;
+                host_data = new byte[voxels * 4];
+                for (long i = 0; i < voxels; i++)
+                {
+                    host_data[4 * i] = data[3 * i];
+                    host_data[4 * i + 1] = data[3 * i + 1];
+                    host_data[4 * i + 2] = data[3 * i + 2];
+                    host_data[4 * i + 3] = 255;
+                }
+            }
+
+            GCHandle data_handle = GCHandle.Alloc(host_data, GCHandleType.Pinned);
+            _cl_image = Wrapper.clCreateImage(context, cl_mem_flags.READ_ONLY | cl_mem_flags.COPY_HOSTPTR, ref format, ref description, data_handle.AddrOfPinnedObject(), out error);
+            // COPY_HOSTPTR copies during creation, so the pin ends here.
+            data_handle.Free();
+
+            _gc_handle = GCHandle.Alloc(_cl_image, GCHandleType.Pinned);
+        }
+
+        /// <summary>
+        /// Releases the OpenCL image and the handle's pin; safe to call twice.
+        /// </summary>
+        public void Delete()
+        {
+            if (!_cl_image.IsNull)
+            {
+                Wrapper.clReleaseMemObject(_cl_image);
+                _cl_image = new cl_mem();
+            }
+            if (_gc_handle.IsAllocated)
+            {
+                _gc_handle.Free();
+            }
+        }
+    }
+}

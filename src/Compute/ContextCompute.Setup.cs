@@ -1,0 +1,286 @@
+using System;
+using System.Collections.Generic;
+
+using OpenCL;
+using Diva.Events;
+using Diva.Volume;
+using Diva.Utilities;
+
+namespace Diva.Compute
+{
+    public partial class ContextCompute
+    {
+        /// <summary>
+        /// Frames being loaded on the thread pool; Update runs their callbacks once loaded.
+        /// </summary>
+        List<AsyncLoadFrameEvent> _events;
+
+        /// <summary>
+        /// Histogram kernels: 0-5 by VolumeType, 12-17 the stretch kernels in the same order, 18
+        /// and 19 the 2D histogram of 8-bit and 16-bit data. Slots 6-11 are unused.
+        /// </summary>
+        cl_kernel[] _histogram_kernels;
+
+        /// <summary>
+        /// Feature kernels, indexed by KernelTypes (and by Diva.Utils.KernelType, same values).
+        /// </summary>
+        cl_kernel[] _feature_kernels;
+
+        /// <summary>
+        /// Programs the kernels come from, released with them.
+        /// </summary>
+        List<cl_program> _programs;
+
+        /// <summary>
+        /// Integer Gaussian weights of the blur filters, x fastest, then y, then z: the product
+        /// of binomial rows, e.g. 1 2 1 for 3x3x3 (sum 64).
+        /// </summary>
+        int[] _gaussian_kernel_3x3x3;
+        int[] _gaussian_kernel_5x5x5;
+        int[] _gaussian_kernel_7x7x7;
+
+        /// <summary>
+        /// A frame of a film has been loaded (LoadFrame with is_film).
+        /// </summary>
+        public event LoadFrameEventHandler OnLoadFrame;
+
+        /// <summary>
+        /// A volume has been loaded (LoadFrame without is_film).
+        /// </summary>
+        public event LoadVolumeEventHandler OnLoadVolume;
+
+        /// <summary>
+        /// Creates the OpenCL context and queue, the job lists, the weight tables and the kernels.
+        /// Without an OpenCL device the context stays empty and every compute call fails.
+        /// </summary>
+        public ContextCompute()
+        {
+            _events = new List<AsyncLoadFrameEvent>();
+            _compute_jobs = new List<ComputeJob>();
+            _programs = new List<cl_program>();
+
+            _histogram_kernels = new cl_kernel[20];
+            _feature_kernels = new cl_kernel[(int)KernelTypes.COUNT];
+            _projection_kernels = new cl_kernel[2, (int)ProjectionShape.CYLINDRICAL + 1, (int)ProjectionType.MIN + 1];
+            _projection_kind_min_value = (int)ProjectionShape.PLANAR;
+            _projection_kind_max_value = (int)ProjectionShape.CYLINDRICAL;
+            _projection_type_min_value = (int)ProjectionType.MAX;
+            _projection_type_max_value = (int)ProjectionType.MIN;
+
+            _gaussian_kernel_3x3x3 = GaussianKernel(new int[] { 1, 2, 1 });
+            _gaussian_kernel_5x5x5 = GaussianKernel(new int[] { 1, 4, 6, 4, 1 });
+            _gaussian_kernel_7x7x7 = GaussianKernel(new int[] { 1, 6, 15, 20, 15, 6, 1 });
+
+            _compute_context = new OpenCLContext();
+            if (_compute_context.Create() != 0)
+            {
+                UnityEngine.Debug.LogError("ContextCompute: no OpenCL context, compute calls will fail.");
+                return;
+            }
+            BuildKernels();
+        }
+
+        /// <summary>
+        /// Reads the kernel sources beside the assembly (Kernels/*.cl), builds them for the
+        /// context's device and fills _histogram_kernels, _feature_kernels and
+        /// _projection_kernels.
+        /// </summary>
+        private void BuildKernels()
+        {
+            BuildHistogramKernels();
+            BuildFeatureKernels();
+            BuildProjectionKernels();
+        }
+
+        private void BuildHistogramKernels()
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The kernel kernel_name of Kernels/file_name; each file is built once.
+        /// </summary>
+        private cl_kernel CreateKernel(string file_name, string kernel_name)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Waits for the queue, then releases the kernels, programs, queue and context.
+        /// </summary>
+        public void Release()
+        {
+            if (_compute_context == null)
+            {
+                return;
+            }
+            cl_context context = new cl_context();
+            cl_command_queue queue = new cl_command_queue();
+            if (_compute_context.GetContextAndQueue(ref context, ref queue) == 0)
+            {
+                Wrapper.clFinish(queue);
+            }
+            foreach (cl_kernel kernel in _histogram_kernels)
+            {
+                ReleaseKernel(kernel);
+            }
+            foreach (cl_kernel kernel in _feature_kernels)
+            {
+                ReleaseKernel(kernel);
+            }
+            foreach (cl_kernel kernel in _projection_kernels)
+            {
+                ReleaseKernel(kernel);
+            }
+            foreach (cl_program program in _programs)
+            {
+                Wrapper.clReleaseProgram(program);
+            }
+            _programs.Clear();
+            _compute_context.Release();
+        }
+
+        private static void ReleaseKernel(cl_kernel kernel)
+        {
+            if (!kernel.IsNull)
+            {
+                Wrapper.clReleaseKernel(kernel);
+            }
+        }
+
+        /// <summary>
+        /// The n x n x n table w[x] * w[y] * w[z] of a row of n weights.
+        /// </summary>
+        private static int[] GaussianKernel(int[] weights)
+        {
+            int n = weights.Length;
+            int[] kernel = new int[n * n * n];
+            for (int z = 0; z < n; z++)
+            {
+                for (int y = 0; y < n; y++)
+                {
+                    for (int x = 0; x < n; x++)
+                    {
+                        kernel[x + y * n + z * n * n] = weights[x] * weights[y] * weights[z];
+                    }
+                }
+            }
+            return kernel;
+        }
+
+        //
+        // Frame loading jobs, run on the thread pool: each reads one frame into job_data._bricks
+        // and sets job_data._reset_event.
+        //
+        public static void _8BitOneChannelTIFFFileLoadingJob(object data)
+        {
+            TIFFFileLoadingJobData job_data = (TIFFFileLoadingJobData)data;
+            if (job_data._filenames == null)
+            {
+                TIFF.Load8BitOneChannelHyperstack(job_data._file, job_data._scanline_size,
+                                                    job_data._height, job_data._depth,
+                                                    job_data._start_frame, job_data._bricks,
+                                                    job_data._percentage);
+            }
+            else
+            {
+                TIFF.Load8BitOneChannelHyperstackSequence(job_data._file, job_data._filenames, job_data._scanline_size,
+                                                    job_data._height, job_data._depth,
+                                                    job_data._start_frame, job_data._bricks,
+                                                    job_data._percentage);
+            }
+            job_data._reset_event.Set();
+        }
+
+        public static void _8BitTwoChannelTIFFFileLoadingJob(object data)
+        {
+            TIFFFileLoadingJobData job_data = (TIFFFileLoadingJobData)data;
+            if (job_data._filenames == null)
+            {
+                TIFF.Load8BitTwoChannelHyperstack(job_data._file, job_data._scanline_size,
+                                                    job_data._height, job_data._depth,
+                                                    job_data._start_frame, job_data._bricks,
+                                                    job_data._percentage);
+            }
+            else
+            {
+                TIFF.Load8BitTwoChannelHyperstackSequence(job_data._file, job_data._filenames, job_data._scanline_size,
+                                                    job_data._height, job_data._depth,
+                                                    job_data._start_frame, job_data._bricks,
+                                                    job_data._percentage);
+            }
+            job_data._reset_event.Set();
+        }
+
+        public static void _8BitThreeChannelTIFFFileLoadingJob(object data)
+        {
+            TIFFFileLoadingJobData job_data = (TIFFFileLoadingJobData)data;
+            if (job_data._filenames == null)
+            {
+                TIFF.Load8BitThreeChannelHyperstack(job_data._file, job_data._scanline_size,
+                                                    job_data._height, job_data._depth,
+                                                    job_data._start_frame, job_data._bricks,
+                                                    job_data._percentage);
+            }
+            else
+            {
+                TIFF.Load8BitThreeChannelHyperstackSequence(job_data._file, job_data._filenames, job_data._scanline_size,
+                                                    job_data._height, job_data._depth,
+                                                    job_data._start_frame, job_data._bricks,
+                                                    job_data._percentage);
+            }
+            job_data._reset_event.Set();
+        }
+
+        public static void _8BitFourChannelTIFFFileLoadingJob(object data)
+        {
+            TIFFFileLoadingJobData job_data = (TIFFFileLoadingJobData)data;
+            if (job_data._filenames == null)
+            {
+                TIFF.Load8BitFourChannelHyperstack(job_data._file, job_data._scanline_size,
+                                                    job_data._height, job_data._depth,
+                                                    job_data._start_frame, job_data._bricks,
+                                                    job_data._percentage);
+            }
+            else
+            {
+                TIFF.Load8BitFourChannelHyperstackSequence(job_data._file, job_data._filenames, job_data._scanline_size,
+                                                    job_data._height, job_data._depth,
+                                                    job_data._start_frame, job_data._bricks,
+                                                    job_data._percentage);
+            }
+            job_data._reset_event.Set();
+        }
+
+        public static void _16BitOneChannelTIFFFileLoadingJob(object data)
+        {
+            TIFFFileLoadingJobData job_data = (TIFFFileLoadingJobData)data;
+            if (job_data._filenames == null)
+            {
+                TIFF.Load16BitOneChannelHyperstack(job_data._file, job_data._scanline_size,
+                                                    job_data._height, job_data._depth,
+                                                    job_data._start_frame, job_data._bricks,
+                                                    job_data._percentage);
+            }
+            else
+            {
+                TIFF.Load16BitOneChannelHyperstackSequence(job_data._file, job_data._filenames, job_data._scanline_size,
+                                                    job_data._height, job_data._depth,
+                                                    job_data._start_frame, job_data._bricks,
+                                                    job_data._percentage);
+            }
+            job_data._reset_event.Set();
+        }
+
+        public static void _16BitOneChannelDICOMFileLoadingJob(object data)
+        {
+            DICOMFileLoadingJobData job_data = (DICOMFileLoadingJobData)data;
+            DICOM.Load16BitOneChannelSeries(job_data._file, job_data._filenames,
+                                                job_data._width, job_data._height, job_data._depth,
+                                                job_data._image_orientation, job_data._frame,
+                                                job_data._bricks, job_data._pixel_padding_value,
+                                                job_data._percentage);
+            job_data._reset_event.Set();
+        }
+    }
+}

@@ -1,0 +1,118 @@
+using System;
+
+using UnityEngine;
+
+using Dicom;
+using Diva.Volume;
+
+namespace Diva.Utilities
+{
+    /// <summary>
+    /// Reads the metadata and the pixels of a DICOM series (one file per slice) and derives the
+    /// slice direction and patient position.
+    /// </summary>
+    public static class DICOM
+    {
+        /// <summary>
+        /// What ReadDICOMMetadata finds in one file, plus the series figures that
+        /// LoadMetaDataFromDICOM adds (images, frames, slice distance).
+        /// </summary>
+        public struct DICOMMetadata
+        {
+            public uint _width, _height;
+            public ushort _number_of_images;
+            public uint _number_of_frames;
+            public ushort _bits_per_sample;
+            public ushort _samples_per_pixel;
+            public uint _number_of_channels;
+            // In-plane pixel spacing and distance between slices, in mm.
+            public float _pixel_spacing;
+            public float _slice_location_delta;
+            public Vector3 _image_position_patient;
+            // The Patient Position code string, e.g. "HFS".
+            public string _patient_position;
+            public int _pixel_padding_value;
+        }
+
+        /// <summary>
+        /// Fills meta_data from one file's data set; returns 0, or -1 when a required element is
+        /// missing or the pixels are not supported.
+        /// </summary>
+        public static int ReadDICOMMetadata(DicomDataset dataset, ref DICOMMetadata meta_data)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The axis along which two consecutive slices are apart (the largest component of
+        /// position_1 - position_0) and its direction; slice_delta receives that signed
+        /// component. Positions that do not differ give None and leave slice_delta as it is.
+        /// </summary>
+        public static ImageOrientation GetImageOrientation(Vector3 position_0, Vector3 position_1, ref float slice_delta)
+        {
+            float dx = position_1.x - position_0.x;
+            float dy = position_1.y - position_0.y;
+            float dz = position_1.z - position_0.z;
+            float ax = Mathf.Abs(dx), ay = Mathf.Abs(dy), az = Mathf.Abs(dz);
+
+            if (ax == 0.0f && ay == 0.0f && az == 0.0f)
+            {
+                return ImageOrientation.None;
+            }
+            if (ax >= ay && ax >= az)
+            {
+                slice_delta = dx;
+                return dx > 0.0f ? ImageOrientation.PositiveX : ImageOrientation.NegativeX;
+            }
+            if (ay >= az)
+            {
+                slice_delta = dy;
+                return dy > 0.0f ? ImageOrientation.PositiveY : ImageOrientation.NegativeY;
+            }
+            slice_delta = dz;
+            return dz > 0.0f ? ImageOrientation.PositiveZ : ImageOrientation.NegativeZ;
+        }
+
+        /// <summary>
+        /// Maps a Patient Position code string to PatientPosition; an empty or unknown code gives
+        /// None.
+        /// </summary>
+        public static PatientPosition GetPatientPosition(string patient_position)
+        {
+            switch ((patient_position ?? "").Trim().ToUpperInvariant())
+            {
+                case "HFP":
+                    return PatientPosition.HeadFirstProne;
+                case "HFS":
+                    return PatientPosition.HeadFirstSupine;
+                case "FFP":
+                    return PatientPosition.FeetFirstProne;
+                case "FFS":
+                    return PatientPosition.FeetFirstSupine;
+                // Head first, decubitus left.
+                case "HFDL":
+                    return PatientPosition.HandFirstLeft;
+                default:
+                    return PatientPosition.None;
+            }
+        }
+
+        /// <summary>
+        /// Rotation that turns the volume so that the patient is shown upright for this slice
+        /// direction and patient position.
+        /// </summary>
+        public static Quaternion GetVolumeRotation(ImageOrientation image_orientation, PatientPosition patient_position)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Reads frame `frame` (depth files from filenames, in slice order) of a 16-bit, one
+        /// channel series into bricks, and writes the share read so far into percentage[0].
+        /// </summary>
+        public static int Load16BitOneChannelSeries(DicomFile file, string[] filenames, uint width, uint height, uint depth, ImageOrientation image_orientation, uint frame, byte[] bricks, int pixel_padding_value, float[] percentage)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
