@@ -15,7 +15,5 @@ namespace Diva.Scene.Interact.Selector
         public List<Vector3> _volume_positions;
         public List<uint> _sizes;
         public List<SelectorSphereScript> _selector_sphere_scripts;
-        // Voxels inside the union of the spheres
-        public long _voxel_count;
     }
 }

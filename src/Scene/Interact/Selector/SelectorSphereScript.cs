@@ -1,5 +1,3 @@
-using System;
-using Diva.Volume;
 using UnityEngine;
 
 namespace Diva.Scene.Interact.Selector
@@ -14,18 +12,11 @@ namespace Diva.Scene.Interact.Selector
 
         // Index into Constants.LABEL_COLORS
         public uint _label;
-        // Radius in voxels
-        public uint _size;
-        public Selection _selection;
         public Collider _collider;
-        public Transform _surrounding_box;
-        public GameObject _renderer_go;
-        public Vector3 _local_position;
-        public RenderResourceHandle _render_resource_handle;
 
         public void SetColor(Color color)
         {
-            throw new NotImplementedException();
+            _mesh_renderer.material.SetColor(Constants.SHADER_ID_COLOR, color);
         }
 
         void IVRInteractable.OnControllerEnter(CollisionParameters collision_parameters) { }
