@@ -169,7 +169,7 @@ namespace Diva.Compute {
                 for(uint j = 0; j < power; j++) {
                     // Takes the first occupied bin from the bottom; if every bin is empty,
                     // min_value stays 0.
-                    if(histogram[j] > 0) {
+                    if(histogram[i * power + j] > 0) {
                         min_value[i] = j;
                         break;
                     }
@@ -180,7 +180,7 @@ namespace Diva.Compute {
                 // This scan stops at bin 1, and bin 0 is never tested, so max_value stays 0 when
                 // nothing above bin 0 is occupied.
                 for(uint j = power - 1; j > 0; j--) {
-                    if(histogram[j] > 0) {
+                    if(histogram[i * power + j] > 0) {
                         max_value[i] = j;
                         break;
                     }
@@ -370,11 +370,6 @@ namespace Diva.Compute {
                     if(volume_data._histograms.Length == 256 * num_channels) {
                         aggregate_bins = volume_data._histograms;
                     }
-                    else {
-                        for(int i = 0; i < volume_data._histograms.Length; i++) {
-                            aggregate_bins[(num_channels - 1) * 256 + i / power] += volume_data._histograms[i];
-                        }
-                    }
                         
                     for(int i = 0; i < 256 * num_channels; i++) {
                         volume_data._normalized_log_histograms[i] = Mathf.Log(aggregate_bins[i]) / normalize;
@@ -500,11 +495,6 @@ namespace Diva.Compute {
                     uint power = Math.PowerOf2(volume_data._bits_per_sample);
                     if(volume_data._histograms.Length == 256 * num_channels) {
                         aggregate_bins = volume_data._histograms;
-                    }
-                    else {
-                        for(int i = 0; i < volume_data._histograms.Length; i++) {
-                            aggregate_bins[(num_channels - 1) * 256 + i / power] += volume_data._histograms[i];
-                        }
                     }
 
                     for(int i = 0; i < 256 * num_channels; i++) {
