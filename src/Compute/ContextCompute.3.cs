@@ -300,7 +300,7 @@ namespace Diva.Compute
             byte[] voxels_per_row = new byte[length];
 
             // write all bitmap slices into a tiff file
-            for (int k = 0; k < volume_data._brick_info._brick_size; k++)
+            for (int k = 0; k < length; k++)
             {
                 TIFFFile tiff_file = LibTiff.Wrapper.TIFFOpen(file_name, "a");
 
