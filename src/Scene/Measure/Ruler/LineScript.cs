@@ -1,4 +1,3 @@
-using System;
 using Diva.Volume;
 using UnityEngine;
 
@@ -13,17 +12,14 @@ namespace Diva.Scene.Measure.Ruler
     {
         public MeshRenderer _mesh_renderer;
         public Collider _collider;
-        public Transform _surrounding_box;
         public RulerSegment _ruler_segment;
-        public Vector3 _start_local_position;
-        public Vector3 _end_local_position;
+        // Length in voxels
         public float _line_length;
-        public Color _original_color;
         public RenderResourceHandle _render_resource_handle;
 
         public void SetColor(Color color)
         {
-            throw new NotImplementedException();
+            _mesh_renderer.material.SetColor(Constants.SHADER_ID_COLOR, color);
         }
 
         void IVRInteractable.OnControllerEnter(CollisionParameters collision_parameters) { }
