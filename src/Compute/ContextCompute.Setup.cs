@@ -30,6 +30,8 @@ namespace Diva.Compute
         /// Programs the kernels come from, released with them.
         /// </summary>
         List<cl_program> _programs;
+        // The same programs by file name, so that each file is built once.
+        Dictionary<string, cl_program> _program_files;
 
         /// <summary>
         /// Integer Gaussian weights of the blur filters, x fastest, then y, then z: the product
@@ -58,6 +60,7 @@ namespace Diva.Compute
             _events = new List<AsyncLoadFrameEvent>();
             _compute_jobs = new List<ComputeJob>();
             _programs = new List<cl_program>();
+            _program_files = new Dictionary<string, cl_program>();
 
             _histogram_kernels = new cl_kernel[20];
             _feature_kernels = new cl_kernel[(int)KernelTypes.COUNT];
@@ -92,9 +95,19 @@ namespace Diva.Compute
             BuildProjectionKernels();
         }
 
+        /// <summary>
+        /// Fills _histogram_kernels from Kernels/histogram.cl.
+        /// </summary>
         private void BuildHistogramKernels()
         {
-            throw new NotImplementedException();
+            string[] names = { "histogram_8bit_1ch", "histogram_8bit_2ch", "histogram_8bit_3ch", "histogram_8bit_4ch", "histogram_16bit_1ch", "histogram_16bit_2ch" };
+            for (int i = 0; i < names.Length; i++)
+            {
+                _histogram_kernels[i] = CreateKernel("histogram.cl", names[i]);
+                _histogram_kernels[12 + i] = CreateKernel("histogram.cl", names[i] + "_stretch");
+            }
+            _histogram_kernels[18] = CreateKernel("histogram.cl", "histogram_2d_8bit");
+            _histogram_kernels[19] = CreateKernel("histogram.cl", "histogram_2d_16bit");
         }
 
         /// <summary>
@@ -102,7 +115,25 @@ namespace Diva.Compute
         /// </summary>
         private cl_kernel CreateKernel(string file_name, string kernel_name)
         {
-            throw new NotImplementedException();
+            cl_program program;
+            ErrorCode error;
+            if (!_program_files.TryGetValue(file_name, out program))
+            {
+                string source = System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "Kernels", file_name));
+                program = Wrapper.clCreateProgramWithSource(_compute_context._context, 1, new string[] { source }, null, out error);
+                _program_files[file_name] = program;
+                _programs.Add(program);
+                if (error != ErrorCode.Success || Wrapper.clBuildProgram(program, 1, new cl_device_id[] { _compute_context._device }, null, IntPtr.Zero, IntPtr.Zero) != ErrorCode.Success)
+                {
+                    UnityEngine.Debug.Log("ContextCompute::CreateKernel: " + file_name + " failed to build\n" + Wrapper.GetProgramBuildLog(program, _compute_context._device));
+                }
+            }
+            cl_kernel kernel = Wrapper.clCreateKernel(program, kernel_name, out error);
+            if (error != ErrorCode.Success)
+            {
+                UnityEngine.Debug.Log("ContextCompute::CreateKernel: " + kernel_name + " (" + error + ")");
+            }
+            return kernel;
         }
 
         /// <summary>

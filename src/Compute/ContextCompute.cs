@@ -64,7 +64,7 @@ namespace Diva.Compute
                 job_data._filenames = volume_data._file_paths;
                 job_data._width = volume_data._dicom_metadata._width;
                 job_data._height = volume_data._dicom_metadata._height;
-                job_data._depth = volume_data._dicom_metadata._number_of_images;
+                job_data._depth = volume_data._depth;
                 job_data._image_orientation = volume_data._image_orientation;
                 job_data._frame = frame;
                 job_data._bricks = volume_data._image_data;
@@ -429,10 +429,10 @@ namespace Diva.Compute
             }
 
 
-            int half = sorted_files.Length / 2;
+            int half = Mathf.Max(0, Mathf.Min(sorted_files.Length / 2, sorted_files.Length - 2));
 
             DicomFile dicom_file0 = DicomFile.Open(sorted_files[half]);
-            DicomFile dicom_file1 = DicomFile.Open(sorted_files[half + 1]);
+            DicomFile dicom_file1 = DicomFile.Open(sorted_files[Mathf.Min(half + 1, sorted_files.Length - 1)]);
 
             DicomDataset dicom_dataset0 = dicom_file0.Dataset;
             DicomDataset dicom_dataset1 = dicom_file1.Dataset;
@@ -454,7 +454,10 @@ namespace Diva.Compute
                 || volume_data._image_orientation == ImageOrientation.NegativeX
                 || volume_data._image_orientation == ImageOrientation.PositiveZ)
             {
-                Array.Reverse(sorted_files, 0, sorted_files.Length);
+                for (int a = 0; a < frames; a++)
+                {
+                    Array.Reverse(sorted_files, (int)(a * (files.Length / frames)), (int)(files.Length / frames));
+                }
             }
             meta_data._slice_location_delta = Mathf.Abs(slice_delta);
             meta_data._number_of_frames = frames;

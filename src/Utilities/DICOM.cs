@@ -40,7 +40,23 @@ namespace Diva.Utilities
         /// </summary>
         public static int ReadDICOMMetadata(DicomDataset dataset, ref DICOMMetadata meta_data)
         {
-            throw new NotImplementedException();
+            if (!dataset.Contains(DicomTag.Rows) || !dataset.Contains(DicomTag.Columns) || !dataset.Contains(DicomTag.PixelData))
+            {
+                return -1;
+            }
+            meta_data._width = dataset.Get<uint>(DicomTag.Columns, 0);
+            meta_data._height = dataset.Get<uint>(DicomTag.Rows, 0);
+            meta_data._bits_per_sample = dataset.Get<ushort>(DicomTag.BitsAllocated, 16);
+            meta_data._samples_per_pixel = dataset.Get<ushort>(DicomTag.SamplesPerPixel, 1);
+            meta_data._number_of_channels = meta_data._samples_per_pixel;
+            meta_data._pixel_spacing = dataset.Get<float>(DicomTag.PixelSpacing, 0, 0.0f);
+            meta_data._image_position_patient = new Vector3(dataset.Get<float>(DicomTag.ImagePositionPatient, 0, 0.0f),
+                                                            dataset.Get<float>(DicomTag.ImagePositionPatient, 1, 0.0f),
+                                                            dataset.Get<float>(DicomTag.ImagePositionPatient, 2, 0.0f));
+            meta_data._patient_position = dataset.Get<string>(DicomTag.PatientPosition, "");
+            // Without a padding value, one that no sample can hold, as for TIFF
+            meta_data._pixel_padding_value = dataset.Get<int>(DicomTag.PixelPaddingValue, (int)Math.PowerOf2(meta_data._bits_per_sample));
+            return 0;
         }
 
         /// <summary>
@@ -103,7 +119,23 @@ namespace Diva.Utilities
         /// </summary>
         public static Quaternion GetVolumeRotation(ImageOrientation image_orientation, PatientPosition patient_position)
         {
-            throw new NotImplementedException();
+            // The patient axes of the headers move with the patient, so only the slice axis counts:
+            // the head (slice 0 of an axial series, row 0 of the others) goes up, the anterior side
+            // to the camera
+            switch (image_orientation)
+            {
+                case ImageOrientation.PositiveX:
+                case ImageOrientation.NegativeX:
+                    return new Quaternion(0.7071068f, 0.0f, 0.7071068f, 0.0f);
+                case ImageOrientation.PositiveY:
+                case ImageOrientation.NegativeY:
+                    return Quaternion.Euler(180.0f, 0.0f, 0.0f);
+                case ImageOrientation.PositiveZ:
+                case ImageOrientation.NegativeZ:
+                    return Quaternion.Euler(90.0f, 0.0f, 0.0f);
+                default:
+                    return Quaternion.identity;
+            }
         }
 
         /// <summary>
@@ -112,7 +144,20 @@ namespace Diva.Utilities
         /// </summary>
         public static int Load16BitOneChannelSeries(DicomFile file, string[] filenames, uint width, uint height, uint depth, ImageOrientation image_orientation, uint frame, byte[] bricks, int pixel_padding_value, float[] percentage)
         {
-            throw new NotImplementedException();
+            int slice_size = (int)(width * height * 2);
+            for (int z = 0; z < depth; z++)
+            {
+                DicomFile slice = DicomFile.Open(filenames[frame * depth + z]);
+                byte[] pixels = slice == null ? null : slice.Dataset.Get<byte[]>(DicomTag.PixelData, null);
+                if (pixels == null || pixels.Length < slice_size)
+                {
+                    Debug.LogError("DICOM::Load16BitOneChannelSeries: Could not read the pixels of " + filenames[frame * depth + z]);
+                    return -1;
+                }
+                Buffer.BlockCopy(pixels, 0, bricks, z * slice_size, slice_size);
+                percentage[0] = (z + 1) / (float)depth;
+            }
+            return 0;
         }
     }
 }
