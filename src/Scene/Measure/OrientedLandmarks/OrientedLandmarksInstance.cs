@@ -328,18 +328,12 @@ namespace Diva.Scene.Measure.OrientedLandmarks
 
             if (oriented_landmark_script != null)
             {
-                Vector3 volume_position = Diva.Utilities.Math.LocalToVolumePosition(oriented_landmark_script._local_position, _render_volume_info._width, _render_volume_info._height, _render_volume_info._depth);
-
-                // The rotation is removed by the script's index, while the position is removed by
-                // value.
+                // The rotation and the position are removed by the script's index.
                 int script_index = _oriented_landmarks._oriented_landmarks_scripts.IndexOf(oriented_landmark_script);
                 if (script_index >= 0 && script_index < _oriented_landmarks._local_rotations.Count)
                     _oriented_landmarks._local_rotations.RemoveAt(script_index);
 
-                // Remove by value deletes the first equal position. This lines up with the other
-                // lists only while the stored position equals the one recomputed from
-                // _local_position.
-                _oriented_landmarks._volume_positions.Remove(volume_position);
+                _oriented_landmarks._volume_positions.RemoveAt(script_index);
                 _oriented_landmarks._oriented_landmarks_scripts.Remove(oriented_landmark_script);
                 Object.Destroy(oriented_landmark_script.gameObject);
                 // Renumbers the remaining markers 1..N and updates their labels.
@@ -360,12 +354,10 @@ namespace Diva.Scene.Measure.OrientedLandmarks
                 if (Vector3.Distance(_oriented_landmarks._volume_positions[i], position) < 0.01f)
                 {
                     OrientedLandmarksScript oriented_landmarks_script = _oriented_landmarks._oriented_landmarks_scripts[i];
-                    Vector3 volume_position = Diva.Utilities.Math.LocalToVolumePosition(oriented_landmarks_script._local_position, _render_volume_info._width, _render_volume_info._height, _render_volume_info._depth);
-
                     if (i < _oriented_landmarks._local_rotations.Count)
                         _oriented_landmarks._local_rotations.RemoveAt(i);
 
-                    _oriented_landmarks._volume_positions.Remove(volume_position);
+                    _oriented_landmarks._volume_positions.RemoveAt(i);
                     _oriented_landmarks._oriented_landmarks_scripts.Remove(oriented_landmarks_script);
 
                     Globals.GetControllerWidgetManager()?.SetCentreText(_oriented_landmarks._volume_positions.Count.ToString());

@@ -4,8 +4,9 @@ using UnityEngine;
 namespace Diva.Scene.Measure.Volumetry
 {
     /// <summary>
-    /// The volumetry of one label: the points placed with that label, their scripts (index-aligned
-    /// with _volume_positions) under _root_go, and the volume the connected points enclose.
+    /// The volumetry of one label: the points placed with that label, in the order they are
+    /// joined, and their scripts (index-aligned with _volume_positions) under _root_go, which
+    /// carries the line mesh that joins them.
     /// </summary>
     [System.Serializable]
     public class Volumetry
@@ -14,7 +15,5 @@ namespace Diva.Scene.Measure.Volumetry
         public GameObject _root_go;
         public List<Vector3> _volume_positions;
         public List<VolumetryScript> _volumetry_scripts;
-        // Enclosed volume in voxels, 0 while fewer than 4 points
-        public float _volume;
     }
 }

@@ -1,5 +1,3 @@
-using System;
-using Diva.Volume;
 using UnityEngine;
 
 namespace Diva.Scene.Measure.Volumetry
@@ -10,30 +8,41 @@ namespace Diva.Scene.Measure.Volumetry
     /// </summary>
     public class VolumetryScript : MonoBehaviour, IVRInteractable
     {
+        // Volumetry point (3D ball) scale
+        private Vector3 sphere_scale = (0.015f) * Vector3.one;
+
         public MeshRenderer _mesh_renderer;
 
-        public uint _label;
         public Volumetry _volumetry;
         public Collider _collider;
         public Transform _surrounding_box;
-        public GameObject _renderer_go;
-        public Vector3 _local_position;
         public Color _original_color;
-        public RenderResourceHandle _render_resource_handle;
 
         public void SetColor(Color color)
         {
-            throw new NotImplementedException();
+            _original_color = color;
+            _mesh_renderer.material.SetColor(Constants.SHADER_ID_COLOR, color);
         }
 
+        /// <summary>
+        /// Darkens the point as CountScript does, by half white, without the fade.
+        /// </summary>
         public void SetCollisionColor()
         {
-            throw new NotImplementedException();
+            _mesh_renderer.material.SetColor(Constants.SHADER_ID_COLOR, _original_color - 0.5f * Color.white);
         }
 
         public void UnsetCollisionColor()
         {
-            throw new NotImplementedException();
+            _mesh_renderer.material.SetColor(Constants.SHADER_ID_COLOR, _original_color);
+        }
+
+        void Update()
+        {
+            // Scale of the game object depending on the scale of the surrounding box
+            this.transform.localScale = new Vector3(sphere_scale.x / _surrounding_box.lossyScale.x,
+                                                    sphere_scale.y / _surrounding_box.lossyScale.y,
+                                                    sphere_scale.z / _surrounding_box.lossyScale.z);
         }
 
         void IVRInteractable.OnControllerEnter(CollisionParameters collision_parameters) { }

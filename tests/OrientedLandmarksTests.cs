@@ -1,0 +1,97 @@
+using System.IO;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+using Diva.Example;
+using Diva.Interface;
+using Diva.Scene;
+using Diva.Scene.Measure.OrientedLandmarks;
+using Diva.Volume;
+
+namespace Diva.Tests
+{
+    public class OrientedLandmarksTests
+    {
+        static void Same(Quaternion expected, Quaternion actual)
+        {
+            Assert.True(Mathf.Abs(Quaternion.Dot(expected, actual)) > 0.99999f, expected + " != " + actual);
+        }
+
+        static string Text(OrientedLandmarksScript script)
+        {
+            return script.GetComponent<SphereCameraLook2>()._text.GetComponent<UnityEngine.UI.Text>().text;
+        }
+
+        /// <summary>
+        /// Loaded landmarks are numbered 1..N; deleting one by position and one by touch through
+        /// the controller keeps positions, rotations and numbers together; reset empties them.
+        /// </summary>
+        [Fact]
+        public void LoadDeleteAndResetKeepLandmarksInStep()
+        {
+            string path = VolumeFiles.WriteStack(Path.Combine(VolumeFiles.TempFolder(), "v.tif"), 10, 8, 4, 1, 8, 1, (x, y, z, c, f) => x);
+            ExampleScene scene = ExampleScene.Build(path);
+            Assert.True(scene.RunUntilLoaded());
+            var context_scene = scene._startup._context_scene;
+            RenderResourceHandle h = scene._startup._render_resource_handle;
+            Vector3[] positions = { new Vector3(1.3f, 2.7f, 0.3f), new Vector3(4.1f, 3.3f, 1.7f), new Vector3(7.9f, 0.6f, 2.2f), new Vector3(9.3f, 7.1f, 3.9f) };
+            Quaternion[] rotations = { Quaternion.Euler(10, 0, 0), Quaternion.Euler(0, 20, 0), Quaternion.Euler(0, 0, 30), Quaternion.Euler(40, 0, 0) };
+            context_scene.OrientedLandmarksLoad(h, positions, rotations);
+            Vector3[] published = null;
+            Quaternion[] published_rotations = null;
+            context_scene.OnOrientedLandmarksPanelUpdate += (rrh, p, r) => { published = p; published_rotations = r; };
+
+            OrientedLandmarks landmarks = null;
+            Assert.Equal(0, context_scene.GetOrientedLandmarks(h, ref landmarks));
+            Assert.Equal(positions, landmarks._volume_positions);
+            Assert.Equal(rotations, landmarks._local_rotations);
+            Assert.Equal("4", Text(landmarks._oriented_landmarks_scripts[3]));
+
+            context_scene.OrientedLandmarksDelete(h, positions[2]);
+            context_scene.SetActiveWidget(h, WidgetType.OrientedLandmarks);
+            scene.MoveController(new Vector3(5, 4, 2));
+            scene.Touch(landmarks._oriented_landmarks_scripts[0].gameObject, true);
+            scene.Click(new Vector2(0, 1));
+
+            Assert.Equal(new[] { positions[1], positions[3] }, published);
+            Assert.Equal(new[] { rotations[1], rotations[3] }, published_rotations);
+            Assert.Equal(new[] { "1", "2" }, landmarks._oriented_landmarks_scripts.ConvertAll(Text));
+            Assert.Equal(rotations[3], landmarks._oriented_landmarks_scripts[1].transform.GetChild(1).localRotation);
+
+            context_scene.ResetOrientedLandmarks(h);
+            Assert.Empty(context_scene.GetOrientedLandmarksPositionsArray(h));
+            Assert.Empty(landmarks._oriented_landmarks_scripts);
+            scene.Destroy();
+        }
+
+        /// <summary>
+        /// Log and exp invert each other, the conjugate inverts a unit quaternion, the slerp blend
+        /// keeps its ends, and the intermediate control point around q1 is q1 turned back by a
+        /// quarter of the summed half-angles of its neighbours.
+        /// </summary>
+        [Fact]
+        public void QuaternionHelpersGiveTheirValues()
+        {
+            Quaternion z90 = Quaternion.Euler(0, 0, 90);
+            Quaternion log = OrientedLandmarksInstance.GetLogQuaternion(z90);
+            Assert.Equal(0.0f, log.w);
+            Assert.Equal(Mathf.PI / 4, log.z, 5);
+            Same(z90, OrientedLandmarksInstance.GetExpQuaternion(log));
+            Same(Quaternion.identity, OrientedLandmarksInstance.GetExpQuaternion(new Quaternion(0, 0, 0, 0)));
+            Same(Quaternion.identity, z90 * OrientedLandmarksInstance.GetConjugateQuaternion(z90));
+
+            Quaternion q0 = Quaternion.Euler(30, 0, 0), q1 = Quaternion.Euler(0, 60, 0), a0 = Quaternion.Euler(0, 0, 45), a1 = Quaternion.Euler(0, 0, -45);
+            Same(q0, OrientedLandmarksInstance.GetSlerpQuaternion(0.0f, q0, q1, a0, a1));
+            Same(q1, OrientedLandmarksInstance.GetSlerpQuaternion(1.0f, q0, q1, a0, a1));
+            Same(Quaternion.Slerp(Quaternion.Slerp(q0, q1, 0.5f), Quaternion.identity, 0.5f), OrientedLandmarksInstance.GetSlerpQuaternion(0.5f, q0, q1, a0, a1));
+
+            MethodInfo intermediate = typeof(OrientedLandmarksInstance).GetMethod("GetQuaternionIntermediate", BindingFlags.NonPublic | BindingFlags.Instance);
+            Quaternion centre = Quaternion.Euler(90, 0, 0);
+            GameObject go = new GameObject();
+            object result = intermediate.Invoke(go.AddComponent<OrientedLandmarksInstance>(), new object[] { centre * Quaternion.Euler(0, 0, 40), centre, centre * Quaternion.Euler(0, 0, 80) });
+            Same(centre * Quaternion.Euler(0, 0, -30), (Quaternion)result);
+            Object.Destroy(go);
+        }
+    }
+}
