@@ -22,6 +22,8 @@ namespace Diva.Example
             Console.WriteLine("Loaded " + args[0]);
             Console.WriteLine("  size: " + v._width + " x " + v._height + " x " + v._depth);
             Console.WriteLine("  channels: " + v._number_of_channels + ", bits: " + v._bits_per_sample + ", frames: " + v._number_of_frames);
+            Scene.RenderVolumeInfo info = scene._startup._context_scene._render_volumes[scene._startup._render_resource_handle._system_id]._render_volume_info;
+            Console.WriteLine("  scene: handle " + scene._startup._render_resource_handle._system_id + ", box " + info._surrounding_box.localScale + ", orientation " + info._volume_orientation + ", patient position " + info._patient_position);
             return 0;
         }
     }

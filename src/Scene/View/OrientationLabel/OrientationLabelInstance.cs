@@ -40,6 +40,7 @@ public class OrientationLabelInstance : VRFunction {
     _orientation_script = _orientation_label.GetComponent<OrientationLabelScript>();
     // Starts on the front face, matching the initial _box_face of Front.
     _orientation_script.transform.localPosition = new Vector3(0.0f, 0.0f, -0.5f);
+    ChangeOrientationLabelPosition(_box_face);
 
     // There is nothing to label without a known volume orientation, so the root stays hidden for
     // None.
