@@ -8,6 +8,8 @@ using Diva;
 using Diva.Interface;
 using Diva.Scene;
 using Diva.Scene.Interaction;
+using Diva.Scene.Interact.Selector;
+using Diva.Scene.Measure.Counter;
 using Diva.Scene.Measure.OrientedLandmarks;
 using Diva.Scene.View.OrientationLabel;
 using Diva.Widgets;
@@ -90,6 +92,41 @@ namespace Diva.Example
             _master_controller.SendMessage(enter ? "OnTriggerEnter" : "OnTriggerExit", other.GetComponent<Collider>());
         }
 
+        /// <summary>
+        /// The loaded volume's box, the object with the BoxCollider and BoxInteraction.
+        /// </summary>
+        public GameObject GetBox()
+        {
+            return _startup._context_scene._render_volumes[_startup._render_resource_handle._system_id]._render_volume_info._box_interaction.gameObject;
+        }
+
+        /// <summary>
+        /// Puts the controller at a voxel position of the volume, touches the box (so the
+        /// controller knows the volume) and runs a frame (so BoxInteraction sees it inside).
+        /// </summary>
+        public void MoveController(Vector3 voxel_position)
+        {
+            RenderVolumeInfo info = _startup._context_scene._render_volumes[_startup._render_resource_handle._system_id]._render_volume_info;
+            Vector3 local_position = Diva.Utilities.Math.VolumeToLocalPosition(voxel_position, info._width, info._height, info._depth);
+            _master_controller.transform.position = info._surrounding_box.TransformPoint(local_position);
+            Touch(GetBox(), true);
+            Engine.Frame(0.02f);
+        }
+
+        /// <summary>
+        /// Removes what Build and the start made from the engine's object list.
+        /// </summary>
+        public void Destroy()
+        {
+            if (_startup._render_resource_handle != null)
+            {
+                Object.Destroy(GetBox());
+            }
+            Object.Destroy(_startup.gameObject);
+            Object.Destroy(_master_controller);
+            Object.Destroy(_camera.gameObject);
+        }
+
         private static void RegisterPrefabs()
         {
             // Oriented landmark: the sphere with its script, a text (child 0) and the direction
@@ -112,6 +149,23 @@ namespace Diva.Example
             sphere.AddComponent<SphereCameraLook2>()._text = text.transform;
             Resources.Register("Diva/Scene/VR/Measure/OrientedLandmarks/Oriented Landmarks Sphere", sphere);
 
+            // Count: the sphere with its script and its number (child 0)
+            GameObject count = Engine.CreatePrefab("Count Sphere");
+            GameObject count_text = new GameObject("Text");
+            count_text.transform.SetParent(count.transform);
+            count_text.AddComponent<Text>();
+            CountScript count_script = count.AddComponent<CountScript>();
+            count_script._mesh_renderer = count.AddComponent<MeshRenderer>();
+            count_script._collider = count.AddComponent<SphereCollider>();
+            Resources.Register("Diva/Scene/VR/Measure/Counter/Count Sphere", count);
+
+            // Selector sphere: a unit sphere with its script
+            GameObject selector_sphere = Engine.CreatePrefab("Selector Sphere");
+            SelectorSphereScript selector_sphere_script = selector_sphere.AddComponent<SelectorSphereScript>();
+            selector_sphere_script._mesh_renderer = selector_sphere.AddComponent<MeshRenderer>();
+            selector_sphere_script._collider = selector_sphere.AddComponent<SphereCollider>();
+            Resources.Register("Diva/Scene/VR/Interact/Selector/Selector Sphere", selector_sphere);
+
             GameObject label = Engine.CreatePrefab("Orientation Label");
             OrientationLabelScript label_script = label.AddComponent<OrientationLabelScript>();
             label_script._text = label.AddComponent<Text>();
@@ -120,6 +174,7 @@ namespace Diva.Example
 
             GameObject overlay = Engine.CreatePrefab("Projection Overlay");
             overlay.AddComponent<ProjectionOverlayInstance>()._projection = overlay.AddComponent<MeshRenderer>();
+            overlay.AddComponent<Canvas>();
             Resources.Register("Diva/Scene/VR/View/Projections/Projection Overlay", overlay);
         }
     }

@@ -20,8 +20,8 @@ namespace Diva.Compute
 
         /// <summary>
         /// Creates the image from data with the given description and format; the data is copied
-        /// at creation. 8-bit, 3-channel data is widened to RGBA (alpha 255) first, as the
-        /// description's format and row pitch require. error receives the result of clCreateImage.
+        /// at creation. Data of fewer channels than an RGBA format is widened to RGBA first, as
+        /// the description's format and row pitch require. error receives the result of clCreateImage.
         /// </summary>
         public ComputeImageBuffer(uint size_x, uint size_y, uint size_z, uint number_of_channels, ushort bits_per_sample, byte[] data, cl_image_desc description, cl_image_format format, cl_context context, ref ErrorCode error)
         {
@@ -32,16 +32,18 @@ namespace Diva.Compute
             _bits_per_sample = bits_per_sample;
 
             byte[] host_data = data;
-            if (number_of_channels == 3 && bits_per_sample == 8)
+            if (format.image_channel_order == cl_channel_order.CL_RGBA && number_of_channels < 4)
             {
+                // The missing channels are 0 and the alpha opaque, as OpenCL reads them from a
+                // format without them.
+                int sample = bits_per_sample / 8;
+                int voxel = (int)number_of_channels * sample;
                 long voxels = (long)size_x * size_y * size_z;
-                host_data = new byte[voxels * 4];
+                host_data = new byte[voxels * 4 * sample];
                 for (long i = 0; i < voxels; i++)
                 {
-                    host_data[4 * i] = data[3 * i];
-                    host_data[4 * i + 1] = data[3 * i + 1];
-                    host_data[4 * i + 2] = data[3 * i + 2];
-                    host_data[4 * i + 3] = 255;
+                    Array.Copy(data, i * voxel, host_data, i * 4 * sample, voxel);
+                    Array.Fill(host_data, (byte)255, (int)(i * 4 * sample) + 3 * sample, sample);
                 }
             }
 

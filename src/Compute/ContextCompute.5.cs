@@ -225,10 +225,9 @@ namespace Diva.Compute
             ph_handle.Free();
             cl_projection_buffer_handle.Free();
             
-            interactive_projection_handle.Free();
-
             if(status != OpenCL.ErrorCode.Success)
             {
+                interactive_projection_handle.Free();
                 Debug.LogError("Could not set kernel arguments!");
                 return VolumeStatus.INVALID_PARAMETER;
             }
@@ -245,6 +244,8 @@ namespace Diva.Compute
                 new AsyncComputeJobEventCallback(SetProjectionComputed),
                 sampler,
                 cl_projection_buffer);
+            // The read below goes into the pinned projection array, which the job unpins when it ends.
+            job._projection_handle = interactive_projection_handle;
             status = ErrorCode.Success;
 
             if(p.use_transfer_functions)
@@ -287,6 +288,7 @@ namespace Diva.Compute
             {
                 Debug.LogError(status);
                 Debug.LogError("Could not push projection computation job.");
+                interactive_projection_handle.Free();
                 job.Cleanup();
                 return VolumeStatus.UNAVAILABLE;
             }
@@ -408,9 +410,8 @@ namespace Diva.Compute
                         case 1:
                         channel_order = cl_channel_order.CL_R;
                         break;
+                        // pocl has no CL_RG image format: 2 channels are padded to RGBA as 3 are.
                         case 2:
-                        channel_order = cl_channel_order.CL_RG;
-                        break;
                         case 3:
                         channel_order = cl_channel_order.CL_RGBA;
                         num_channels_actual = 4;
@@ -430,7 +431,9 @@ namespace Diva.Compute
                             channel_order = cl_channel_order.CL_R;
                         break;
                         case 2:
-                            channel_order = cl_channel_order.CL_RG;
+                            // pocl has no CL_RG image format: padded to RGBA as 8-bit data is.
+                            channel_order = cl_channel_order.CL_RGBA;
+                            num_channels_actual = 4;
                         break;
                     }
                     break;

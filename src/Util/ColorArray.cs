@@ -1,18 +1,26 @@
-using System.Runtime.InteropServices;
 using UnityEngine;
 
 namespace Diva.Util
 {
     /// <summary>
-    /// Views one float array as a Color array without copying: both fields are the same reference,
-    /// so after setting float_colors, colors reads four floats as one Color (r, g, b, a).
-    /// colors.Length still reports the float count (four times the number of colours), so readers
-    /// must take the colour count from elsewhere (e.g. the texture's width * height).
+    /// A float array of RGBA quadruples and its colours, one Color (r, g, b, a) per four floats,
+    /// e.g. 262144 floats give 65536 colours.
     /// </summary>
-    [StructLayout(LayoutKind.Explicit)]
     public struct ColorArray
     {
-        [FieldOffset(0)] public float[] float_colors;
-        [FieldOffset(0)] public Color[] colors;
+        public float[] float_colors;
+
+        public Color[] colors
+        {
+            get
+            {
+                Color[] result = new Color[float_colors.Length / 4];
+                for (int i = 0; i < result.Length; i++)
+                {
+                    result[i] = new Color(float_colors[4 * i], float_colors[4 * i + 1], float_colors[4 * i + 2], float_colors[4 * i + 3]);
+                }
+                return result;
+            }
+        }
     }
 }

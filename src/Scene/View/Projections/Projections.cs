@@ -76,6 +76,14 @@ public class ProjectionsInstance : VRFunction {
   }
 
   public override void Reset() {
+    // Back to the shape and type of Setup; the avatar is swapped only while it is shown.
+    _projection_type = ProjectionType.MAX;
+    if (_projection_avatar.activeSelf) {
+      SetProjectionShape(ProjectionShape.PLANAR);
+    } else {
+      _projection_shape = ProjectionShape.PLANAR;
+      _projection_avatar = _plane;
+    }
   }
 
   public override void Enable() {
