@@ -6,7 +6,7 @@ namespace Diva.Scene.Measure.Volumetry
     /// Volumetry script component implementation.
     /// Handles the 3D sphere that represents one point of a volumetry, coloured by its label.
     /// </summary>
-    public class VolumetryScript : MonoBehaviour, IVRInteractable
+    public class VolumetryScript : MonoBehaviour
     {
         // Volumetry point (3D ball) scale
         private Vector3 sphere_scale = (0.015f) * Vector3.one;
@@ -44,31 +44,5 @@ namespace Diva.Scene.Measure.Volumetry
                                                     sphere_scale.y / _surrounding_box.lossyScale.y,
                                                     sphere_scale.z / _surrounding_box.lossyScale.z);
         }
-
-        void IVRInteractable.OnControllerEnter(CollisionParameters collision_parameters) { }
-
-        void IVRInteractable.OnControllerStay(CollisionParameters collision_parameters) { }
-
-        void IVRInteractable.OnControllerExit(CollisionParameters collision_parameters) { }
-
-        void IVRInteractable.TriggerDownAndCollision(CollisionParameters collision_parameters) { }
-
-        void IVRInteractable.TriggerStayAndCollision(CollisionParameters collision_parameters) { }
-
-        void IVRInteractable.TriggerUpAndCollision(CollisionParameters collision_parameters) { }
-
-        void IVRInteractable.LaserEnter(CollisionParameters collision_parameters) { }
-
-        void IVRInteractable.LaserStay(CollisionParameters collision_parameters) { }
-
-        void IVRInteractable.LaserExit(CollisionParameters collision_parameters) { }
-
-        void IVRInteractable.TriggerDownAndLaser(CollisionParameters collision_parameters) { }
-
-        void IVRInteractable.TriggerStayAndLaser(CollisionParameters collision_parameters) { }
-
-        void IVRInteractable.TriggerUpAndLaser(CollisionParameters collision_parameters) { }
-
-        void IVRInteractable.OnLaserPointerMenuClicked(CollisionParameters collision_parameters) { }
     } // End of VolumetryScript class
 } // End of Diva.Scene.Measure.Volumetry namespace
