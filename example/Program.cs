@@ -1,5 +1,10 @@
 using System;
+using System.Linq;
+using UnityEngine;
+
+using Diva.Interface;
 using Diva.Volume;
+using Diva.Widgets;
 
 namespace Diva.Example
 {
@@ -24,6 +29,20 @@ namespace Diva.Example
             Console.WriteLine("  channels: " + v._number_of_channels + ", bits: " + v._bits_per_sample + ", frames: " + v._number_of_frames);
             Scene.RenderVolumeInfo info = scene._startup._context_scene._render_volumes[scene._startup._render_resource_handle._system_id]._render_volume_info;
             Console.WriteLine("  scene: handle " + scene._startup._render_resource_handle._system_id + ", box " + info._surrounding_box.localScale + ", orientation " + info._volume_orientation + ", patient position " + info._patient_position);
+
+            // The projections tool, as the widget menu picks it: the start then computes the
+            // projection from the controller's pose and puts it on the overlay texture.
+            scene._startup._context_scene.SetActiveWidget(scene._startup._render_resource_handle, WidgetType.Projections);
+            GameObject overlay = scene._startup._context_scene._render_volumes[scene._startup._render_resource_handle._system_id]._view_instance._projections_instance._projection_overlay_widget_go;
+            Texture texture = overlay.GetComponent<ProjectionOverlayInstance>()._projection.material.GetTexture(Constants.SHADER_ID_MAIN_TEX);
+            float brightest = 0.0f;
+            for (int i = 0; i < 500 && brightest == 0.0f; i++)
+            {
+                Engine.Frame(0.02f);
+                System.Threading.Thread.Sleep(5);
+                brightest = ((Texture2D)texture).GetPixels().Max(c => c.r);
+            }
+            Console.WriteLine("  projection on the overlay: " + texture.width + " x " + texture.height + ", brightest red " + brightest);
             return 0;
         }
     }
