@@ -9,7 +9,7 @@ using System.Text;
 namespace Dicom
 {
     /// <summary>A data element tag (group, element).</summary>
-    public sealed class DicomTag : IEquatable<DicomTag>
+    public sealed class DicomTag
     {
         public readonly ushort Group;
         public readonly ushort Element;
@@ -27,52 +27,18 @@ namespace Dicom
 
         public static readonly DicomTag TransferSyntaxUID = new DicomTag(0x0002, 0x0010);
         public static readonly DicomTag SpecificCharacterSet = new DicomTag(0x0008, 0x0005);
-        public static readonly DicomTag SOPInstanceUID = new DicomTag(0x0008, 0x0018);
-        public static readonly DicomTag Modality = new DicomTag(0x0008, 0x0060);
-        public static readonly DicomTag SliceThickness = new DicomTag(0x0018, 0x0050);
-        public static readonly DicomTag SpacingBetweenSlices = new DicomTag(0x0018, 0x0088);
         public static readonly DicomTag PatientPosition = new DicomTag(0x0018, 0x5100);
-        public static readonly DicomTag SeriesInstanceUID = new DicomTag(0x0020, 0x000E);
         public static readonly DicomTag AcquisitionNumber = new DicomTag(0x0020, 0x0012);
         public static readonly DicomTag InstanceNumber = new DicomTag(0x0020, 0x0013);
         public static readonly DicomTag ImagePositionPatient = new DicomTag(0x0020, 0x0032);
-        public static readonly DicomTag ImageOrientationPatient = new DicomTag(0x0020, 0x0037);
-        public static readonly DicomTag SliceLocation = new DicomTag(0x0020, 0x1041);
         public static readonly DicomTag SamplesPerPixel = new DicomTag(0x0028, 0x0002);
-        public static readonly DicomTag PhotometricInterpretation = new DicomTag(0x0028, 0x0004);
-        public static readonly DicomTag PlanarConfiguration = new DicomTag(0x0028, 0x0006);
-        public static readonly DicomTag NumberOfFrames = new DicomTag(0x0028, 0x0008);
         public static readonly DicomTag Rows = new DicomTag(0x0028, 0x0010);
         public static readonly DicomTag Columns = new DicomTag(0x0028, 0x0011);
         public static readonly DicomTag PixelSpacing = new DicomTag(0x0028, 0x0030);
         public static readonly DicomTag BitsAllocated = new DicomTag(0x0028, 0x0100);
-        public static readonly DicomTag BitsStored = new DicomTag(0x0028, 0x0101);
-        public static readonly DicomTag HighBit = new DicomTag(0x0028, 0x0102);
         public static readonly DicomTag PixelRepresentation = new DicomTag(0x0028, 0x0103);
         public static readonly DicomTag PixelPaddingValue = new DicomTag(0x0028, 0x0120);
-        public static readonly DicomTag RescaleIntercept = new DicomTag(0x0028, 0x1052);
-        public static readonly DicomTag RescaleSlope = new DicomTag(0x0028, 0x1053);
         public static readonly DicomTag PixelData = new DicomTag(0x7FE0, 0x0010);
-
-        public bool Equals(DicomTag other)
-        {
-            return other != null && other.Key == Key;
-        }
-
-        public override bool Equals(object obj)
-        {
-            return Equals(obj as DicomTag);
-        }
-
-        public override int GetHashCode()
-        {
-            return (int)Key;
-        }
-
-        public override string ToString()
-        {
-            return string.Format("({0:X4},{1:X4})", Group, Element);
-        }
     }
 
     /// <summary>One element: its tag, value representation and raw little-endian value bytes.</summary>
@@ -106,15 +72,9 @@ namespace Dicom
             return tag != null && _elements.TryGetValue(tag.Key, out element) ? element : null;
         }
 
-        public int GetValueCount(DicomTag tag)
-        {
-            DicomElement element = GetElement(tag);
-            return element == null ? 0 : Values(element).Length;
-        }
-
         /// <summary>
         /// The value as T: string (the whole text; binary values joined by '\'), a number (the first
-        /// value), an array of strings or numbers (all values), or byte[] (the raw bytes, e.g. PixelData).
+        /// value), or byte[] (the raw bytes, e.g. PixelData).
         /// defaultValue when the element is missing, empty or does not convert.
         /// </summary>
         public T Get<T>(DicomTag tag, T defaultValue)
@@ -137,17 +97,6 @@ namespace Dicom
                         ? Text(element)
                         : string.Join("\\", Array.ConvertAll(Values(element), v => (string)Convert(v, typeof(string))));
                     return (T)(object)text;
-                }
-                if (type.IsArray)
-                {
-                    object[] values = Values(element);
-                    Type item_type = type.GetElementType();
-                    Array result = Array.CreateInstance(item_type, values.Length);
-                    for (int i = 0; i < values.Length; i++)
-                    {
-                        result.SetValue(Convert(values[i], item_type), i);
-                    }
-                    return (T)(object)result;
                 }
             }
             catch (Exception)
@@ -228,15 +177,8 @@ namespace Dicom
             Func<int, object> read;
             switch (e.VR)
             {
-                case "US": case "OW": size = 2; read = i => BitConverter.ToUInt16(b, i); break;
+                case "US": size = 2; read = i => BitConverter.ToUInt16(b, i); break;
                 case "SS": size = 2; read = i => BitConverter.ToInt16(b, i); break;
-                case "UL": case "OL": size = 4; read = i => BitConverter.ToUInt32(b, i); break;
-                case "SL": size = 4; read = i => BitConverter.ToInt32(b, i); break;
-                case "AT": size = 4; read = i => ((uint)BitConverter.ToUInt16(b, i) << 16) | BitConverter.ToUInt16(b, i + 2); break;
-                case "FL": case "OF": size = 4; read = i => BitConverter.ToSingle(b, i); break;
-                case "FD": case "OD": size = 8; read = i => BitConverter.ToDouble(b, i); break;
-                case "SV": size = 8; read = i => BitConverter.ToInt64(b, i); break;
-                case "UV": case "OV": size = 8; read = i => BitConverter.ToUInt64(b, i); break;
                 default: size = 1; read = i => b[i]; break;
             }
             object[] values = new object[b.Length / size];
@@ -251,8 +193,6 @@ namespace Dicom
     /// <summary>A DICOM Part-10 file: preamble, "DICM", group 0002 (explicit VR LE), then the data set.</summary>
     public class DicomFile
     {
-        public string FilePath;
-        public string TransferSyntaxUID;
         public DicomDataset FileMetaInfo;
         public DicomDataset Dataset;
 
@@ -262,14 +202,9 @@ namespace Dicom
         // VRs of the tags a loader reads, for implicit VR data sets (others are UN).
         private static readonly Dictionary<uint, string> ImplicitVRs = new Dictionary<uint, string>
         {
-            { 0x00080005, "CS" }, { 0x00080008, "CS" }, { 0x00080016, "UI" }, { 0x00080018, "UI" }, { 0x00080060, "CS" },
-            { 0x00100010, "PN" }, { 0x00100020, "LO" }, { 0x00180050, "DS" }, { 0x00180088, "DS" }, { 0x00185100, "CS" },
-            { 0x0020000D, "UI" }, { 0x0020000E, "UI" }, { 0x00200011, "IS" }, { 0x00200012, "IS" }, { 0x00200013, "IS" },
-            { 0x00200032, "DS" }, { 0x00200037, "DS" }, { 0x00200052, "UI" }, { 0x00201041, "DS" }, { 0x00280002, "US" },
-            { 0x00280004, "CS" }, { 0x00280006, "US" }, { 0x00280008, "IS" }, { 0x00280010, "US" }, { 0x00280011, "US" },
-            { 0x00280030, "DS" }, { 0x00280100, "US" }, { 0x00280101, "US" }, { 0x00280102, "US" }, { 0x00280103, "US" },
-            { 0x00280106, "US" }, { 0x00280107, "US" }, { 0x00280120, "US" }, { 0x00281050, "DS" }, { 0x00281051, "DS" },
-            { 0x00281052, "DS" }, { 0x00281053, "DS" }, { 0x7FE00010, "OW" },
+            { 0x00080005, "CS" }, { 0x00185100, "CS" }, { 0x00200012, "IS" }, { 0x00200013, "IS" }, { 0x00200032, "DS" },
+            { 0x00280002, "US" }, { 0x00280010, "US" }, { 0x00280011, "US" }, { 0x00280030, "DS" }, { 0x00280100, "US" },
+            { 0x00280103, "US" }, { 0x00280120, "US" }, { 0x7FE00010, "OW" },
         };
 
         /// <summary>The parsed file, or null if it is missing, not DICOM Part 10, truncated or of an unsupported transfer syntax.</summary>
@@ -281,7 +216,7 @@ namespace Dicom
                 {
                     return null;
                 }
-                return Parse(File.ReadAllBytes(path), path);
+                return Parse(File.ReadAllBytes(path));
             }
             catch (Exception)
             {
@@ -289,13 +224,13 @@ namespace Dicom
             }
         }
 
-        private static DicomFile Parse(byte[] d, string path)
+        private static DicomFile Parse(byte[] d)
         {
             if (d.Length < 132 || d[128] != 'D' || d[129] != 'I' || d[130] != 'C' || d[131] != 'M')
             {
                 return null;
             }
-            DicomFile file = new DicomFile { FilePath = path, FileMetaInfo = new DicomDataset(), Dataset = new DicomDataset() };
+            DicomFile file = new DicomFile { FileMetaInfo = new DicomDataset(), Dataset = new DicomDataset() };
             int pos = 132;
             ReadElements(d, ref pos, true, file.FileMetaInfo, true);
             string ts = file.FileMetaInfo.Get<string>(DicomTag.TransferSyntaxUID, null);
@@ -317,7 +252,6 @@ namespace Dicom
             {
                 explicit_vr = true; // explicit VR LE, or an encapsulated syntax (its pixel data is skipped)
             }
-            file.TransferSyntaxUID = ts ?? (explicit_vr ? "1.2.840.10008.1.2.1" : "1.2.840.10008.1.2");
             ReadElements(d, ref pos, explicit_vr, file.Dataset, false);
 
             string charset = file.Dataset.Get<string>(DicomTag.SpecificCharacterSet, "");
@@ -327,13 +261,10 @@ namespace Dicom
             }
             if (!explicit_vr && file.Dataset.Get<int>(DicomTag.PixelRepresentation, 0) == 1)
             {
-                foreach (uint key in new uint[] { 0x00280106, 0x00280107, 0x00280120, 0x00280121 })
+                DicomElement e = file.Dataset.GetElement(DicomTag.PixelPaddingValue);
+                if (e != null && e.VR == "US")
                 {
-                    DicomElement e = file.Dataset.GetElement(new DicomTag((ushort)(key >> 16), (ushort)key));
-                    if (e != null && e.VR == "US")
-                    {
-                        e.VR = "SS";
-                    }
+                    e.VR = "SS";
                 }
             }
             return file;

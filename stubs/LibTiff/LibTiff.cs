@@ -9,27 +9,11 @@ namespace LibTiff
     /// <summary>TIFF tags by libtiff's names; values equal libtiff's and BitMiracle's tag numbers.</summary>
     public enum TiffTag
     {
-        SUBFILETYPE = 254,
         IMAGEWIDTH = 256,
         IMAGELENGTH = 257,
         BITSPERSAMPLE = 258,
-        COMPRESSION = 259,
-        PHOTOMETRIC = 262,
-        IMAGEDESCRIPTION = 270,
-        STRIPOFFSETS = 273,
-        ORIENTATION = 274,
         SAMPLESPERPIXEL = 277,
-        ROWSPERSTRIP = 278,
-        STRIPBYTECOUNTS = 279,
-        XRESOLUTION = 282,
-        YRESOLUTION = 283,
-        PLANARCONFIG = 284,
-        RESOLUTIONUNIT = 296,
-        SOFTWARE = 305,
-        EXTRASAMPLES = 338,
-        SAMPLEFORMAT = 339,
         IMAGEDEPTH = 32997,
-        TILEDEPTH = 32998,
     }
 
     /// <summary>A 32-bit field value for TIFFSetField.</summary>
@@ -49,17 +33,10 @@ namespace LibTiff
     {
         public IntPtr file;
         public Tiff tiff;
-        public string path;
-        public string mode;
 
         // Whether the current directory being written has had its missing required tags filled in.
         internal bool directory_prepared;
         internal GCHandle self_handle;
-
-        public bool IsOpen
-        {
-            get { return file != IntPtr.Zero && tiff != null; }
-        }
     }
 
     /// <summary>libtiff's calls, as static methods (return values as libtiff's: 1 ok, 0 or -1 failure).</summary>
@@ -94,8 +71,6 @@ namespace LibTiff
             }
             TIFFFile result = new TIFFFile();
             result.tiff = tiff;
-            result.path = path;
-            result.mode = mode;
             result.self_handle = GCHandle.Alloc(result, GCHandleType.Normal);
             result.file = GCHandle.ToIntPtr(result.self_handle);
             return result;

@@ -10,23 +10,16 @@ namespace OpenCL
     {
         private const string Lib = "libOpenCL.so.1";
 
-        /// <summary>Blocking flag for clEnqueueReadBuffer / clEnqueueWriteBuffer.</summary>
+        /// <summary>Blocking flag for clEnqueueReadBuffer.</summary>
         public const Bool CL_BLOCKING = Bool.TRUE;
-        public const Bool CL_NON_BLOCKING = Bool.FALSE;
 
         // ---------------------------------------------------------------- native entry points
 
         [DllImport(Lib, EntryPoint = "clGetPlatformIDs")]
         private static extern int NativeGetPlatformIDs(uint num_entries, IntPtr* platforms, uint* num_platforms);
 
-        [DllImport(Lib, EntryPoint = "clGetPlatformInfo")]
-        private static extern int NativeGetPlatformInfo(IntPtr platform, uint param_name, UIntPtr size, void* value, UIntPtr* size_ret);
-
         [DllImport(Lib, EntryPoint = "clGetDeviceIDs")]
         private static extern int NativeGetDeviceIDs(IntPtr platform, ulong device_type, uint num_entries, IntPtr* devices, uint* num_devices);
-
-        [DllImport(Lib, EntryPoint = "clGetDeviceInfo")]
-        private static extern int NativeGetDeviceInfo(IntPtr device, uint param_name, UIntPtr size, void* value, UIntPtr* size_ret);
 
         [DllImport(Lib, EntryPoint = "clCreateContext")]
         private static extern IntPtr NativeCreateContext(IntPtr properties, uint num_devices, IntPtr* devices, IntPtr pfn_notify, IntPtr user_data, int* errcode_ret);
@@ -52,9 +45,6 @@ namespace OpenCL
         [DllImport(Lib, EntryPoint = "clCreateImage")]
         private static extern IntPtr NativeCreateImage(IntPtr context, ulong flags, cl_image_format* format, cl_image_desc* desc, IntPtr host_ptr, int* errcode_ret);
 
-        [DllImport(Lib, EntryPoint = "clGetSupportedImageFormats")]
-        private static extern int NativeGetSupportedImageFormats(IntPtr context, ulong flags, uint image_type, uint num_entries, cl_image_format* formats, uint* num_formats);
-
         [DllImport(Lib, EntryPoint = "clCreateSampler")]
         private static extern IntPtr NativeCreateSampler(IntPtr context, uint normalized_coords, uint addressing_mode, uint filter_mode, int* errcode_ret);
 
@@ -69,16 +59,8 @@ namespace OpenCL
         private static extern int NativeEnqueueReadBuffer(IntPtr queue, IntPtr buffer, uint blocking, UIntPtr offset, UIntPtr size, IntPtr ptr,
             uint num_events, cl_event* wait_list, cl_event* evt);
 
-        [DllImport(Lib, EntryPoint = "clEnqueueWriteBuffer")]
-        private static extern int NativeEnqueueWriteBuffer(IntPtr queue, IntPtr buffer, uint blocking, UIntPtr offset, UIntPtr size, IntPtr ptr,
-            uint num_events, cl_event* wait_list, cl_event* evt);
-
         [DllImport(Lib, EntryPoint = "clEnqueueWriteImage")]
         private static extern int NativeEnqueueWriteImage(IntPtr queue, IntPtr image, uint blocking, size_t* origin, size_t* region,
-            UIntPtr row_pitch, UIntPtr slice_pitch, IntPtr ptr, uint num_events, cl_event* wait_list, cl_event* evt);
-
-        [DllImport(Lib, EntryPoint = "clEnqueueReadImage")]
-        private static extern int NativeEnqueueReadImage(IntPtr queue, IntPtr image, uint blocking, size_t* origin, size_t* region,
             UIntPtr row_pitch, UIntPtr slice_pitch, IntPtr ptr, uint num_events, cl_event* wait_list, cl_event* evt);
 
         [DllImport(Lib, EntryPoint = "clFinish")]
@@ -87,14 +69,8 @@ namespace OpenCL
         [DllImport(Lib, EntryPoint = "clFlush")]
         private static extern int NativeFlush(IntPtr queue);
 
-        [DllImport(Lib, EntryPoint = "clWaitForEvents")]
-        private static extern int NativeWaitForEvents(uint num_events, cl_event* event_list);
-
         [DllImport(Lib, EntryPoint = "clGetEventInfo")]
         private static extern int NativeGetEventInfo(IntPtr evt, uint param_name, UIntPtr size, void* value, UIntPtr* size_ret);
-
-        [DllImport(Lib, EntryPoint = "clRetainEvent")]
-        private static extern int NativeRetainEvent(IntPtr evt);
 
         [DllImport(Lib, EntryPoint = "clReleaseEvent")]
         private static extern int NativeReleaseEvent(IntPtr evt);
@@ -104,18 +80,6 @@ namespace OpenCL
 
         [DllImport(Lib, EntryPoint = "clReleaseSampler")]
         private static extern int NativeReleaseSampler(IntPtr sampler);
-
-        [DllImport(Lib, EntryPoint = "clReleaseKernel")]
-        private static extern int NativeReleaseKernel(IntPtr kernel);
-
-        [DllImport(Lib, EntryPoint = "clReleaseProgram")]
-        private static extern int NativeReleaseProgram(IntPtr program);
-
-        [DllImport(Lib, EntryPoint = "clReleaseCommandQueue")]
-        private static extern int NativeReleaseCommandQueue(IntPtr queue);
-
-        [DllImport(Lib, EntryPoint = "clReleaseContext")]
-        private static extern int NativeReleaseContext(IntPtr context);
 
         // ---------------------------------------------------------------- helpers
 
@@ -143,10 +107,6 @@ namespace OpenCL
 
         private static IntPtr[] Handles(cl_device_id[] devices)
         {
-            if (devices == null)
-            {
-                return null;
-            }
             IntPtr[] handles = new IntPtr[devices.Length];
             for (int i = 0; i < devices.Length; i++)
             {
@@ -191,34 +151,6 @@ namespace OpenCL
             return (ErrorCode)err;
         }
 
-        /// <summary>All platform ids (empty when none or on error).</summary>
-        public static cl_platform_id[] GetPlatformIDs()
-        {
-            uint n;
-            if (clGetPlatformIDs(0, null, out n) != ErrorCode.Success || n == 0)
-            {
-                return new cl_platform_id[0];
-            }
-            cl_platform_id[] platforms = new cl_platform_id[n];
-            clGetPlatformIDs(n, platforms, out n);
-            return platforms;
-        }
-
-        public static string GetPlatformInfoString(cl_platform_id platform, cl_platform_info param)
-        {
-            UIntPtr size;
-            if (NativeGetPlatformInfo(platform.handle, (uint)param, UIntPtr.Zero, null, &size) != 0)
-            {
-                return null;
-            }
-            byte[] buffer = new byte[(ulong)size + 1];
-            fixed (byte* b = buffer)
-            {
-                NativeGetPlatformInfo(platform.handle, (uint)param, size, b, null);
-            }
-            return Utf8String(buffer);
-        }
-
         public static ErrorCode clGetDeviceIDs(cl_platform_id platform, cl_device_type device_type, uint num_entries, cl_device_id[] devices, out uint num_devices)
         {
             IntPtr[] handles = devices == null ? null : new IntPtr[devices.Length];
@@ -237,56 +169,6 @@ namespace OpenCL
                 }
             }
             return (ErrorCode)err;
-        }
-
-        /// <summary>The platform's devices of that type (empty when none or on error).</summary>
-        public static cl_device_id[] GetDeviceIDs(cl_platform_id platform, cl_device_type device_type)
-        {
-            uint n;
-            if (clGetDeviceIDs(platform, device_type, 0, null, out n) != ErrorCode.Success || n == 0)
-            {
-                return new cl_device_id[0];
-            }
-            cl_device_id[] devices = new cl_device_id[n];
-            clGetDeviceIDs(platform, device_type, n, devices, out n);
-            return devices;
-        }
-
-        /// <summary>clGetDeviceInfo into a caller buffer.</summary>
-        public static ErrorCode clGetDeviceInfo(cl_device_id device, cl_device_info param, size_t size, IntPtr value, out size_t size_ret)
-        {
-            UIntPtr r = UIntPtr.Zero;
-            int err = NativeGetDeviceInfo(device.handle, (uint)param, Size(size), (void*)value, &r);
-            size_ret = (ulong)r;
-            return (ErrorCode)err;
-        }
-
-        public static string GetDeviceInfoString(cl_device_id device, cl_device_info param)
-        {
-            UIntPtr size;
-            if (NativeGetDeviceInfo(device.handle, (uint)param, UIntPtr.Zero, null, &size) != 0)
-            {
-                return null;
-            }
-            byte[] buffer = new byte[(ulong)size + 1];
-            fixed (byte* b = buffer)
-            {
-                NativeGetDeviceInfo(device.handle, (uint)param, size, b, null);
-            }
-            return Utf8String(buffer);
-        }
-
-        /// <summary>A cl_ulong/cl_uint/size_t/cl_bool device property, widened to ulong (0 on error).</summary>
-        public static ulong GetDeviceInfoULong(cl_device_id device, cl_device_info param)
-        {
-            ulong value = 0;
-            UIntPtr size;
-            if (NativeGetDeviceInfo(device.handle, (uint)param, UIntPtr.Zero, null, &size) != 0 || (ulong)size > 8)
-            {
-                return 0;
-            }
-            NativeGetDeviceInfo(device.handle, (uint)param, size, &value, null);
-            return value;
         }
 
         public static cl_context clCreateContext(IntPtr properties, uint num_devices, cl_device_id[] devices, IntPtr pfn_notify, IntPtr user_data, out ErrorCode errcode_ret)
@@ -312,7 +194,7 @@ namespace OpenCL
 
         // ---------------------------------------------------------------- programs and kernels
 
-        /// <summary>lengths may be null (every string is then taken whole).</summary>
+        /// <summary>lengths is not read: every string is taken whole.</summary>
         public static cl_program clCreateProgramWithSource(cl_context context, uint count, string[] strings, size_t[] lengths, out ErrorCode errcode_ret)
         {
             IntPtr[] sources = new IntPtr[count];
@@ -328,10 +210,6 @@ namespace OpenCL
                     Marshal.Copy(bytes, 0, sources[i], bytes.Length);
                     Marshal.WriteByte(sources[i], bytes.Length, 0);
                     sizes[i] = (UIntPtr)(ulong)bytes.Length;
-                    if (lengths != null && (ulong)lengths[i] != 0 && (ulong)lengths[i] < (ulong)bytes.Length)
-                    {
-                        sizes[i] = (UIntPtr)(ulong)lengths[i];
-                    }
                 }
                 fixed (IntPtr* s = sources)
                 {
@@ -355,7 +233,7 @@ namespace OpenCL
             return new cl_program { handle = handle };
         }
 
-        /// <summary>devices may be null (all of the program's devices); options may be null.</summary>
+        /// <summary>options may be null.</summary>
         public static ErrorCode clBuildProgram(cl_program program, uint num_devices, cl_device_id[] devices, string options, IntPtr pfn_notify, IntPtr user_data)
         {
             IntPtr[] handles = Handles(devices);
@@ -364,25 +242,15 @@ namespace OpenCL
             {
                 fixed (byte* o = opts)
                 {
-                    return (ErrorCode)NativeBuildProgram(program.handle, devices == null ? 0 : num_devices, d, o, pfn_notify, user_data);
+                    return (ErrorCode)NativeBuildProgram(program.handle, num_devices, d, o, pfn_notify, user_data);
                 }
             }
         }
 
-        /// <summary>
-        /// CL_PROGRAM_BUILD_LOG / CL_PROGRAM_BUILD_OPTIONS as a string; CL_PROGRAM_BUILD_STATUS as
-        /// its number (0 success, -1 none, -2 error, -3 in progress).
-        /// </summary>
+        /// <summary>CL_PROGRAM_BUILD_LOG as a string.</summary>
         public static ErrorCode clGetProgramBuildInfo(cl_program program, cl_device_id device, cl_program_build_info param, out string value)
         {
             value = null;
-            if (param == cl_program_build_info.CL_PROGRAM_BUILD_STATUS)
-            {
-                int status = 0;
-                int e = NativeGetProgramBuildInfo(program.handle, device.handle, (uint)param, (UIntPtr)sizeof(int), &status, null);
-                value = status.ToString();
-                return (ErrorCode)e;
-            }
             UIntPtr size;
             int err = NativeGetProgramBuildInfo(program.handle, device.handle, (uint)param, UIntPtr.Zero, null, &size);
             if (err != 0)
@@ -449,31 +317,6 @@ namespace OpenCL
             return new cl_mem { mem = handle };
         }
 
-        public static ErrorCode clGetSupportedImageFormats(cl_context context, cl_mem_flags flags, cl_mem_object_type image_type, uint num_entries, cl_image_format[] image_formats, out uint num_image_formats)
-        {
-            uint n = 0;
-            int err;
-            fixed (cl_image_format* f = image_formats)
-            {
-                err = NativeGetSupportedImageFormats(context.handle, (ulong)flags, (uint)image_type, num_entries, f, &n);
-            }
-            num_image_formats = n;
-            return (ErrorCode)err;
-        }
-
-        /// <summary>The image formats the context supports for these flags and image type (empty on error).</summary>
-        public static cl_image_format[] GetSupportedImageFormats(cl_context context, cl_mem_flags flags, cl_mem_object_type image_type)
-        {
-            uint n;
-            if (clGetSupportedImageFormats(context, flags, image_type, 0, null, out n) != ErrorCode.Success || n == 0)
-            {
-                return new cl_image_format[0];
-            }
-            cl_image_format[] formats = new cl_image_format[n];
-            clGetSupportedImageFormats(context, flags, image_type, n, formats, out n);
-            return formats;
-        }
-
         /// <summary>normalized_coords: 1 (true) or 0 (false), as cl_bool.</summary>
         public static cl_sampler clCreateSampler(cl_context context, uint normalized_coords, cl_addressing_mode addressing_mode, cl_filter_mode filter_mode, out ErrorCode errcode_ret)
         {
@@ -524,20 +367,6 @@ namespace OpenCL
             return (ErrorCode)err;
         }
 
-        public static ErrorCode clEnqueueWriteBuffer(cl_command_queue command_queue, cl_mem buffer, Bool blocking_write,
-            size_t offset, size_t size, IntPtr ptr, uint num_events_in_wait_list, cl_event[] event_wait_list, cl_event[] evt)
-        {
-            cl_event result = new cl_event();
-            int err;
-            fixed (cl_event* w = event_wait_list)
-            {
-                err = NativeEnqueueWriteBuffer(command_queue.handle, buffer.mem, (uint)blocking_write, Size(offset), Size(size), ptr,
-                    num_events_in_wait_list, w, WantsEvent(evt) ? &result : null);
-            }
-            StoreEvent(evt, result);
-            return (ErrorCode)err;
-        }
-
         /// <summary>blocking_write: 1 (blocking) or 0, as cl_bool.</summary>
         public static ErrorCode clEnqueueWriteImage(cl_command_queue command_queue, cl_mem image, uint blocking_write,
             size_t[] origin, size_t[] region, size_t input_row_pitch, size_t input_slice_pitch, IntPtr ptr,
@@ -560,28 +389,6 @@ namespace OpenCL
             return (ErrorCode)err;
         }
 
-        /// <summary>blocking_read: 1 (blocking) or 0, as cl_bool.</summary>
-        public static ErrorCode clEnqueueReadImage(cl_command_queue command_queue, cl_mem image, uint blocking_read,
-            size_t[] origin, size_t[] region, size_t row_pitch, size_t slice_pitch, IntPtr ptr,
-            uint num_events_in_wait_list, cl_event[] event_wait_list, cl_event[] evt)
-        {
-            cl_event result = new cl_event();
-            int err;
-            fixed (size_t* o = origin)
-            {
-                fixed (size_t* r = region)
-                {
-                    fixed (cl_event* w = event_wait_list)
-                    {
-                        err = NativeEnqueueReadImage(command_queue.handle, image.mem, blocking_read, o, r,
-                            Size(row_pitch), Size(slice_pitch), ptr, num_events_in_wait_list, w, WantsEvent(evt) ? &result : null);
-                    }
-                }
-            }
-            StoreEvent(evt, result);
-            return (ErrorCode)err;
-        }
-
         public static ErrorCode clFinish(cl_command_queue command_queue)
         {
             return (ErrorCode)NativeFinish(command_queue.handle);
@@ -593,14 +400,6 @@ namespace OpenCL
         }
 
         // ---------------------------------------------------------------- events
-
-        public static ErrorCode clWaitForEvents(uint num_events, cl_event[] event_list)
-        {
-            fixed (cl_event* e = event_list)
-            {
-                return (ErrorCode)NativeWaitForEvents(num_events, e);
-            }
-        }
 
         /// <summary>An int-valued event property (e.g. CL_EVENT_COMMAND_EXECUTION_STATUS).</summary>
         public static ErrorCode clGetEventInfo(cl_event evt, cl_event_info param, out int value)
@@ -622,11 +421,6 @@ namespace OpenCL
             return err == ErrorCode.Success ? status : (int)err;
         }
 
-        public static ErrorCode clRetainEvent(cl_event evt)
-        {
-            return (ErrorCode)NativeRetainEvent(evt.handle);
-        }
-
         public static ErrorCode clReleaseEvent(cl_event evt)
         {
             return (ErrorCode)NativeReleaseEvent(evt.handle);
@@ -642,26 +436,6 @@ namespace OpenCL
         public static ErrorCode clReleaseSampler(cl_sampler sampler)
         {
             return (ErrorCode)NativeReleaseSampler(sampler.handle);
-        }
-
-        public static ErrorCode clReleaseKernel(cl_kernel kernel)
-        {
-            return (ErrorCode)NativeReleaseKernel(kernel.handle);
-        }
-
-        public static ErrorCode clReleaseProgram(cl_program program)
-        {
-            return (ErrorCode)NativeReleaseProgram(program.handle);
-        }
-
-        public static ErrorCode clReleaseCommandQueue(cl_command_queue command_queue)
-        {
-            return (ErrorCode)NativeReleaseCommandQueue(command_queue.handle);
-        }
-
-        public static ErrorCode clReleaseContext(cl_context context)
-        {
-            return (ErrorCode)NativeReleaseContext(context.handle);
         }
     }
 }

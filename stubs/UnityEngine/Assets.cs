@@ -109,18 +109,6 @@ namespace UnityEngine
             _keywords = new HashSet<string>(source._keywords);
         }
 
-        public Color color
-        {
-            get => GetColor("_Color");
-            set => SetColor("_Color", value);
-        }
-
-        public Texture mainTexture
-        {
-            get => GetTexture("_MainTex");
-            set => SetTexture("_MainTex", value);
-        }
-
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => _colors[nameID] = value;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
@@ -130,15 +118,11 @@ namespace UnityEngine
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => _textures.TryGetValue(nameID, out Texture t) ? t : null;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public enum TextureWrapMode
     {
-        Repeat,
-        Clamp,
-        Mirror,
-        MirrorOnce
+        Clamp
     }
 
     public class Texture : Object
@@ -188,18 +172,14 @@ namespace UnityEngine
 
     public enum MeshTopology
     {
-        Triangles,
-        Quads,
         Lines,
-        LineStrip,
-        Points
+        LineStrip
     }
 
     public sealed class Mesh : Object
     {
         private Vector3[] _vertices = new Vector3[0];
         private readonly Dictionary<int, int[]> _indices = new Dictionary<int, int[]>();
-        private readonly Dictionary<int, MeshTopology> _topologies = new Dictionary<int, MeshTopology>();
 
         public Vector3[] vertices
         {
@@ -210,11 +190,9 @@ namespace UnityEngine
         public void SetIndices(int[] indices, MeshTopology topology, int submesh)
         {
             _indices[submesh] = (int[])indices.Clone();
-            _topologies[submesh] = topology;
         }
 
         public int[] GetIndices(int submesh) => _indices.TryGetValue(submesh, out int[] i) ? (int[])i.Clone() : new int[0];
-        public MeshTopology GetTopology(int submesh) => _topologies.TryGetValue(submesh, out MeshTopology t) ? t : MeshTopology.Triangles;
     }
 
     public sealed class MeshFilter : Component
@@ -233,8 +211,6 @@ namespace UnityEngine
     {
         private Material _shared_material;
         [NonSerialized] private Material _material;
-
-        public bool enabled { get; set; } = true;
 
         /// <summary>
         /// This renderer's own material. A copy made by Instantiate shares the original's until first read, which
@@ -268,7 +244,6 @@ namespace UnityEngine
 
     public class SphereCollider : Collider
     {
-        public float radius { get; set; } = 0.5f;
     }
 
     public class Camera : Behaviour
@@ -277,9 +252,7 @@ namespace UnityEngine
 
     public enum RenderMode
     {
-        ScreenSpaceOverlay,
-        ScreenSpaceCamera,
-        WorldSpace
+        ScreenSpaceCamera
     }
 
     public sealed class Canvas : Behaviour
@@ -292,9 +265,7 @@ namespace UnityEngine
     public enum FontStyle
     {
         Normal,
-        Bold,
-        Italic,
-        BoldAndItalic
+        Bold
     }
 
     public class Font : Object

@@ -16,9 +16,6 @@ namespace UnityEngine
         private static readonly Dictionary<Type, List<FieldInfo>> _fields = new Dictionary<Type, List<FieldInfo>>();
         private static readonly object[] _no_args = new object[0];
 
-        /// <summary>Exceptions thrown by script messages; like Unity, they are logged and the frame goes on.</summary>
-        public static readonly List<Exception> exceptions = new List<Exception>();
-
         /// <summary>A prefab root: it and what is parented under it get no messages; Instantiate makes live copies.</summary>
         public static GameObject CreatePrefab(string name)
         {
@@ -31,7 +28,6 @@ namespace UnityEngine
         public static void Frame(float delta_time)
         {
             Time.deltaTime = delta_time;
-            Time.time += delta_time;
             Time.frameCount++;
             _objects.RemoveAll(go => go._destroyed);
             List<MonoBehaviour> scripts = new List<MonoBehaviour>();
@@ -91,7 +87,6 @@ namespace UnityEngine
             }
             catch (TargetInvocationException e)
             {
-                exceptions.Add(e.InnerException);
                 Debug.LogException(e.InnerException);
             }
         }
@@ -155,16 +150,14 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Copies a GameObject (or a component's GameObject) with its children and components. Public and
-        /// [SerializeField] fields are copied as Unity serializes them (arrays and lists copied); references to
+        /// Copies a GameObject (or a component's GameObject) with its children and components. Public
+        /// fields are copied as Unity serializes them (arrays and lists copied); references to
         /// objects inside the copied hierarchy point at the copies. Then Awake runs on the copy.
         /// </summary>
         internal static Object Instantiate(Object original)
         {
             if (original is null) throw new ArgumentException("The Object you want to instantiate is null.");
-            if (original is Material material) return new Material(material);
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source is null) return (Object)original.MemberwiseCloneObject();
 
             Dictionary<Object, Object> map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
             List<Component> sources = new List<Component>();
@@ -219,7 +212,7 @@ namespace UnityEngine
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
-                    if (!stand_in && (f.IsInitOnly || !(f.IsPublic || f.IsDefined(typeof(SerializeField), false)))) continue;
+                    if (!stand_in && (f.IsInitOnly || !f.IsPublic)) continue;
                     list.Add(f);
                 }
             }
@@ -253,33 +246,23 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; internal set; }
-        public static float time { get; internal set; }
         public static int frameCount { get; internal set; }
     }
 
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(Format(message));
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + Format(message));
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + Format(message));
         public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);
 
         private static string Format(object message) => message?.ToString() ?? "Null";
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute
-    {
-    }
-
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
     public sealed class HeaderAttribute : Attribute
     {
-        public readonly string header;
-
         public HeaderAttribute(string header)
         {
-            this.header = header;
         }
     }
 }

@@ -21,7 +21,6 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) => Engine.Destroy(obj);
         public static T Instantiate<T>(T original) where T : Object => (T)Engine.Instantiate(original);
-        public static Object Instantiate(Object original) => Engine.Instantiate(original);
 
         private static bool IsNull(Object o) => (object)o == null || o._destroyed;
 
@@ -37,7 +36,6 @@ namespace UnityEngine
 
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => base.GetHashCode();
-        internal object MemberwiseCloneObject() => MemberwiseClone();
         public override string ToString() => name + " (" + GetType().FullName + ")";
     }
 
@@ -62,7 +60,6 @@ namespace UnityEngine
         }
 
         public Transform transform => _transform;
-        public GameObject gameObject => this;
         public bool activeSelf => _active_self;
         public bool activeInHierarchy => _active_self && (_transform._parent is null || _transform._parent.gameObject.activeInHierarchy);
 
@@ -157,7 +154,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => _game_object.GetComponent<T>();
         public T GetComponentInParent<T>() => _game_object.GetComponentInParent<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _game_object.GetComponentsInChildren<T>(includeInactive);
     }
 
     public class Behaviour : Component

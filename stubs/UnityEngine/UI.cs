@@ -2,20 +2,18 @@
 
 namespace UnityEngine.UI
 {
-    /// <summary>A text label component: keeps its string, font settings, colour and material.</summary>
+    /// <summary>A text label component: keeps its string, font settings and material.</summary>
     public class Text : MonoBehaviour
     {
         public string text { get; set; } = "";
         public int fontSize { get; set; } = 14;
         public Font font { get; set; }
         public FontStyle fontStyle { get; set; } = FontStyle.Normal;
-        public Color color { get; set; } = Color.white;
         public Material material { get; set; }
     }
 
     /// <summary>A button component; nothing here clicks it.</summary>
     public class Button : MonoBehaviour
     {
-        public bool interactable { get; set; } = true;
     }
 }

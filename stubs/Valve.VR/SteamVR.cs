@@ -7,44 +7,39 @@ namespace Valve.VR
     public enum SteamVR_Input_Sources
     {
         Any,
-        LeftHand,
         RightHand
     }
 
     /// <summary>
     /// A button. GetStateDown is true during the one Engine.Frame that follows the host's SetState(source, true)
-    /// on a released button; GetStateUp likewise for the release. Any reads as any source.
+    /// on a released button. Any reads as any source.
     /// </summary>
     public class SteamVR_Action_Boolean
     {
-        private readonly bool[] _state = new bool[3];
-        private readonly int[] _down_frame = { -1, -1, -1 };
-        private readonly int[] _up_frame = { -1, -1, -1 };
+        private readonly bool[] _state = new bool[2];
+        private readonly int[] _down_frame = { -1, -1 };
 
         /// <summary>Host only (not a SteamVR API): the button of source is now pressed (true) or released.</summary>
         public void SetState(SteamVR_Input_Sources source, bool state)
         {
             int i = (int)source;
             if (state && !_state[i]) _down_frame[i] = Time.frameCount + 1;
-            if (!state && _state[i]) _up_frame[i] = Time.frameCount + 1;
             _state[i] = state;
         }
 
-        public bool GetState(SteamVR_Input_Sources inputSource) => Read(inputSource, i => _state[i]);
         public bool GetStateDown(SteamVR_Input_Sources inputSource) => Read(inputSource, i => _down_frame[i] == Time.frameCount);
-        public bool GetStateUp(SteamVR_Input_Sources inputSource) => Read(inputSource, i => _up_frame[i] == Time.frameCount);
 
         private static bool Read(SteamVR_Input_Sources source, System.Func<int, bool> at)
         {
             if (source != SteamVR_Input_Sources.Any) return at((int)source);
-            return at(0) || at(1) || at(2);
+            return at(0) || at(1);
         }
     }
 
     /// <summary>A two-axis input such as a trackpad: the host sets the axis of each source, GetAxis reads it.</summary>
     public class SteamVR_Action_Vector2
     {
-        private readonly Vector2[] _axis = new Vector2[3];
+        private readonly Vector2[] _axis = new Vector2[2];
         private Vector2 _last;
 
         /// <summary>Host only (not a SteamVR API): the axis of source, each component in [-1, 1].</summary>
