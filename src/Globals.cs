@@ -24,9 +24,6 @@ namespace Diva
             return _master_controller;
         }
 
-        /// <summary>
-        /// Null while the start has not set one, so callers use it with ?. or a null check.
-        /// </summary>
         public static ControllerWidgetManager GetControllerWidgetManager()
         {
             return _controller_widget_manager;

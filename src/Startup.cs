@@ -29,7 +29,6 @@ namespace Diva
         // The loaded volume in the scene, null until it is added
         public RenderResourceHandle _render_resource_handle;
 
-        private IconCache _icon_cache;
         // The projection the projections tool shows, and whether one is being computed
         private float[] _projection = new float[256 * 256 * 4];
         private bool _projection_started;
@@ -40,7 +39,7 @@ namespace Diva
             Globals._master_controller = _master_controller;
             Globals._controller_widget_manager = _controller_widget_manager;
 
-            _icon_cache = new IconCache();
+            new IconCache();
             _context_compute = new ContextCompute();
             _context_scene = new ContextScene<Diva.Volume.Volume>();
             _context_compute.OnLoadVolume += OnLoadVolume;
@@ -139,7 +138,6 @@ namespace Diva
         /// </summary>
         private void OnLoadVolume(Diva.Volume.Volume volume)
         {
-            _load_status = VolumeStatus.SUCCESS;
             VolumeData volume_data = volume._volume_data;
             Vector3 size = new Vector3(volume_data._width * volume_data._voxel_size_x,
                                        volume_data._height * volume_data._voxel_size_y,

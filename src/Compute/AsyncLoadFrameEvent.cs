@@ -18,7 +18,7 @@ namespace Diva.Compute
 
         public void Invoke()
         {
-            _callback?.Invoke(_volume, _frame, _is_film);
+            _callback(_volume, _frame, _is_film);
         }
     }
 }

@@ -16,7 +16,6 @@ namespace Diva.Compute
         public uint _number_of_channels;
         public ushort _bits_per_sample;
 
-        public byte[] _data;
         public IntPtr _pointer_array;
         public cl_mem _cl_buffer;
         public GCHandle _gc_handle;
@@ -24,9 +23,7 @@ namespace Diva.Compute
         private GCHandle _data_handle;
 
         /// <summary>
-        /// Creates the buffer from data, a size_x × size_y × size_z volume of channels samples of
-        /// bits_per_sample bits; data is allocated (zeroed) when null. error receives the
-        /// result of clCreateBuffer.
+        /// Creates the buffer from data, allocated (zeroed) when null.
         /// </summary>
         public ComputeBuffer(uint size_x, uint size_y, uint size_z, uint number_of_channels, ushort bits_per_sample, ref byte[] data, cl_context context, ref ErrorCode error)
         {
@@ -40,9 +37,7 @@ namespace Diva.Compute
             {
                 data = new byte[Size()];
             }
-            _data = data;
-
-            _data_handle = GCHandle.Alloc(_data, GCHandleType.Pinned);
+            _data_handle = GCHandle.Alloc(data, GCHandleType.Pinned);
             _pointer_array = _data_handle.AddrOfPinnedObject();
 
             _cl_buffer = Wrapper.clCreateBuffer(context, cl_mem_flags.CL_MEM_READ_WRITE | cl_mem_flags.CL_MEM_COPY_HOST_PTR, Size(), _pointer_array, out error);
@@ -50,7 +45,7 @@ namespace Diva.Compute
         }
 
         /// <summary>
-        /// Size in bytes, e.g. 64 × 64 × 64 voxels of 2 channels at 16 bits give 1,048,576.
+        /// Size in bytes.
         /// </summary>
         public uint Size()
         {

@@ -11,10 +11,6 @@ namespace Diva.Compute
     /// </summary>
     public class ComputeImageBuffer
     {
-        public uint _size_x, _size_y, _size_z;
-        public uint _number_of_channels;
-        public ushort _bits_per_sample;
-
         public cl_mem _cl_image;
         public GCHandle _gc_handle;
 
@@ -25,12 +21,6 @@ namespace Diva.Compute
         /// </summary>
         public ComputeImageBuffer(uint size_x, uint size_y, uint size_z, uint number_of_channels, ushort bits_per_sample, byte[] data, cl_image_desc description, cl_image_format format, cl_context context, ref ErrorCode error)
         {
-            _size_x = size_x;
-            _size_y = size_y;
-            _size_z = size_z;
-            _number_of_channels = number_of_channels;
-            _bits_per_sample = bits_per_sample;
-
             byte[] host_data = data;
             if (format.image_channel_order == cl_channel_order.CL_RGBA && number_of_channels < 4)
             {
@@ -56,19 +46,12 @@ namespace Diva.Compute
         }
 
         /// <summary>
-        /// Releases the OpenCL image and the handle's pin; safe to call twice.
+        /// Releases the OpenCL image and the handle's pin.
         /// </summary>
         public void Delete()
         {
-            if (!_cl_image.IsNull)
-            {
-                Wrapper.clReleaseMemObject(_cl_image);
-                _cl_image = new cl_mem();
-            }
-            if (_gc_handle.IsAllocated)
-            {
-                _gc_handle.Free();
-            }
+            Wrapper.clReleaseMemObject(_cl_image);
+            _gc_handle.Free();
         }
     }
 }

@@ -70,7 +70,7 @@ namespace Diva.Compute
         /// </summary>
         public virtual void Terminate()
         {
-            _callback?.Invoke(_volume_data);
+            _callback(_volume_data);
         }
 
         /// <summary>

@@ -27,10 +27,8 @@ namespace Diva.Compute
         cl_kernel[] _feature_kernels;
 
         /// <summary>
-        /// Programs the kernels come from, released with them.
+        /// Programs the kernels come from, by file name, so that each file is built once.
         /// </summary>
-        List<cl_program> _programs;
-        // The same programs by file name, so that each file is built once.
         Dictionary<string, cl_program> _program_files;
 
         /// <summary>
@@ -59,7 +57,6 @@ namespace Diva.Compute
         {
             _events = new List<AsyncLoadFrameEvent>();
             _compute_jobs = new List<ComputeJob>();
-            _programs = new List<cl_program>();
             _program_files = new Dictionary<string, cl_program>();
 
             _histogram_kernels = new cl_kernel[20];
@@ -77,19 +74,8 @@ namespace Diva.Compute
             _compute_context = new OpenCLContext();
             if (_compute_context.Create() != 0)
             {
-                UnityEngine.Debug.LogError("ContextCompute: no OpenCL context, compute calls will fail.");
                 return;
             }
-            BuildKernels();
-        }
-
-        /// <summary>
-        /// Reads the kernel sources beside the assembly (Kernels/*.cl), builds them for the
-        /// context's device and fills _histogram_kernels, _feature_kernels and
-        /// _projection_kernels.
-        /// </summary>
-        private void BuildKernels()
-        {
             BuildHistogramKernels();
             BuildFeatureKernels();
             BuildProjectionKernels();
@@ -122,7 +108,6 @@ namespace Diva.Compute
                 string source = System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "Kernels", file_name));
                 program = Wrapper.clCreateProgramWithSource(_compute_context._context, 1, new string[] { source }, null, out error);
                 _program_files[file_name] = program;
-                _programs.Add(program);
                 if (error != ErrorCode.Success || Wrapper.clBuildProgram(program, 1, new cl_device_id[] { _compute_context._device }, null, IntPtr.Zero, IntPtr.Zero) != ErrorCode.Success)
                 {
                     UnityEngine.Debug.Log("ContextCompute::CreateKernel: " + file_name + " failed to build\n" + Wrapper.GetProgramBuildLog(program, _compute_context._device));
@@ -134,49 +119,6 @@ namespace Diva.Compute
                 UnityEngine.Debug.Log("ContextCompute::CreateKernel: " + kernel_name + " (" + error + ")");
             }
             return kernel;
-        }
-
-        /// <summary>
-        /// Waits for the queue, then releases the kernels, programs, queue and context.
-        /// </summary>
-        public void Release()
-        {
-            if (_compute_context == null)
-            {
-                return;
-            }
-            cl_context context = new cl_context();
-            cl_command_queue queue = new cl_command_queue();
-            if (_compute_context.GetContextAndQueue(ref context, ref queue) == 0)
-            {
-                Wrapper.clFinish(queue);
-            }
-            foreach (cl_kernel kernel in _histogram_kernels)
-            {
-                ReleaseKernel(kernel);
-            }
-            foreach (cl_kernel kernel in _feature_kernels)
-            {
-                ReleaseKernel(kernel);
-            }
-            foreach (cl_kernel kernel in _projection_kernels)
-            {
-                ReleaseKernel(kernel);
-            }
-            foreach (cl_program program in _programs)
-            {
-                Wrapper.clReleaseProgram(program);
-            }
-            _programs.Clear();
-            _compute_context.Release();
-        }
-
-        private static void ReleaseKernel(cl_kernel kernel)
-        {
-            if (!kernel.IsNull)
-            {
-                Wrapper.clReleaseKernel(kernel);
-            }
         }
 
         /// <summary>
@@ -205,112 +147,43 @@ namespace Diva.Compute
         //
         public static void _8BitOneChannelTIFFFileLoadingJob(object data)
         {
-            TIFFFileLoadingJobData job_data = (TIFFFileLoadingJobData)data;
-            if (job_data._filenames == null)
-            {
-                TIFF.Load8BitOneChannelHyperstack(job_data._file, job_data._scanline_size,
-                                                    job_data._height, job_data._depth,
-                                                    job_data._start_frame, job_data._bricks,
-                                                    job_data._percentage);
-            }
-            else
-            {
-                TIFF.Load8BitOneChannelHyperstackSequence(job_data._file, job_data._filenames, job_data._scanline_size,
-                                                    job_data._height, job_data._depth,
-                                                    job_data._start_frame, job_data._bricks,
-                                                    job_data._percentage);
-            }
-            job_data._reset_event.Set();
+            TIFFFileLoadingJob(data, 8, 1);
         }
 
         public static void _8BitTwoChannelTIFFFileLoadingJob(object data)
         {
-            TIFFFileLoadingJobData job_data = (TIFFFileLoadingJobData)data;
-            if (job_data._filenames == null)
-            {
-                TIFF.Load8BitTwoChannelHyperstack(job_data._file, job_data._scanline_size,
-                                                    job_data._height, job_data._depth,
-                                                    job_data._start_frame, job_data._bricks,
-                                                    job_data._percentage);
-            }
-            else
-            {
-                TIFF.Load8BitTwoChannelHyperstackSequence(job_data._file, job_data._filenames, job_data._scanline_size,
-                                                    job_data._height, job_data._depth,
-                                                    job_data._start_frame, job_data._bricks,
-                                                    job_data._percentage);
-            }
-            job_data._reset_event.Set();
+            TIFFFileLoadingJob(data, 8, 2);
         }
 
         public static void _8BitThreeChannelTIFFFileLoadingJob(object data)
         {
-            TIFFFileLoadingJobData job_data = (TIFFFileLoadingJobData)data;
-            if (job_data._filenames == null)
-            {
-                TIFF.Load8BitThreeChannelHyperstack(job_data._file, job_data._scanline_size,
-                                                    job_data._height, job_data._depth,
-                                                    job_data._start_frame, job_data._bricks,
-                                                    job_data._percentage);
-            }
-            else
-            {
-                TIFF.Load8BitThreeChannelHyperstackSequence(job_data._file, job_data._filenames, job_data._scanline_size,
-                                                    job_data._height, job_data._depth,
-                                                    job_data._start_frame, job_data._bricks,
-                                                    job_data._percentage);
-            }
-            job_data._reset_event.Set();
+            TIFFFileLoadingJob(data, 8, 3);
         }
 
         public static void _8BitFourChannelTIFFFileLoadingJob(object data)
         {
-            TIFFFileLoadingJobData job_data = (TIFFFileLoadingJobData)data;
-            if (job_data._filenames == null)
-            {
-                TIFF.Load8BitFourChannelHyperstack(job_data._file, job_data._scanline_size,
-                                                    job_data._height, job_data._depth,
-                                                    job_data._start_frame, job_data._bricks,
-                                                    job_data._percentage);
-            }
-            else
-            {
-                TIFF.Load8BitFourChannelHyperstackSequence(job_data._file, job_data._filenames, job_data._scanline_size,
-                                                    job_data._height, job_data._depth,
-                                                    job_data._start_frame, job_data._bricks,
-                                                    job_data._percentage);
-            }
-            job_data._reset_event.Set();
+            TIFFFileLoadingJob(data, 8, 4);
         }
 
         public static void _16BitOneChannelTIFFFileLoadingJob(object data)
         {
+            TIFFFileLoadingJob(data, 16, 1);
+        }
+
+        private static void TIFFFileLoadingJob(object data, int bits_per_sample, int number_of_channels)
+        {
             TIFFFileLoadingJobData job_data = (TIFFFileLoadingJobData)data;
-            if (job_data._filenames == null)
-            {
-                TIFF.Load16BitOneChannelHyperstack(job_data._file, job_data._scanline_size,
-                                                    job_data._height, job_data._depth,
-                                                    job_data._start_frame, job_data._bricks,
-                                                    job_data._percentage);
-            }
-            else
-            {
-                TIFF.Load16BitOneChannelHyperstackSequence(job_data._file, job_data._filenames, job_data._scanline_size,
-                                                    job_data._height, job_data._depth,
-                                                    job_data._start_frame, job_data._bricks,
-                                                    job_data._percentage);
-            }
+            TIFF.LoadFrame(job_data._file, job_data._filenames, job_data._scanline_size,
+                           job_data._height, job_data._depth, job_data._start_frame,
+                           job_data._bricks, job_data._percentage, bits_per_sample, number_of_channels);
             job_data._reset_event.Set();
         }
 
         public static void _16BitOneChannelDICOMFileLoadingJob(object data)
         {
             DICOMFileLoadingJobData job_data = (DICOMFileLoadingJobData)data;
-            DICOM.Load16BitOneChannelSeries(job_data._file, job_data._filenames,
-                                                job_data._width, job_data._height, job_data._depth,
-                                                job_data._image_orientation, job_data._frame,
-                                                job_data._bricks, job_data._pixel_padding_value,
-                                                job_data._percentage);
+            DICOM.Load16BitOneChannelSeries(job_data._filenames, job_data._width, job_data._height, job_data._depth,
+                                            job_data._frame, job_data._bricks, job_data._percentage);
             job_data._reset_event.Set();
         }
     }

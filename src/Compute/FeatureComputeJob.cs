@@ -23,7 +23,7 @@ namespace Diva.Compute
 
         public override void Terminate()
         {
-            _feature_callback?.Invoke(_volume_data, _feature_type, _host_callback);
+            _feature_callback(_volume_data, _feature_type, _host_callback);
         }
     }
 }

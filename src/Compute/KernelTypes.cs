@@ -1,10 +1,7 @@
 namespace Diva.Compute
 {
     /// <summary>
-    /// Slots of ContextCompute._feature_kernels: one kernel per filter and input bit depth. The
-    /// filters without a _3x3x3/_5x5x5/_7x7x7 suffix take the neighbourhood as an argument;
-    /// median and entropy have one kernel per size. Diva.Utils.KernelType names some of the same
-    /// slots with the same values.
+    /// Slots of ContextCompute._feature_kernels: one kernel per filter and input bit depth.
     /// </summary>
     public enum KernelTypes
     {
@@ -46,9 +43,7 @@ namespace Diva.Compute
 namespace Diva.Utils
 {
     /// <summary>
-    /// The names of the pixel value, Gaussian blur and value-minus-blur slots of
-    /// ContextCompute._feature_kernels; each value equals that of the same name in
-    /// Diva.Compute.KernelTypes.
+    /// Some of the same slots, by the names ContextCompute.3 uses.
     /// </summary>
     public enum KernelType
     {

@@ -10,12 +10,11 @@ namespace Diva.Compute
     /// </summary>
     public class OpenCLContext
     {
-        public cl_platform_id _platform;
         public cl_device_id _device;
         public cl_context _context;
         public cl_command_queue _queue;
 
-        // Result of the creation; Success when context and queue exist.
+        // Success once context and queue exist.
         public ErrorCode _status = ErrorCode.InvalidContext;
 
         /// <summary>
@@ -26,38 +25,27 @@ namespace Diva.Compute
         {
             uint count;
             cl_platform_id[] platforms = new cl_platform_id[1];
-            _status = Wrapper.clGetPlatformIDs(1, platforms, out count);
-            if (_status != ErrorCode.Success || count == 0)
-            {
-                return Fail("no OpenCL platform", _status != ErrorCode.Success ? _status : ErrorCode.PlatformNotFoundKhr);
-            }
-            _platform = platforms[0];
-
             cl_device_id[] devices = new cl_device_id[1];
-            _status = Wrapper.clGetDeviceIDs(_platform, cl_device_type.CL_DEVICE_TYPE_ALL, 1, devices, out count);
-            if (_status != ErrorCode.Success || count == 0)
+            ErrorCode error = Wrapper.clGetPlatformIDs(1, platforms, out count);
+            if (error == ErrorCode.Success)
             {
-                return Fail("no OpenCL device", _status != ErrorCode.Success ? _status : ErrorCode.DeviceNotFound);
+                error = Wrapper.clGetDeviceIDs(platforms[0], cl_device_type.CL_DEVICE_TYPE_ALL, 1, devices, out count);
             }
-            _device = devices[0];
-
-            ErrorCode error;
-            _context = Wrapper.clCreateContext(IntPtr.Zero, 1, devices, IntPtr.Zero, IntPtr.Zero, out error);
+            if (error == ErrorCode.Success)
+            {
+                _device = devices[0];
+                _context = Wrapper.clCreateContext(IntPtr.Zero, 1, devices, IntPtr.Zero, IntPtr.Zero, out error);
+            }
+            if (error == ErrorCode.Success)
+            {
+                _queue = Wrapper.clCreateCommandQueue(_context, _device, cl_command_queue_properties.None, out error);
+            }
             if (error != ErrorCode.Success)
             {
-                return Fail("clCreateContext", error);
+                UnityEngine.Debug.LogError("OpenCLContext::Create: " + error);
             }
-
-            _queue = Wrapper.clCreateCommandQueue(_context, _device, cl_command_queue_properties.None, out error);
-            if (error != ErrorCode.Success)
-            {
-                Wrapper.clReleaseContext(_context);
-                _context = new cl_context();
-                return Fail("clCreateCommandQueue", error);
-            }
-
-            _status = ErrorCode.Success;
-            return 0;
+            _status = error;
+            return (int)error;
         }
 
         /// <summary>
@@ -72,30 +60,6 @@ namespace Diva.Compute
             context = _context;
             queue = _queue;
             return 0;
-        }
-
-        /// <summary>
-        /// Waits for the queue, then releases the queue and the context.
-        /// </summary>
-        public void Release()
-        {
-            if (_status != ErrorCode.Success)
-            {
-                return;
-            }
-            Wrapper.clFinish(_queue);
-            Wrapper.clReleaseCommandQueue(_queue);
-            Wrapper.clReleaseContext(_context);
-            _queue = new cl_command_queue();
-            _context = new cl_context();
-            _status = ErrorCode.InvalidContext;
-        }
-
-        private int Fail(string what, ErrorCode error)
-        {
-            _status = error;
-            UnityEngine.Debug.LogError("OpenCLContext::Create: " + what + " (" + error + ")");
-            return (int)_status;
         }
     }
 }

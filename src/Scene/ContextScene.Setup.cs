@@ -88,7 +88,7 @@ namespace Diva.Scene
 
         private void ControllerTrackpadClickDown(SteamVR_Input_Sources steam_vr_input_source, CollisionParameters collision_parameters, TrackpadPosition trackpad_position)
         {
-            if (_active_widget != null && _trackpad_click_handlers.TryGetValue(_active_widget_type, out TrackpadClickEventHandler handler))
+            if (_trackpad_click_handlers.TryGetValue(_active_widget_type, out TrackpadClickEventHandler handler))
             {
                 handler(steam_vr_input_source, collision_parameters, trackpad_position);
             }
@@ -96,7 +96,7 @@ namespace Diva.Scene
 
         private void ControllerEnter(SteamVR_Input_Sources steam_vr_input_source, CollisionParameters collision_parameters)
         {
-            if (_active_widget != null && _controller_enter_handlers.TryGetValue(_active_widget_type, out ControllerCollisionEventHandler handler))
+            if (_controller_enter_handlers.TryGetValue(_active_widget_type, out ControllerCollisionEventHandler handler))
             {
                 handler(steam_vr_input_source, collision_parameters);
             }
@@ -104,7 +104,7 @@ namespace Diva.Scene
 
         private void ControllerExit(SteamVR_Input_Sources steam_vr_input_source, CollisionParameters collision_parameters)
         {
-            if (_active_widget != null && _controller_exit_handlers.TryGetValue(_active_widget_type, out ControllerCollisionEventHandler handler))
+            if (_controller_exit_handlers.TryGetValue(_active_widget_type, out ControllerCollisionEventHandler handler))
             {
                 handler(steam_vr_input_source, collision_parameters);
             }

@@ -16,7 +16,7 @@ namespace Diva.Scene
         public uint _height;
         public uint _depth;
         public RenderResourceHandle _render_resource_handle;
-        public ImageOrientation _volume_orientation = ImageOrientation.None;
+        public ImageOrientation _volume_orientation;
         public PatientPosition _patient_position;
         public BoxInteraction _box_interaction;
     }

@@ -4,16 +4,14 @@ namespace Diva.Scene
 {
     /// <summary>
     /// The scene's volumes indexed by RenderResourceHandle._system_id. Reading an id that holds no
-    /// volume (never added, removed, or out of range) gives null instead of throwing, so the null
-    /// checks in ContextScene see unknown handles.
+    /// volume gives null instead of throwing, so the null checks in ContextScene see unknown handles.
     /// </summary>
     public class RenderVolumeList<T> where T : Diva.Volume.Volume
     {
         private List<RenderVolume<T>> _render_volumes = new List<RenderVolume<T>>();
 
         /// <summary>
-        /// Setting an id beyond the end grows the list with null entries; setting null removes
-        /// the volume while keeping the other ids.
+        /// Setting an id beyond the end grows the list with null entries.
         /// </summary>
         public RenderVolume<T> this[int system_id]
         {
@@ -27,11 +25,6 @@ namespace Diva.Scene
             }
             set
             {
-                if (system_id < 0)
-                {
-                    UnityEngine.Debug.LogError("RenderVolumeList: negative system id " + system_id);
-                    return;
-                }
                 while (_render_volumes.Count <= system_id)
                 {
                     _render_volumes.Add(null);
@@ -46,15 +39,6 @@ namespace Diva.Scene
         public int Count
         {
             get { return _render_volumes.Count; }
-        }
-
-        /// <summary>
-        /// Stores the volume under the next id and returns that id.
-        /// </summary>
-        public int Add(RenderVolume<T> render_volume)
-        {
-            _render_volumes.Add(render_volume);
-            return _render_volumes.Count - 1;
         }
     }
 }

@@ -12,10 +12,6 @@ namespace Diva.Scene
 
         private void Update()
         {
-            if (_text == null || Globals._camera == null)
-            {
-                return;
-            }
             _text.LookAt(Globals._camera.transform);
         }
     }

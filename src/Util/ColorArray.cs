@@ -3,8 +3,7 @@ using UnityEngine;
 namespace Diva.Util
 {
     /// <summary>
-    /// A float array of RGBA quadruples and its colours, one Color (r, g, b, a) per four floats,
-    /// e.g. 262144 floats give 65536 colours.
+    /// A float array of RGBA quadruples and its colours, one Color per four floats.
     /// </summary>
     public struct ColorArray
     {

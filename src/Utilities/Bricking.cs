@@ -21,8 +21,7 @@ namespace Diva.Utilities
         }
 
         /// <summary>
-        /// Fills brick_info for a width x height x depth volume: every axis is covered by whole
-        /// bricks, e.g. 200 voxels at a brick size of 64 need 4 bricks.
+        /// Fills brick_info so that whole bricks cover every axis.
         /// </summary>
         public static void ComputeBrickInformation(uint width, uint height, uint depth, ref BrickInfo brick_info)
         {

@@ -142,7 +142,7 @@ namespace Diva.Utilities
         /// Reads frame `frame` (depth files from filenames, in slice order) of a 16-bit, one
         /// channel series into bricks, and writes the share read so far into percentage[0].
         /// </summary>
-        public static int Load16BitOneChannelSeries(DicomFile file, string[] filenames, uint width, uint height, uint depth, ImageOrientation image_orientation, uint frame, byte[] bricks, int pixel_padding_value, float[] percentage)
+        public static int Load16BitOneChannelSeries(string[] filenames, uint width, uint height, uint depth, uint frame, byte[] bricks, float[] percentage)
         {
             int slice_size = (int)(width * height * 2);
             for (int z = 0; z < depth; z++)

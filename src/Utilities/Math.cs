@@ -9,8 +9,7 @@ namespace Diva.Utilities
     public static class Math
     {
         /// <summary>
-        /// 2 to the power n, for n from 0 to 31: the number of values of an n-bit sample, e.g. 256
-        /// for 8 bits and 65536 for 16.
+        /// 2 to the power n: the number of values of an n-bit sample.
         /// </summary>
         public static uint PowerOf2(int n)
         {
@@ -18,8 +17,7 @@ namespace Diva.Utilities
         }
 
         /// <summary>
-        /// Voxel coordinates to box-local coordinates: local = voxel / size - 0.5 per axis, so 0
-        /// maps to -0.5 and the size to 0.5.
+        /// Voxel coordinates to box-local coordinates.
         /// </summary>
         public static Vector3 VolumeToLocalPosition(Vector3 volume_position, float width, float height, float depth)
         {
@@ -30,8 +28,7 @@ namespace Diva.Utilities
         }
 
         /// <summary>
-        /// Box-local coordinates to voxel coordinates, the inverse of VolumeToLocalPosition:
-        /// voxel = (local + 0.5) * size per axis.
+        /// Box-local coordinates to voxel coordinates, the inverse of VolumeToLocalPosition.
         /// </summary>
         public static Vector3 LocalToVolumePosition(Vector3 local_position, float width, float height, float depth)
         {

@@ -76,59 +76,9 @@ namespace Diva.Utilities
             return TIFFStatus.SUCCESS;
         }
 
-        public static TIFFStatus Load8BitOneChannelHyperstack(LibTiff.TIFFFile file, int scanline_size, uint height, uint depth, uint start_frame, byte[] bricks, float[] percentage)
-        {
-            return LoadFrame(file, null, scanline_size, height, depth, start_frame, bricks, percentage, 8, 1);
-        }
-
-        public static TIFFStatus Load8BitTwoChannelHyperstack(LibTiff.TIFFFile file, int scanline_size, uint height, uint depth, uint start_frame, byte[] bricks, float[] percentage)
-        {
-            return LoadFrame(file, null, scanline_size, height, depth, start_frame, bricks, percentage, 8, 2);
-        }
-
-        public static TIFFStatus Load8BitThreeChannelHyperstack(LibTiff.TIFFFile file, int scanline_size, uint height, uint depth, uint start_frame, byte[] bricks, float[] percentage)
-        {
-            return LoadFrame(file, null, scanline_size, height, depth, start_frame, bricks, percentage, 8, 3);
-        }
-
-        public static TIFFStatus Load8BitFourChannelHyperstack(LibTiff.TIFFFile file, int scanline_size, uint height, uint depth, uint start_frame, byte[] bricks, float[] percentage)
-        {
-            return LoadFrame(file, null, scanline_size, height, depth, start_frame, bricks, percentage, 8, 4);
-        }
-
-        public static TIFFStatus Load16BitOneChannelHyperstack(LibTiff.TIFFFile file, int scanline_size, uint height, uint depth, uint start_frame, byte[] bricks, float[] percentage)
-        {
-            return LoadFrame(file, null, scanline_size, height, depth, start_frame, bricks, percentage, 16, 1);
-        }
-
         public static TIFFStatus Load16BitTwoChannelHyperstack(LibTiff.TIFFFile file, int scanline_size, uint height, uint depth, uint start_frame, byte[] bricks, float[] percentage)
         {
             return LoadFrame(file, null, scanline_size, height, depth, start_frame, bricks, percentage, 16, 2);
-        }
-
-        public static TIFFStatus Load8BitOneChannelHyperstackSequence(LibTiff.TIFFFile file, string[] filenames, int scanline_size, uint height, uint depth, uint start_frame, byte[] bricks, float[] percentage)
-        {
-            return LoadFrame(file, filenames, scanline_size, height, depth, start_frame, bricks, percentage, 8, 1);
-        }
-
-        public static TIFFStatus Load8BitTwoChannelHyperstackSequence(LibTiff.TIFFFile file, string[] filenames, int scanline_size, uint height, uint depth, uint start_frame, byte[] bricks, float[] percentage)
-        {
-            return LoadFrame(file, filenames, scanline_size, height, depth, start_frame, bricks, percentage, 8, 2);
-        }
-
-        public static TIFFStatus Load8BitThreeChannelHyperstackSequence(LibTiff.TIFFFile file, string[] filenames, int scanline_size, uint height, uint depth, uint start_frame, byte[] bricks, float[] percentage)
-        {
-            return LoadFrame(file, filenames, scanline_size, height, depth, start_frame, bricks, percentage, 8, 3);
-        }
-
-        public static TIFFStatus Load8BitFourChannelHyperstackSequence(LibTiff.TIFFFile file, string[] filenames, int scanline_size, uint height, uint depth, uint start_frame, byte[] bricks, float[] percentage)
-        {
-            return LoadFrame(file, filenames, scanline_size, height, depth, start_frame, bricks, percentage, 8, 4);
-        }
-
-        public static TIFFStatus Load16BitOneChannelHyperstackSequence(LibTiff.TIFFFile file, string[] filenames, int scanline_size, uint height, uint depth, uint start_frame, byte[] bricks, float[] percentage)
-        {
-            return LoadFrame(file, filenames, scanline_size, height, depth, start_frame, bricks, percentage, 16, 1);
         }
 
         public static TIFFStatus Load16BitTwoChannelHyperstackSequence(LibTiff.TIFFFile file, string[] filenames, int scanline_size, uint height, uint depth, uint start_frame, byte[] bricks, float[] percentage)
@@ -141,7 +91,7 @@ namespace Diva.Utilities
         /// the files of a sequence when filenames is not null, into bricks, and writes the share
         /// read so far into percentage[0].
         /// </summary>
-        private static TIFFStatus LoadFrame(LibTiff.TIFFFile file, string[] filenames, int scanline_size, uint height, uint depth, uint start_frame, byte[] bricks, float[] percentage, int bits_per_sample, int number_of_channels)
+        public static TIFFStatus LoadFrame(LibTiff.TIFFFile file, string[] filenames, int scanline_size, uint height, uint depth, uint start_frame, byte[] bricks, float[] percentage, int bits_per_sample, int number_of_channels)
         {
             int bytes = bits_per_sample / 8;
             byte[] scanline = new byte[scanline_size];

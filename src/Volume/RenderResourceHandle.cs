@@ -12,6 +12,6 @@ namespace Diva.Volume
         }
 
         public int _system_id;
-        public Type _type = Type.Primary;
+        public Type _type;
     }
 }

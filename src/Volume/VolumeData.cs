@@ -130,11 +130,6 @@ namespace Diva.Volume
             _histogram_computed = true;
         }
 
-        public bool IsHistogramStretchComputed()
-        {
-            return _histogram_stretch_computed;
-        }
-
         public void SetHistogramStretchComputed()
         {
             _histogram_stretch_computed = true;

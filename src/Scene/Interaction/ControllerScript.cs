@@ -5,10 +5,8 @@ using Valve.VR;
 namespace Diva.Scene.Interaction
 {
     /// <summary>
-    /// On the master controller. Turns the controller's input into the events the active tool
-    /// listens to: a trackpad click down becomes a TrackpadPosition, and the physics messages
-    /// OnTriggerEnter/OnTriggerExit update _collision_parameters and reach the touched object's
-    /// IVRInteractable. ContextScene subscribes to the events and forwards them to the active tool.
+    /// On the master controller: turns trackpad clicks and touches into the events that
+    /// ContextScene forwards to the active tool.
     /// </summary>
     public class ControllerScript : MonoBehaviour
     {
@@ -39,10 +37,6 @@ namespace Diva.Scene.Interaction
 
         private void Update()
         {
-            if (_trackpad_click == null || _trackpad_axis == null)
-            {
-                return;
-            }
             if (_trackpad_click.GetStateDown(_input_source))
             {
                 TrackpadPosition trackpad_position = GetTrackpadPosition(_trackpad_axis.GetAxis(_input_source));
