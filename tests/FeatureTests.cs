@@ -30,12 +30,8 @@ namespace Diva.Tests
         static VolumeData Volume(int w, int h, int d, ushort bits, Func<int, int, int, int> value)
         {
             VolumeData v = new VolumeData { _width = (uint)w, _height = (uint)h, _depth = (uint)d, _number_of_channels = 1, _bits_per_sample = bits };
-            v._image_data = new byte[w * h * d * bits / 8];
+            v._image_data = VolumeFiles.Voxels(w, h, d, 1, bits, (x, y, z, c) => value(x, y, z));
             v._feature = new byte[w * h * d * bits / 8];
-            for (int i = 0; i < w * h * d; i++)
-            {
-                BitConverter.GetBytes((ushort)value(i % w, i / w % h, i / w / h)).AsSpan(0, bits / 8).CopyTo(v._image_data.AsSpan(i * bits / 8));
-            }
             Bricking.ComputeBrickInformation(v._width, v._height, v._depth, ref v._brick_info);
             int edge = (int)v._brick_info._brick_size + 2 * Constants.KERNEL_OFFSET;
             v._brick_feature_data = new byte[edge * edge * edge];

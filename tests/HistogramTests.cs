@@ -27,27 +27,12 @@ namespace Diva.Tests
         {
             VolumeData v = new VolumeData { _width = 5, _height = 4, _depth = 3, _number_of_channels = channels, _bits_per_sample = bits };
             v._pixel_padding_value = 1 << bits;
-            v._image_data = Samples(VOXELS, (int)channels, bits, value);
+            v._image_data = VolumeFiles.Voxels(VOXELS, 1, 1, (int)channels, bits, (i, _, _, c) => value(i, c));
             v._normalized_log_histograms = new float[channels * 256];
             v._normalized_log_feature_histogram = new float[256];
             v._histogram_2d = new uint[256 * 256];
             v._normalized_log_histogram_2d = new float[256 * 256];
             return v;
-        }
-
-        static byte[] Samples(int voxels, int channels, int bits, Func<int, int, int> value)
-        {
-            byte[] data = new byte[voxels * channels * bits / 8];
-            for (int i = 0; i < voxels * channels; i++)
-            {
-                int s = value(i / channels, i % channels);
-                data[i * bits / 8] = (byte)s;
-                if (bits == 16)
-                {
-                    data[i * 2 + 1] = (byte)(s >> 8);
-                }
-            }
-            return data;
         }
 
         ComputeBuffer Buffer(uint channels, ushort bits, byte[] data)
@@ -146,7 +131,7 @@ namespace Diva.Tests
         public void FeatureHistogramCountsEachFeatureValue()
         {
             VolumeData v = Volume(2, 8, (i, c) => c);
-            v._feature = Samples(VOXELS, 1, 8, (i, c) => i % 9 * 20);
+            v._feature = VolumeFiles.Voxels(VOXELS, 1, 1, 1, 8, (i, _, _, c) => i % 9 * 20);
             ComputeBuffer buffer = Buffer(1, 8, v._feature);
 
             Assert.Equal(VolumeStatus.SUCCESS, _context.ComputeFeatureHistogram(v, ref v._feature_histogram, ref buffer));
@@ -165,7 +150,7 @@ namespace Diva.Tests
             int scale = bits == 16 ? 256 : 1;
             VolumeData v = Volume(1, bits, (i, c) => i % 5 * 40 * scale + scale - 1);
             ComputeBuffer first = Buffer(1, bits, v._image_data);
-            ComputeBuffer second = Buffer(1, bits, Samples(VOXELS, 1, bits, (i, c) => i % 3 * scale));
+            ComputeBuffer second = Buffer(1, bits, VolumeFiles.Voxels(VOXELS, 1, 1, 1, bits, (i, _, _, c) => i % 3 * scale));
 
             Assert.Equal(VolumeStatus.SUCCESS, _context.ComputeHistogram2D(v, first, second));
             int[] counts = new int[65536];

@@ -28,19 +28,6 @@ namespace Diva.Tests
         }
 
         // Channels interleaved, x fastest, then y, then z
-        private static byte[] Expected(int w, int h, int d, int channels, int bits, int frame, Func<int, int, int, int, int, int> value)
-        {
-            int bytes = bits / 8;
-            byte[] data = new byte[w * h * d * channels * bytes];
-            for (int z = 0; z < d; z++)
-                for (int y = 0; y < h; y++)
-                    for (int x = 0; x < w; x++)
-                        for (int c = 0; c < channels; c++)
-                            for (int b = 0; b < bytes; b++)
-                                data[(((z * h + y) * w + x) * channels + c) * bytes + b] = (byte)(value(x, y, z, c, frame) >> (8 * b));
-            return data;
-        }
-
         private void Pump(Func<bool> done)
         {
             for (int i = 0; i < 2000 && !done(); i++)
@@ -81,7 +68,7 @@ namespace Diva.Tests
 
             Assert.Same(volume, loaded);
             Assert.Equal((uint)frames, volume._volume_data._number_of_frames);
-            Assert.Equal(Expected(9, 6, 5, channels, bits, 0, value), volume._volume_data._image_data);
+            Assert.Equal(VolumeFiles.Voxels(9, 6, 5, channels, bits, (x, y, z, c) => value(x, y, z, c, 0)), volume._volume_data._image_data);
             _context_compute.DestroyVolume(volume);
         }
 
@@ -96,7 +83,7 @@ namespace Diva.Tests
             ExampleScene scene = ExampleScene.Build(folder);
 
             Assert.True(scene.RunUntilLoaded());
-            Assert.Equal(Expected(7, 5, 4, 1, 8, 0, Sample), scene._startup._volume._volume_data._image_data);
+            Assert.Equal(VolumeFiles.Voxels(7, 5, 4, 1, 8, (x, y, z, c) => Sample(x, y, z, c, 0)), scene._startup._volume._volume_data._image_data);
             Destroy(scene);
         }
 
@@ -115,7 +102,7 @@ namespace Diva.Tests
             VolumeData data = scene._startup._volume._volume_data;
             Assert.Equal(new object[] { (uint)depth, (uint)acquisitions, 0.5f, depth > 1 ? 2f : 1f, orientation, PatientPosition.FeetFirstSupine },
                          new object[] { data._depth, data._number_of_frames, data._voxel_size_x, data._voxel_size_z, data._image_orientation, data._patient_position });
-            Assert.Equal(Expected(6, 4, depth, 1, 16, 0, value), data._image_data);
+            Assert.Equal(VolumeFiles.Voxels(6, 4, depth, 1, 16, (x, y, z, c) => value(x, y, z, c, 0)), data._image_data);
             Destroy(scene);
         }
 
@@ -132,7 +119,7 @@ namespace Diva.Tests
             Assert.Equal(VolumeStatus.SUCCESS, _context_compute.LoadFrame(volume, 2, true));
             Pump(() => played == 2);
             _context_compute.OnLoadFrame -= handler;
-            Assert.Equal(Expected(5, 4, 3, 1, 8, 2, Sample), volume._volume_data._image_data);
+            Assert.Equal(VolumeFiles.Voxels(5, 4, 3, 1, 8, (x, y, z, c) => Sample(x, y, z, c, 2)), volume._volume_data._image_data);
             Assert.Equal(VolumeStatus.INVALID_FRAME, _context_compute.LoadFrame(volume, 3, true));
 
             byte[] data;

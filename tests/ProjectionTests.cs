@@ -29,18 +29,8 @@ namespace Diva.Tests
         static VolumeData Volume(uint width, uint height, uint depth, uint channels, ushort bits, Func<int, int, int, int, int> value)
         {
             VolumeData v = new VolumeData { _width = width, _height = height, _depth = depth, _number_of_channels = channels, _bits_per_sample = bits };
-            v._image_data = new byte[width * height * depth * channels * bits / 8];
+            v._image_data = VolumeFiles.Voxels((int)width, (int)height, (int)depth, (int)channels, bits, value);
             v._interactive_projection = new float[SIZE];
-            for (int i = 0; i < width * height * depth * channels; i++)
-            {
-                int voxel = i / (int)channels;
-                int s = value(voxel % (int)width, voxel / (int)width % (int)height, voxel / (int)(width * height), i % (int)channels);
-                v._image_data[i * bits / 8] = (byte)s;
-                if (bits == 16)
-                {
-                    v._image_data[i * 2 + 1] = (byte)(s >> 8);
-                }
-            }
             return v;
         }
 

@@ -12,6 +12,23 @@ namespace Diva.Tests
     public static class VolumeFiles
     {
         /// <summary>
+        /// Voxels as the loaders lay them out: channels interleaved, x fastest, then y, then z;
+        /// 16-bit samples little endian.
+        /// </summary>
+        public static byte[] Voxels(int w, int h, int d, int channels, int bits, Func<int, int, int, int, int> value)
+        {
+            int bytes = bits / 8;
+            byte[] data = new byte[w * h * d * channels * bytes];
+            for (int z = 0; z < d; z++)
+                for (int y = 0; y < h; y++)
+                    for (int x = 0; x < w; x++)
+                        for (int c = 0; c < channels; c++)
+                            for (int b = 0; b < bytes; b++)
+                                data[(((z * h + y) * w + x) * channels + c) * bytes + b] = (byte)(value(x, y, z, c) >> (8 * b));
+            return data;
+        }
+
+        /// <summary>
         /// A new empty folder in the temporary folder.
         /// </summary>
         public static string TempFolder()
