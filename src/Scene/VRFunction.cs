@@ -42,5 +42,17 @@ namespace Diva.Scene
         public virtual void Reset()
         {
         }
+
+        /// <summary>
+        /// Gives the root the surrounding box's world pose and scale under the box's parent, so the
+        /// tool's local positions are the box's local positions (-0.5 to 0.5).
+        /// </summary>
+        protected void PlaceRootOnSurroundingBox()
+        {
+            _root_gameobject.transform.localScale = _render_volume_info._surrounding_box.transform.lossyScale;
+            _root_gameobject.transform.rotation = _render_volume_info._surrounding_box.transform.rotation;
+            _root_gameobject.transform.position = _render_volume_info._surrounding_box.transform.position;
+            _root_gameobject.transform.SetParent(_render_volume_info._surrounding_box.parent);
+        }
     }
 }

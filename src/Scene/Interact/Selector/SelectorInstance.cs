@@ -29,10 +29,7 @@ namespace Diva.Scene.Interact.Selector
         {
             _sphere_prefab = Resources.Load("Diva/Scene/VR/Interact/Selector/Selector Sphere", typeof(GameObject)) as GameObject;
 
-            _root_gameobject.transform.localScale = _render_volume_info._surrounding_box.transform.lossyScale;
-            _root_gameobject.transform.rotation = _render_volume_info._surrounding_box.transform.rotation;
-            _root_gameobject.transform.position = _render_volume_info._surrounding_box.transform.position;
-            _root_gameobject.transform.SetParent(_render_volume_info._surrounding_box.parent);
+            PlaceRootOnSurroundingBox();
 
             _selections = new List<Selection>();
             for (uint label = 0; label < Constants.LABEL_COLORS.Length; ++label)

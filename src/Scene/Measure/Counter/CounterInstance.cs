@@ -29,10 +29,7 @@ namespace Diva.Scene.Measure.Counter
         {
             _sphere_prefab = Resources.Load("Diva/Scene/VR/Measure/Counter/Count Sphere", typeof(GameObject)) as GameObject;
 
-            _root_gameobject.transform.localScale = _render_volume_info._surrounding_box.transform.lossyScale;
-            _root_gameobject.transform.rotation = _render_volume_info._surrounding_box.transform.rotation;
-            _root_gameobject.transform.position = _render_volume_info._surrounding_box.transform.position;
-            _root_gameobject.transform.SetParent(_render_volume_info._surrounding_box.parent);
+            PlaceRootOnSurroundingBox();
 
             _counts = new List<Count>();
             for (uint i = 0; i < Constants.LABEL_COLORS.Length; ++i)

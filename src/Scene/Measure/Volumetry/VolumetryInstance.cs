@@ -23,10 +23,7 @@ namespace Diva.Scene.Measure.Volumetry
         /// </summary>
         public override void Setup()
         {
-            _root_gameobject.transform.localScale = _render_volume_info._surrounding_box.transform.lossyScale;
-            _root_gameobject.transform.rotation = _render_volume_info._surrounding_box.transform.rotation;
-            _root_gameobject.transform.position = _render_volume_info._surrounding_box.transform.position;
-            _root_gameobject.transform.SetParent(_render_volume_info._surrounding_box.parent);
+            PlaceRootOnSurroundingBox();
 
             _volumetries = new List<Volumetry>();
         }
