@@ -1,4 +1,3 @@
-using System.IO;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
@@ -30,9 +29,7 @@ namespace Diva.Tests
         [Fact]
         public void LoadDeleteAndResetKeepLandmarksInStep()
         {
-            string path = VolumeFiles.WriteStack(Path.Combine(VolumeFiles.TempFolder(), "v.tif"), 10, 8, 4, 1, 8, 1, (x, y, z, c, f) => x);
-            ExampleScene scene = ExampleScene.Build(path);
-            Assert.True(scene.RunUntilLoaded());
+            ExampleScene scene = VolumeFiles.LoadStack(10, 8, 4, (x, y, z) => x);
             var context_scene = scene._startup._context_scene;
             RenderResourceHandle h = scene._startup._render_resource_handle;
             Vector3[] positions = { new Vector3(1.3f, 2.7f, 0.3f), new Vector3(4.1f, 3.3f, 1.7f), new Vector3(7.9f, 0.6f, 2.2f), new Vector3(9.3f, 7.1f, 3.9f) };

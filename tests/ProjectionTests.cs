@@ -204,9 +204,7 @@ namespace Diva.Tests
         [Fact]
         public void ProjectionsToolShowsTheControllersProjectionOnTheOverlay()
         {
-            string path = VolumeFiles.WriteStack(System.IO.Path.Combine(VolumeFiles.TempFolder(), "v.tif"), 16, 16, 16, 1, 8, 1, (x, y, z, c, f) => z == 3 ? 200 : 10);
-            ExampleScene scene = ExampleScene.Build(path);
-            Assert.True(scene.RunUntilLoaded());
+            ExampleScene scene = VolumeFiles.LoadStack(16, 16, 16, (x, y, z) => z == 3 ? 200 : 10);
             RenderResourceHandle handle = scene._startup._render_resource_handle;
             var context_scene = scene._startup._context_scene;
             GameObject overlay = context_scene._render_volumes[handle._system_id]._view_instance._projections_instance._projection_overlay_widget_go;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using UnityEngine;
 using Xunit;
 
@@ -20,9 +19,7 @@ namespace Diva.Tests
         [Fact]
         public void ControllerPlacesSpheresAndTheyCountAndRoundTrip()
         {
-            string path = VolumeFiles.WriteStack(Path.Combine(VolumeFiles.TempFolder(), "v.tif"), 32, 24, 16, 1, 8, 1, (x, y, z, c, f) => x);
-            ExampleScene scene = ExampleScene.Build(path);
-            Assert.True(scene.RunUntilLoaded());
+            ExampleScene scene = VolumeFiles.LoadStack(32, 24, 16, (x, y, z) => x);
             var context_scene = scene._startup._context_scene;
             RenderResourceHandle h = scene._startup._render_resource_handle;
             List<Vector3[][]> panels = new List<Vector3[][]>();

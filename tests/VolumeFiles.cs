@@ -3,6 +3,9 @@ using System.IO;
 using System.Text;
 using static System.FormattableString;
 using BitMiracle.LibTiff.Classic;
+using Xunit;
+
+using Diva.Example;
 
 namespace Diva.Tests
 {
@@ -11,6 +14,18 @@ namespace Diva.Tests
     /// </summary>
     public static class VolumeFiles
     {
+        /// <summary>
+        /// A one-channel 8-bit stack of value(x, y, z), opened through the start in the example's
+        /// scene.
+        /// </summary>
+        public static ExampleScene LoadStack(int w, int h, int d, Func<int, int, int, int> value)
+        {
+            string path = WriteStack(Path.Combine(TempFolder(), "v.tif"), w, h, d, 1, 8, 1, (x, y, z, c, f) => value(x, y, z));
+            ExampleScene scene = ExampleScene.Build(path);
+            Assert.True(scene.RunUntilLoaded());
+            return scene;
+        }
+
         /// <summary>
         /// Voxels as the loaders lay them out: channels interleaved, x fastest, then y, then z;
         /// 16-bit samples little endian.
