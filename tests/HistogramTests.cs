@@ -127,15 +127,18 @@ namespace Diva.Tests
             buffer.Delete();
         }
 
-        [Fact]
-        public void FeatureHistogramCountsEachFeatureValue()
+        [Theory]
+        [InlineData(2, 8)]
+        [InlineData(1, 16)]
+        public void FeatureHistogramCountsEachFeatureValue(uint channels, ushort bits)
         {
-            VolumeData v = Volume(2, 8, (i, c) => c);
-            v._feature = VolumeFiles.Voxels(VOXELS, 1, 1, 1, 8, (i, _, _, c) => i % 9 * 20);
-            ComputeBuffer buffer = Buffer(1, 8, v._feature);
+            int scale = bits == 16 ? 257 : 1;
+            VolumeData v = Volume(channels, bits, (i, c) => c);
+            v._feature = VolumeFiles.Voxels(VOXELS, 1, 1, 1, bits, (i, _, _, c) => i % 9 * 20 * scale);
+            ComputeBuffer buffer = Buffer(1, bits, v._feature);
 
             Assert.Equal(VolumeStatus.SUCCESS, _context.ComputeFeatureHistogram(v, ref v._feature_histogram, ref buffer));
-            uint[] expected = Expected(1, 8, (i, c) => i % 9 * 20);
+            uint[] expected = Expected(1, bits, (i, c) => i % 9 * 20 * scale);
             Assert.Equal(expected, v._feature_histogram);
             _context.Update();
             CheckNormalized(v, expected, 0, true);

@@ -415,11 +415,6 @@ namespace Diva.Compute {
                     if(volume_data._feature_histogram.Length == 256 * num_channels) {
                         aggregate_bins = volume_data._feature_histogram;
                     }
-                    else {
-                        for(int i = 0; i < volume_data._feature_histogram.Length; i++) {
-                            aggregate_bins[(num_channels - 1) * 256 + i / power] += volume_data._feature_histogram[i];
-                        }
-                    }
 
                     for(int i = 0; i < 256 * num_channels; i++) {
                         volume_data._normalized_log_feature_histogram[i] = Mathf.Log(aggregate_bins[i]) / normalize;
@@ -538,11 +533,6 @@ namespace Diva.Compute {
                     uint power = Math.PowerOf2(volume_data._bits_per_sample);
                     if(volume_data._feature_histogram.Length == 256 * num_channels) {
                         aggregate_bins = volume_data._feature_histogram;
-                    }
-                    else {
-                        for(int i = 0; i < volume_data._feature_histogram.Length; i++) {
-                            aggregate_bins[(num_channels - 1) * 256 + i / power] += volume_data._feature_histogram[i];
-                        }
                     }
 
                     for(int i = 0; i < 256 * num_channels; i++) {
