@@ -150,6 +150,8 @@ namespace Diva
             GameObject surrounding_box = new GameObject("Surrounding Box");
             surrounding_box.transform.SetParent(box.transform);
             surrounding_box.transform.localScale = size;
+            // Identity for a TIFF volume; a DICOM volume turns so the patient stands upright
+            box.transform.rotation = volume_data._volume_rotation;
             _render_resource_handle = _context_scene.AddVolume(volume, box, surrounding_box.transform);
         }
     }

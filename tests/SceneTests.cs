@@ -35,14 +35,19 @@ namespace Diva.Tests
         [Fact]
         public void OrientationLabelShowsTheViewedFaceAndFades()
         {
-            // Axial series, head first supine: the front face shows "Top"
+            // Axial series, head first supine: the box turns its bottom face to the camera, and the
+            // label moves from the front face ("Top") to it ("Front")
             ExampleScene scene = Load(VolumeFiles.WriteDicomSeries(VolumeFiles.TempFolder(), 8, 8, 4, (x, y, z, a) => x));
+            Assert.Equal(Quaternion.Euler(90.0f, 0.0f, 0.0f), GetRenderVolume(scene)._render_volume_info._surrounding_box.parent.rotation);
             GameObject root = GetRenderVolume(scene)._view_instance._orientation_label_instance._root_gameobject;
             Transform label = root.transform.GetChild(0);
             Text text = label.GetComponent<OrientationLabelScript>()._text;
             Assert.True(root.activeSelf);
             Assert.Equal(new Vector3(0.0f, 0.0f, -0.5f), label.localPosition);
             Assert.Equal("Top", text.text);
+            Engine.Frame(0.02f);
+            Assert.Equal(new Vector3(0.0f, -0.5f, 0.0f), label.localPosition);
+            Assert.Equal("Front", text.text);
 
             scene._camera.transform.position = new Vector3(2.0f, 0.0f, 0.0f);
             Engine.Frame(0.02f);
