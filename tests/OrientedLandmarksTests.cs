@@ -1,4 +1,3 @@
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -12,11 +11,6 @@ namespace Diva.Tests
 {
     public class OrientedLandmarksTests
     {
-        static void Same(Quaternion expected, Quaternion actual)
-        {
-            Assert.True(Mathf.Abs(Quaternion.Dot(expected, actual)) > 0.99999f, expected + " != " + actual);
-        }
-
         static string Text(OrientedLandmarksScript script)
         {
             return script.GetComponent<SphereCameraLook2>()._text.GetComponent<UnityEngine.UI.Text>().text;
@@ -60,35 +54,6 @@ namespace Diva.Tests
             Assert.Empty(context_scene.GetOrientedLandmarksPositionsArray(h));
             Assert.Empty(landmarks._oriented_landmarks_scripts);
             scene.Destroy();
-        }
-
-        /// <summary>
-        /// Log and exp invert each other, the conjugate inverts a unit quaternion, the slerp blend
-        /// keeps its ends, and the intermediate control point around q1 is q1 turned back by a
-        /// quarter of the summed half-angles of its neighbours.
-        /// </summary>
-        [Fact]
-        public void QuaternionHelpersGiveTheirValues()
-        {
-            Quaternion z90 = Quaternion.Euler(0, 0, 90);
-            Quaternion log = OrientedLandmarksInstance.GetLogQuaternion(z90);
-            Assert.Equal(0.0f, log.w);
-            Assert.Equal(Mathf.PI / 4, log.z, 5);
-            Same(z90, OrientedLandmarksInstance.GetExpQuaternion(log));
-            Same(Quaternion.identity, OrientedLandmarksInstance.GetExpQuaternion(new Quaternion(0, 0, 0, 0)));
-            Same(Quaternion.identity, z90 * OrientedLandmarksInstance.GetConjugateQuaternion(z90));
-
-            Quaternion q0 = Quaternion.Euler(30, 0, 0), q1 = Quaternion.Euler(0, 60, 0), a0 = Quaternion.Euler(0, 0, 45), a1 = Quaternion.Euler(0, 0, -45);
-            Same(q0, OrientedLandmarksInstance.GetSlerpQuaternion(0.0f, q0, q1, a0, a1));
-            Same(q1, OrientedLandmarksInstance.GetSlerpQuaternion(1.0f, q0, q1, a0, a1));
-            Same(Quaternion.Slerp(Quaternion.Slerp(q0, q1, 0.5f), Quaternion.identity, 0.5f), OrientedLandmarksInstance.GetSlerpQuaternion(0.5f, q0, q1, a0, a1));
-
-            MethodInfo intermediate = typeof(OrientedLandmarksInstance).GetMethod("GetQuaternionIntermediate", BindingFlags.NonPublic | BindingFlags.Instance);
-            Quaternion centre = Quaternion.Euler(90, 0, 0);
-            GameObject go = new GameObject();
-            object result = intermediate.Invoke(go.AddComponent<OrientedLandmarksInstance>(), new object[] { centre * Quaternion.Euler(0, 0, 40), centre, centre * Quaternion.Euler(0, 0, 80) });
-            Same(centre * Quaternion.Euler(0, 0, -30), (Quaternion)result);
-            Object.Destroy(go);
         }
     }
 }

@@ -26,7 +26,6 @@ namespace Dicom
         }
 
         public static readonly DicomTag TransferSyntaxUID = new DicomTag(0x0002, 0x0010);
-        public static readonly DicomTag SpecificCharacterSet = new DicomTag(0x0008, 0x0005);
         public static readonly DicomTag PatientPosition = new DicomTag(0x0018, 0x5100);
         public static readonly DicomTag AcquisitionNumber = new DicomTag(0x0020, 0x0012);
         public static readonly DicomTag InstanceNumber = new DicomTag(0x0020, 0x0013);
@@ -53,7 +52,6 @@ namespace Dicom
     public class DicomDataset
     {
         private readonly Dictionary<uint, DicomElement> _elements = new Dictionary<uint, DicomElement>();
-        internal Encoding _encoding = Encoding.Latin1;
 
         internal void Add(DicomElement element)
         {
@@ -142,7 +140,7 @@ namespace Dicom
         // The text value without its padding (leading spaces too, except in free text).
         private string Text(DicomElement e)
         {
-            string text = _encoding.GetString(e.Bytes).TrimEnd(' ', '\0');
+            string text = Encoding.ASCII.GetString(e.Bytes).TrimEnd(' ', '\0');
             return IsFreeText(e.VR) ? text : text.TrimStart(' ');
         }
 
@@ -254,11 +252,6 @@ namespace Dicom
             }
             ReadElements(d, ref pos, explicit_vr, file.Dataset, false);
 
-            string charset = file.Dataset.Get<string>(DicomTag.SpecificCharacterSet, "");
-            if (charset.Contains("ISO_IR 192"))
-            {
-                file.Dataset._encoding = Encoding.UTF8;
-            }
             if (!explicit_vr && file.Dataset.Get<int>(DicomTag.PixelRepresentation, 0) == 1)
             {
                 DicomElement e = file.Dataset.GetElement(DicomTag.PixelPaddingValue);

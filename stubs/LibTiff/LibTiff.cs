@@ -119,8 +119,8 @@ namespace LibTiff
 
         /// <summary>
         /// Writes one row of the current directory (sample 0). Before the first row of a directory,
-        /// the tags libtiff needs and the callers do not set are filled in: PHOTOMETRIC (min-is-black,
-        /// RGB for 3+ samples), PLANARCONFIG contig, ROWSPERSTRIP, EXTRASAMPLES for the extra samples.
+        /// the tags libtiff needs and the callers do not set are filled in: PHOTOMETRIC min-is-black,
+        /// PLANARCONFIG contig, ROWSPERSTRIP.
         /// </summary>
         public static int TIFFWriteScanline(TIFFFile file, byte[] buffer, int row)
         {
@@ -223,12 +223,9 @@ namespace LibTiff
 
         private static void PrepareDirectory(Tiff tiff)
         {
-            FieldValue[] spp_values = tiff.GetFieldDefaulted(BitMiracle.LibTiff.Classic.TiffTag.SAMPLESPERPIXEL);
-            int samples = spp_values != null && spp_values.Length > 0 ? spp_values[0].ToInt() : 1;
-
             if (!IsSet(tiff, BitMiracle.LibTiff.Classic.TiffTag.PHOTOMETRIC))
             {
-                tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.PHOTOMETRIC, samples >= 3 ? Photometric.RGB : Photometric.MINISBLACK);
+                tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.PHOTOMETRIC, Photometric.MINISBLACK);
             }
             if (!IsSet(tiff, BitMiracle.LibTiff.Classic.TiffTag.PLANARCONFIG))
             {
@@ -237,18 +234,6 @@ namespace LibTiff
             if (!IsSet(tiff, BitMiracle.LibTiff.Classic.TiffTag.ROWSPERSTRIP))
             {
                 tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.ROWSPERSTRIP, tiff.DefaultStripSize(0));
-            }
-            FieldValue[] photometric = tiff.GetField(BitMiracle.LibTiff.Classic.TiffTag.PHOTOMETRIC);
-            int colour_samples = photometric != null && (Photometric)photometric[0].ToInt() == Photometric.RGB ? 3 : 1;
-            int extra = samples - colour_samples;
-            if (extra > 0 && !IsSet(tiff, BitMiracle.LibTiff.Classic.TiffTag.EXTRASAMPLES))
-            {
-                short[] kinds = new short[extra];
-                for (int i = 0; i < extra; i++)
-                {
-                    kinds[i] = (short)ExtraSample.UNSPECIFIED;
-                }
-                tiff.SetField(BitMiracle.LibTiff.Classic.TiffTag.EXTRASAMPLES, extra, kinds);
             }
         }
     }
