@@ -366,7 +366,6 @@ namespace Diva.Compute {
                         aggregate_bins[i / 256] += volume_data._histograms[i];
                     }
 
-                    uint power = Math.PowerOf2(volume_data._bits_per_sample);
                     if(volume_data._histograms.Length == 256 * num_channels) {
                         aggregate_bins = volume_data._histograms;
                     }
@@ -411,7 +410,6 @@ namespace Diva.Compute {
                         aggregate_bins[i / 256] += volume_data._feature_histogram[i];
                     }
 
-                    uint power = Math.PowerOf2(volume_data._bits_per_sample);
                     if(volume_data._feature_histogram.Length == 256 * num_channels) {
                         aggregate_bins = volume_data._feature_histogram;
                     }
@@ -487,7 +485,6 @@ namespace Diva.Compute {
                         aggregate_bins[i / 256] += volume_data._histograms[i];
                     }
 
-                    uint power = Math.PowerOf2(volume_data._bits_per_sample);
                     if(volume_data._histograms.Length == 256 * num_channels) {
                         aggregate_bins = volume_data._histograms;
                     }
@@ -530,7 +527,6 @@ namespace Diva.Compute {
                         aggregate_bins[i / 256] += volume_data._feature_histogram[i];
                     }
 
-                    uint power = Math.PowerOf2(volume_data._bits_per_sample);
                     if(volume_data._feature_histogram.Length == 256 * num_channels) {
                         aggregate_bins = volume_data._feature_histogram;
                     }
