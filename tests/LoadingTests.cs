@@ -84,6 +84,8 @@ namespace Diva.Tests
 
             Assert.True(scene.RunUntilLoaded());
             Assert.Equal(VolumeFiles.Voxels(7, 5, 4, 1, 8, (x, y, z, c) => Sample(x, y, z, c, 0)), scene._startup._volume._volume_data._image_data);
+            // Of the slices' files, only the one the volume keeps is still open
+            Assert.Single(Directory.GetFiles("/proc/self/fd"), fd => new FileInfo(fd).LinkTarget?.StartsWith(folder) == true);
             Destroy(scene);
         }
 

@@ -264,6 +264,7 @@ namespace Diva.Compute
                     Debug.LogError("Volume::Context::LoadDataFromFile: Could not open file " + files[i]);
                     return VolumeStatus.FILE_DOES_NOT_EXIST;
                 }
+                LibTiff.Wrapper.TIFFClose(volume_data._file_handles_tiff);
                 volume_data._file_handles_tiff = file;
 
                 TIFF.TIFFStatus status_code = Diva.Utilities.TIFF.ReadMetadata(file, ref meta_data);
