@@ -75,6 +75,16 @@ namespace Diva.Tests
             }
         }
 
+        /// <summary>
+        /// Lets go of the array: once nothing pins it any more, the next collection frees it.
+        /// </summary>
+        static WeakReference Release(ref uint[] array)
+        {
+            WeakReference weak = new WeakReference(array);
+            array = null;
+            return weak;
+        }
+
         [Theory]
         [InlineData(1, 8)]
         [InlineData(2, 8)]
@@ -99,6 +109,9 @@ namespace Diva.Tests
                 CheckNormalized(v, expected, c);
             }
             buffer.Delete();
+            WeakReference counts = Release(ref v._histograms);
+            GC.Collect();
+            Assert.False(counts.IsAlive);
         }
 
         [Theory]
@@ -143,6 +156,9 @@ namespace Diva.Tests
             _context.Update();
             CheckNormalized(v, expected, 0, true);
             buffer.Delete();
+            WeakReference counts = Release(ref v._feature_histogram);
+            GC.Collect();
+            Assert.False(counts.IsAlive);
         }
 
         [Theory]

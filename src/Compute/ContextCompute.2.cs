@@ -119,6 +119,7 @@ namespace Diva.Compute {
 
             if(status != ErrorCode.Success) {
                 Debug.LogError(status.ToString());
+                histogram_handle.Free();
                 compute_job.Cleanup();
                 return VolumeStatus.UNAVAILABLE;
             }
@@ -129,6 +130,7 @@ namespace Diva.Compute {
             // A blocking read returns only once the counts are in the pinned histogram array, so
             // the array is filled when this method returns.
             status = Wrapper.clEnqueueReadBuffer(queue, histogram_buffer, Wrapper.CL_BLOCKING, (size_t) 0, (size_t) (sizeof(uint) * histogram.Length), histogram_pointer, 0, null, read_event_histograms);
+            histogram_handle.Free();
 
             compute_job.SetTerminationEvent(read_event_histograms[0]);
 
@@ -280,6 +282,8 @@ namespace Diva.Compute {
             histogram_buffer_handle.Free();
             ratio_buffer_handle.Free();
             min_value_buffer_handle.Free();
+            ratio_handle.Free();
+            min_value_handle.Free();
             width_handle.Free();
             height_handle.Free();
             depth_handle.Free();
@@ -301,6 +305,7 @@ namespace Diva.Compute {
 
             if(status != ErrorCode.Success) {
                 Debug.LogError(status.ToString());
+                histogram_handle.Free();
                 stretch_job.Cleanup();
                 return VolumeStatus.UNAVAILABLE;
             }
@@ -315,6 +320,7 @@ namespace Diva.Compute {
 
             if(status != ErrorCode.Success) {
                 Debug.LogError(status.ToString());
+                histogram_handle.Free();
                 stretch_job.Cleanup();
                 return VolumeStatus.UNAVAILABLE;
             }
@@ -322,6 +328,7 @@ namespace Diva.Compute {
             stretch_job.SetTerminationEvent(read_event_outputs[0]);
 
             status = Wrapper.clEnqueueReadBuffer(queue, histogram_buffer, Wrapper.CL_BLOCKING, (size_t) 0, (size_t) (sizeof(uint) * histogram.Length), histogram_pointer, 0, null, read_event_outputs);
+            histogram_handle.Free();
 
             if(status != ErrorCode.Success) {
                 Debug.LogError(status.ToString());
@@ -624,6 +631,7 @@ namespace Diva.Compute {
 
             if(status != ErrorCode.Success) {
                 Debug.LogError(status.ToString());
+                histogram_handle.Free();
                 compute_job.Cleanup();
                 return VolumeStatus.UNAVAILABLE;
             }
@@ -632,6 +640,7 @@ namespace Diva.Compute {
 
             cl_event[] read_event = new cl_event[1];
             status = Wrapper.clEnqueueReadBuffer(queue, histogram_buffer, Wrapper.CL_BLOCKING, (size_t) 0, (size_t) (sizeof(uint) * volume_data._histogram_2d.Length), histogram_pointer, 0, null, read_event);
+            histogram_handle.Free();
 
             compute_job.SetTerminationEvent(read_event[0]);
 

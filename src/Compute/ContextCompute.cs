@@ -736,6 +736,7 @@ namespace Diva.Compute
             if (error_code != ErrorCode.CL_SUCCESS)
             {
                 Debug.LogError(error_code);
+                histogram_handle.Free();
                 compute_job.Cleanup();
                 return VolumeStatus.UNAVAILABLE;
             }
@@ -744,6 +745,7 @@ namespace Diva.Compute
             cl_event[] read_histogram_event = new cl_event[1];
 
             error_code = Wrapper.clEnqueueReadBuffer(queue, memory_obj, Bool.TRUE, 0, (uint)(sizeof(uint) * histogram.Length), histogram_ptr, 0, null, read_histogram_event);
+            histogram_handle.Free();
             compute_job.SetTerminationEvent(read_histogram_event[0]);
 
             if (error_code != ErrorCode.CL_SUCCESS)
