@@ -194,7 +194,7 @@ namespace Diva.Compute {
             for(int i = 0; i < compute_buffer._number_of_channels; i++) {
                 // The scale maps the occupied range onto the full range. For example, at 8 bits
                 // with min 20 and max 220, the ratio is 255 / 200 = 1.275.
-                ratio[i] = Mathf.Abs((power - 1.0f) / (float) (max_value[i] - min_value[i]));
+                ratio[i] = max_value[i] > min_value[i] ? Mathf.Abs((power - 1.0f) / (float) (max_value[i] - min_value[i])) : 1.0f;
             }
 
             // The histogram must be cleared here, because the device buffer below is initialized
