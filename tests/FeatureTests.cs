@@ -154,6 +154,12 @@ namespace Diva.Tests
             {
                 Assert.Equal(Math.Min(255, Math.Round(Cube(brick, i % edge, i / edge % edge, i / edge / edge, 1).Max() / 256.0)), packet.Value[i]);
             }
+
+            // The brick's buffers go with the call, so even a slow feature's result is back by then
+            _context.ComputeFeaturePacket(v, FeatureType.MEDIAN_7x7x7, null);
+            byte[] returned = (byte[])v._brick_feature_data.Clone();
+            Wait(() => v._feature_1 == 2);
+            Assert.Equal(v._feature_packet[1].Value, returned);
         }
 
         /// <summary>

@@ -494,7 +494,8 @@ namespace Diva.Compute{
 					FeatureEntropy(volume_data, volume_data._brick_compute_buffer, volume_data._brick_feature_compute_buffer, feature, true, host_callback);
 					break;
 			}
-			//Cleanup compute buffers
+			//Cleanup compute buffers, once the queued kernel and read are done with them
+			Wrapper.clFinish(queue);
 			if(volume_data._brick_compute_buffer != null){
 				// Both buffers are set back to null after deletion, so the next brick starts
 				// without stale buffers attached to volume_data.
