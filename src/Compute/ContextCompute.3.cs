@@ -565,9 +565,12 @@ namespace Diva.Compute
                 kernel_size += kernel_ptr[i];
 
             // create a cl_buffer and write data to it directly
-            GCHandle kernel_buffer_gc_handle = GCHandle.Alloc(Wrapper.clCreateBuffer(compute_context,
+            GCHandle kernel_ptr_gc_handle = GCHandle.Alloc(kernel_ptr, GCHandleType.Pinned);
+            cl_mem kernel_buffer = Wrapper.clCreateBuffer(compute_context,
                 cl_mem_flags.CL_MEM_READ_WRITE | cl_mem_flags.CL_MEM_COPY_HOST_PTR,
-                (size_t)(4 * kernel_ptr.Length), GCHandle.Alloc(kernel_ptr, GCHandleType.Pinned).AddrOfPinnedObject(), out error), GCHandleType.Pinned);
+                (size_t)(4 * kernel_ptr.Length), kernel_ptr_gc_handle.AddrOfPinnedObject(), out error);
+            kernel_ptr_gc_handle.Free();
+            GCHandle kernel_buffer_gc_handle = GCHandle.Alloc(kernel_buffer, GCHandleType.Pinned);
             
             // kernel_buffer_size
             GCHandle kernel_dim_gc_handle = GCHandle.Alloc(kernel_dim, GCHandleType.Pinned);
@@ -611,6 +614,8 @@ namespace Diva.Compute
 
             // queue main kernel
             error = Wrapper.clEnqueueNDRangeKernel(command_queue, kernel, 3, null, new size_t[] { dim_x, dim_y, dim_z }, null, 0, null, write_input_buffer_event);
+            // A queued kernel keeps the weight buffer until it has run.
+            Wrapper.clReleaseMemObject(kernel_buffer);
             if (error != ErrorCode.CL_SUCCESS)
             {
                 Debug.LogError(error.ToString());
@@ -736,9 +741,12 @@ namespace Diva.Compute
                 kernel_size += kernel_ptr[i];
 
             // create a cl_buffer and write data to it directly
-            GCHandle kernel_buffer_gc_handle = GCHandle.Alloc(Wrapper.clCreateBuffer(compute_context,
+            GCHandle kernel_ptr_gc_handle = GCHandle.Alloc(kernel_ptr, GCHandleType.Pinned);
+            cl_mem kernel_buffer = Wrapper.clCreateBuffer(compute_context,
                 cl_mem_flags.CL_MEM_READ_WRITE | cl_mem_flags.CL_MEM_COPY_HOST_PTR,
-                (size_t)(4 * kernel_ptr.Length), GCHandle.Alloc(kernel_ptr, GCHandleType.Pinned).AddrOfPinnedObject(), out error), GCHandleType.Pinned);
+                (size_t)(4 * kernel_ptr.Length), kernel_ptr_gc_handle.AddrOfPinnedObject(), out error);
+            kernel_ptr_gc_handle.Free();
+            GCHandle kernel_buffer_gc_handle = GCHandle.Alloc(kernel_buffer, GCHandleType.Pinned);
 
             // kernel_buffer_size
             GCHandle kernel_dim_gc_handle = GCHandle.Alloc(kernel_dim, GCHandleType.Pinned);
@@ -777,6 +785,8 @@ namespace Diva.Compute
 
             // queue main kernel
             error = Wrapper.clEnqueueNDRangeKernel(command_queue, kernel, 3, null, new size_t[] { dim_x, dim_y, dim_z }, null, 0, null, write_input_buffer_event);
+            // A queued kernel keeps the weight buffer until it has run.
+            Wrapper.clReleaseMemObject(kernel_buffer);
             if (error != ErrorCode.CL_SUCCESS)
             {
                 Debug.LogError(error.ToString());
