@@ -440,6 +440,7 @@ namespace Diva.Compute
                 compute_job.Cleanup();
                 return VolumeStatus.UNAVAILABLE;
             }
+            compute_job.SetTerminationEvent(write_input_buffer_event[0]);
             
             // queue reading feature buffers immediately after the main kernel
             error = Wrapper.clEnqueueReadBuffer(command_queue, output_buffer._cl_buffer, 
@@ -454,7 +455,7 @@ namespace Diva.Compute
                 return VolumeStatus.UNAVAILABLE;
             }
 
-            // The job ends on the read's event, not the kernel's. Because the read is
+            // The job ends on the read's event, after the kernel's. Because the read is
             // non-blocking, _pointer_array only holds the result once this event completes.
             compute_job.SetTerminationEvent(read_output_buffer_event[0]);
 
@@ -623,6 +624,7 @@ namespace Diva.Compute
                 compute_job.Cleanup();
                 return VolumeStatus.UNAVAILABLE;
             }
+            compute_job.SetTerminationEvent(write_input_buffer_event[0]);
 
             // queue reading feature buffers immediately after the main kernel
             error = Wrapper.clEnqueueReadBuffer(command_queue, output_buffer._cl_buffer,
@@ -794,6 +796,7 @@ namespace Diva.Compute
                 compute_job.Cleanup();
                 return VolumeStatus.UNAVAILABLE;
             }
+            compute_job.SetTerminationEvent(write_input_buffer_event[0]);
 
             // queue reading feature buffers immediately after the main kernel
             error = Wrapper.clEnqueueReadBuffer(command_queue, output_buffer._cl_buffer,
@@ -808,7 +811,7 @@ namespace Diva.Compute
                 return VolumeStatus.UNAVAILABLE;
             }
 
-            // As for the blur, completion is tied to the read of the output, not to the kernel.
+            // As for the blur, completion is tied to the read of the output, after the kernel.
             compute_job.SetTerminationEvent(read_output_buffer_event[0]);
 
             _compute_jobs.Add(compute_job);

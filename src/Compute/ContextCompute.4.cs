@@ -117,6 +117,7 @@ namespace Diva.Compute{
 				job.Cleanup();
 				return VolumeStatus.UNAVAILABLE;
 			}
+			job.SetTerminationEvent(event_kernel_executed[0]);
 
 			// This read is non-blocking. It waits on event_kernel_executed, so the output copy
 			// begins only after the kernel has finished, and it signals
@@ -130,7 +131,7 @@ namespace Diva.Compute{
 				return VolumeStatus.UNAVAILABLE;
 			}
 
-			// The job is marked finished by the read event, not the kernel event. Its callback
+			// The job is marked finished by the read event, after the kernel event. Its callback
 			// therefore runs only once the results are on the host.
 			job.SetTerminationEvent(event_data_read_to_pinned_host[0]);
 			_compute_jobs.Add(job);
@@ -238,6 +239,7 @@ namespace Diva.Compute{
 				job.Cleanup();
 				return VolumeStatus.UNAVAILABLE;
 			}
+			job.SetTerminationEvent(event_kernel_executed[0]);
 
 			err |= Wrapper.clEnqueueReadBuffer(queue, output_buffer._cl_buffer, OpenCL.Bool.False, (size_t)0, output_buffer.Size(), output_buffer._pointer_array, 1, event_kernel_executed, event_data_read_to_pinned_host);
 
@@ -350,6 +352,7 @@ namespace Diva.Compute{
 				job.Cleanup();
 				return VolumeStatus.UNAVAILABLE;
 			}
+			job.SetTerminationEvent(event_kernel_executed[0]);
 
 			err |= Wrapper.clEnqueueReadBuffer(queue, output_buffer._cl_buffer, OpenCL.Bool.False, (size_t)0, output_buffer.Size(), output_buffer._pointer_array, 1, event_kernel_executed, event_data_read_to_pinned_host);
 

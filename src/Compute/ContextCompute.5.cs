@@ -292,6 +292,7 @@ namespace Diva.Compute
                 job.Cleanup();
                 return VolumeStatus.UNAVAILABLE;
             }
+            job.SetTerminationEvent(h_event[0]);
 
             // Non-blocking read that waits on the kernel's event and signals h_dependency, so the
             // job ends only after the result is back in _interactive_projection, not when the

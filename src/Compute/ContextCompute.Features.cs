@@ -102,6 +102,7 @@ namespace Diva.Compute
                 job.Cleanup();
                 return VolumeStatus.UNAVAILABLE;
             }
+            job.SetTerminationEvent(event_kernel_executed[0]);
 
             err = Wrapper.clEnqueueReadBuffer(queue, output_buffer._cl_buffer, OpenCL.Bool.False, (size_t)0, output_buffer.Size(), output_buffer._pointer_array, 1, event_kernel_executed, event_data_read_to_pinned_host);
             if (err != ErrorCode.Success)
