@@ -228,6 +228,8 @@ namespace Diva.Compute
             if(status != OpenCL.ErrorCode.Success)
             {
                 interactive_projection_handle.Free();
+                OpenCL.Wrapper.clReleaseSampler(sampler);
+                OpenCL.Wrapper.clReleaseMemObject(cl_projection_buffer);
                 Debug.LogError("Could not set kernel arguments!");
                 return VolumeStatus.INVALID_PARAMETER;
             }
@@ -308,6 +310,13 @@ namespace Diva.Compute
                 h_event,
                 h_dependency
                 );
+            if(status != OpenCL.ErrorCode.Success)
+            {
+                Debug.LogError("Could not push projection computation job.");
+                interactive_projection_handle.Free();
+                job.Cleanup();
+                return VolumeStatus.UNAVAILABLE;
+            }
             // Cleared before the job is queued, so GetProjection returns UNAVAILABLE until the
             // completion callback sets it again.
             volume_data.UnsetProjectionComputed();
@@ -560,6 +569,7 @@ namespace Diva.Compute
                 
                 if(status != OpenCL.ErrorCode.Success)
                 {
+                    OpenCL.Wrapper.clReleaseMemObject(cl_image);
                     return -1;
                 }
                 
