@@ -49,6 +49,11 @@ namespace Diva.Tests
             Assert.Equal(new[] { rotations[1], rotations[3] }, published_rotations);
             Assert.Equal(new[] { "1", "2" }, landmarks._oriented_landmarks_scripts.ConvertAll(Text));
             Assert.Equal(rotations[3], landmarks._oriented_landmarks_scripts[1].transform.GetChild(1).localRotation);
+            // A new colour fades in with no collision
+            landmarks._oriented_landmarks_scripts[1].SetColor(Constants.LABEL_COLORS[3]);
+            Engine.Frame(0.2f);
+            Color off = landmarks._oriented_landmarks_scripts[1]._sphere_mesh_renderer.material.GetColor(Constants.SHADER_ID_COLOR) - Constants.LABEL_COLORS[3];
+            Assert.True(Mathf.Abs(off.r) + Mathf.Abs(off.g) + Mathf.Abs(off.b) + Mathf.Abs(off.a) < 0.001f, off.ToString());
 
             context_scene.ResetOrientedLandmarks(h);
             Assert.Empty(context_scene.GetOrientedLandmarksPositionsArray(h));

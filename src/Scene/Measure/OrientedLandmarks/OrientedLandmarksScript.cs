@@ -41,13 +41,14 @@ namespace Diva.Scene.Measure.OrientedLandmarks
         }
 
         /// <summary>
-        /// This sets the colour that the collision colours derive from. The fade it starts goes
-        /// toward _new_color, not toward this colour.
+        /// This sets the colour that the collision colours derive from, and fades the marker to it.
         /// </summary>
         public void SetColor(Color color)
         {
             _original_color = color;
             _color_change = true;
+            _color_timer = 0.0f;
+            _new_color = color;
         }
 
         public void SetCollisionColor()
