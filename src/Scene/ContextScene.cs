@@ -63,6 +63,7 @@ namespace Diva.Scene
             if (render_volume == null)
             {
                 Debug.Log("error");
+                return ProjectionType.MAX;
             }
             return render_volume._view_instance._projections_instance._projection_type;
         }
@@ -77,6 +78,7 @@ namespace Diva.Scene
             if (render_volume == null)
             {
                 Debug.Log("error");
+                return ProjectionShape.PLANAR;
             }
             return render_volume._view_instance._projections_instance._projection_shape;
         }
