@@ -43,7 +43,7 @@ namespace Diva.Compute
 namespace Diva.Utils
 {
     /// <summary>
-    /// Some of the same slots, by the names ContextCompute.3 uses.
+    /// Some of the same slots, by the names ContextCompute.VoxelFeatures.cs uses.
     /// </summary>
     public enum KernelType
     {
