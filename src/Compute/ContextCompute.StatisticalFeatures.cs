@@ -32,7 +32,7 @@ namespace Diva.Compute{
 				brick_size_z = volume_data._brick_info._brick_size + (uint)(2 * Constants.KERNEL_OFFSET);
 			}
 			// The flag is 1 only for an 8-bit output buffer. It is passed as the last kernel
-			// argument, even though its handle and pointer names say bricking.
+			// argument.
 			int output_buffer_is_8_bits = output_buffer._bits_per_sample == 8 ? 1 : 0;
 
 			cl_kernel kernel = new cl_kernel();
@@ -75,8 +75,8 @@ namespace Diva.Compute{
 			IntPtr brick_size_y_pt = brick_size_y_pin_handle.AddrOfPinnedObject();
 			System.Runtime.InteropServices.GCHandle brick_size_z_pin_handle = System.Runtime.InteropServices.GCHandle.Alloc(brick_size_z, System.Runtime.InteropServices.GCHandleType.Pinned);
 			IntPtr brick_size_z_pt = brick_size_z_pin_handle.AddrOfPinnedObject();
-			System.Runtime.InteropServices.GCHandle is_bricking_pin_handle = System.Runtime.InteropServices.GCHandle.Alloc(output_buffer_is_8_bits, System.Runtime.InteropServices.GCHandleType.Pinned);
-			IntPtr is_bricking_pt = is_bricking_pin_handle.AddrOfPinnedObject();
+			System.Runtime.InteropServices.GCHandle output_buffer_is_8_bits_pin_handle = System.Runtime.InteropServices.GCHandle.Alloc(output_buffer_is_8_bits, System.Runtime.InteropServices.GCHandleType.Pinned);
+			IntPtr output_buffer_is_8_bits_pt = output_buffer_is_8_bits_pin_handle.AddrOfPinnedObject();
 			System.Runtime.InteropServices.GCHandle n_neighbours_pin_handle = System.Runtime.InteropServices.GCHandle.Alloc(neighbours, System.Runtime.InteropServices.GCHandleType.Pinned);
 			IntPtr n_neighbours_pt = n_neighbours_pin_handle.AddrOfPinnedObject();
 			
@@ -86,7 +86,7 @@ namespace Diva.Compute{
 			err |= Wrapper.clSetKernelArg(kernel, 3, sizeof(uint), brick_size_y_pt);
 			err |= Wrapper.clSetKernelArg(kernel, 4, sizeof(uint), brick_size_z_pt);
 			err |= Wrapper.clSetKernelArg(kernel, 5, sizeof(uint), n_neighbours_pt);
-			err |= Wrapper.clSetKernelArg(kernel, 6, sizeof(uint), is_bricking_pt);
+			err |= Wrapper.clSetKernelArg(kernel, 6, sizeof(uint), output_buffer_is_8_bits_pt);
 
 			// OpenCL copies argument values when clSetKernelArg is called, so these temporary pins
 			// can be released before the kernel is enqueued. Later calls that reuse this kernel
@@ -95,7 +95,7 @@ namespace Diva.Compute{
 			brick_size_y_pin_handle.Free();
 			brick_size_z_pin_handle.Free();
 			n_neighbours_pin_handle.Free();
-			is_bricking_pin_handle.Free();
+			output_buffer_is_8_bits_pin_handle.Free();
 
 			cl_event[] event_kernel_executed = new cl_event[1];
 			cl_event[] event_data_read_to_pinned_host = new cl_event[1];
@@ -211,20 +211,20 @@ namespace Diva.Compute{
 			IntPtr brick_size_y_pt = brick_size_y_pin_handle.AddrOfPinnedObject();
 			System.Runtime.InteropServices.GCHandle brick_size_z_pin_handle = System.Runtime.InteropServices.GCHandle.Alloc(brick_size_z, System.Runtime.InteropServices.GCHandleType.Pinned);
 			IntPtr brick_size_z_pt = brick_size_z_pin_handle.AddrOfPinnedObject();
-			System.Runtime.InteropServices.GCHandle is_bricking_pin_handle = System.Runtime.InteropServices.GCHandle.Alloc(output_buffer_is_8_bits, System.Runtime.InteropServices.GCHandleType.Pinned);
-			IntPtr is_bricking_pt = is_bricking_pin_handle.AddrOfPinnedObject();
+			System.Runtime.InteropServices.GCHandle output_buffer_is_8_bits_pin_handle = System.Runtime.InteropServices.GCHandle.Alloc(output_buffer_is_8_bits, System.Runtime.InteropServices.GCHandleType.Pinned);
+			IntPtr output_buffer_is_8_bits_pt = output_buffer_is_8_bits_pin_handle.AddrOfPinnedObject();
 			
 			err = Wrapper.clSetKernelArg(kernel, 0, (size_t)IntPtr.Size, gc_handle_input_buffer.AddrOfPinnedObject());
 			err |= Wrapper.clSetKernelArg(kernel, 1, (size_t)IntPtr.Size, gc_handle_output_buffer.AddrOfPinnedObject());
 			err |= Wrapper.clSetKernelArg(kernel, 2, sizeof(uint), brick_size_x_pt);
 			err |= Wrapper.clSetKernelArg(kernel, 3, sizeof(uint), brick_size_y_pt);
 			err |= Wrapper.clSetKernelArg(kernel, 4, sizeof(uint), brick_size_z_pt);
-			err |= Wrapper.clSetKernelArg(kernel, 5, sizeof(uint), is_bricking_pt);
+			err |= Wrapper.clSetKernelArg(kernel, 5, sizeof(uint), output_buffer_is_8_bits_pt);
 
 			brick_size_x_pin_handle.Free();
 			brick_size_y_pin_handle.Free();
 			brick_size_z_pin_handle.Free();
-			is_bricking_pin_handle.Free();
+			output_buffer_is_8_bits_pin_handle.Free();
 
 			cl_event[] event_kernel_executed = new cl_event[1];
 			cl_event[] event_data_read_to_pinned_host = new cl_event[1];
@@ -324,20 +324,20 @@ namespace Diva.Compute{
 			IntPtr brick_size_y_pt = brick_size_y_pin_handle.AddrOfPinnedObject();
 			System.Runtime.InteropServices.GCHandle brick_size_z_pin_handle = System.Runtime.InteropServices.GCHandle.Alloc(brick_size_z, System.Runtime.InteropServices.GCHandleType.Pinned);
 			IntPtr brick_size_z_pt = brick_size_z_pin_handle.AddrOfPinnedObject();
-			System.Runtime.InteropServices.GCHandle is_bricking_pin_handle = System.Runtime.InteropServices.GCHandle.Alloc(output_buffer_is_8_bits, System.Runtime.InteropServices.GCHandleType.Pinned);
-			IntPtr is_bricking_pt = is_bricking_pin_handle.AddrOfPinnedObject();
+			System.Runtime.InteropServices.GCHandle output_buffer_is_8_bits_pin_handle = System.Runtime.InteropServices.GCHandle.Alloc(output_buffer_is_8_bits, System.Runtime.InteropServices.GCHandleType.Pinned);
+			IntPtr output_buffer_is_8_bits_pt = output_buffer_is_8_bits_pin_handle.AddrOfPinnedObject();
 			
 			err = Wrapper.clSetKernelArg(kernel, 0, (size_t)IntPtr.Size, gc_handle_input_buffer.AddrOfPinnedObject());
 			err |= Wrapper.clSetKernelArg(kernel, 1, (size_t)IntPtr.Size, gc_handle_output_buffer.AddrOfPinnedObject());
 			err |= Wrapper.clSetKernelArg(kernel, 2, sizeof(uint), brick_size_x_pt);
 			err |= Wrapper.clSetKernelArg(kernel, 3, sizeof(uint), brick_size_y_pt);
 			err |= Wrapper.clSetKernelArg(kernel, 4, sizeof(uint), brick_size_z_pt);
-			err |= Wrapper.clSetKernelArg(kernel, 5, sizeof(uint), is_bricking_pt);
+			err |= Wrapper.clSetKernelArg(kernel, 5, sizeof(uint), output_buffer_is_8_bits_pt);
 
 			brick_size_x_pin_handle.Free();
 			brick_size_y_pin_handle.Free();
 			brick_size_z_pin_handle.Free();
-			is_bricking_pin_handle.Free();
+			output_buffer_is_8_bits_pin_handle.Free();
 
 			cl_event[] event_kernel_executed = new cl_event[1];
 			cl_event[] event_data_read_to_pinned_host = new cl_event[1];

@@ -419,7 +419,7 @@ namespace Diva.Compute
 
             // The kernel fills the first event, and the read waits on it so it sees the finished
             // output.
-            cl_event[] write_input_buffer_event = new cl_event[1];
+            cl_event[] event_kernel_executed = new cl_event[1];
             cl_event[] read_output_buffer_event = new cl_event[1];
 
             // The cast gives the conditional operator a delegate type, because two method groups
@@ -430,7 +430,7 @@ namespace Diva.Compute
                 host_callback);
 
             // queue main kernel
-            error = Wrapper.clEnqueueNDRangeKernel(command_queue, kernel, 3, null, new size_t[] { dim_x, dim_y, dim_z }, null, 0, null, write_input_buffer_event);
+            error = Wrapper.clEnqueueNDRangeKernel(command_queue, kernel, 3, null, new size_t[] { dim_x, dim_y, dim_z }, null, 0, null, event_kernel_executed);
             // On failure the job is cleaned up and never added to _compute_jobs, so no callback
             // fires for it.
             if (error != ErrorCode.CL_SUCCESS)
@@ -440,12 +440,12 @@ namespace Diva.Compute
                 compute_job.Cleanup();
                 return VolumeStatus.UNAVAILABLE;
             }
-            compute_job.SetTerminationEvent(write_input_buffer_event[0]);
+            compute_job.SetTerminationEvent(event_kernel_executed[0]);
             
             // queue reading feature buffers immediately after the main kernel
             error = Wrapper.clEnqueueReadBuffer(command_queue, output_buffer._cl_buffer, 
                 0u,
-                0, output_buffer.Size(), output_buffer._pointer_array, 1, write_input_buffer_event, read_output_buffer_event);
+                0, output_buffer.Size(), output_buffer._pointer_array, 1, event_kernel_executed, read_output_buffer_event);
 
             if (error != ErrorCode.CL_SUCCESS)
             {
@@ -605,7 +605,7 @@ namespace Diva.Compute
             kernel_dim_gc_handle.Free();
             kernel_size_gc_handle.Free();
 
-            cl_event[] write_input_buffer_event = new cl_event[1];
+            cl_event[] event_kernel_executed = new cl_event[1];
             cl_event[] read_output_buffer_event = new cl_event[1];
 
             FeatureComputeJob compute_job = new FeatureComputeJob(volume_data, 
@@ -614,7 +614,7 @@ namespace Diva.Compute
                 host_callback);
 
             // queue main kernel
-            error = Wrapper.clEnqueueNDRangeKernel(command_queue, kernel, 3, null, new size_t[] { dim_x, dim_y, dim_z }, null, 0, null, write_input_buffer_event);
+            error = Wrapper.clEnqueueNDRangeKernel(command_queue, kernel, 3, null, new size_t[] { dim_x, dim_y, dim_z }, null, 0, null, event_kernel_executed);
             // A queued kernel keeps the weight buffer until it has run.
             Wrapper.clReleaseMemObject(kernel_buffer);
             if (error != ErrorCode.CL_SUCCESS)
@@ -624,12 +624,12 @@ namespace Diva.Compute
                 compute_job.Cleanup();
                 return VolumeStatus.UNAVAILABLE;
             }
-            compute_job.SetTerminationEvent(write_input_buffer_event[0]);
+            compute_job.SetTerminationEvent(event_kernel_executed[0]);
 
             // queue reading feature buffers immediately after the main kernel
             error = Wrapper.clEnqueueReadBuffer(command_queue, output_buffer._cl_buffer,
                 0u,
-                0, output_buffer.Size(), output_buffer._pointer_array, 1, write_input_buffer_event, read_output_buffer_event);
+                0, output_buffer.Size(), output_buffer._pointer_array, 1, event_kernel_executed, read_output_buffer_event);
 
             if (error != ErrorCode.CL_SUCCESS)
             {
@@ -777,7 +777,7 @@ namespace Diva.Compute
             kernel_dim_gc_handle.Free();
             kernel_size_gc_handle.Free();
 
-            cl_event[] write_input_buffer_event = new cl_event[1];
+            cl_event[] event_kernel_executed = new cl_event[1];
             cl_event[] read_output_buffer_event = new cl_event[1];
 
             FeatureComputeJob compute_job = new FeatureComputeJob(volume_data, 
@@ -786,7 +786,7 @@ namespace Diva.Compute
                 host_callback);
 
             // queue main kernel
-            error = Wrapper.clEnqueueNDRangeKernel(command_queue, kernel, 3, null, new size_t[] { dim_x, dim_y, dim_z }, null, 0, null, write_input_buffer_event);
+            error = Wrapper.clEnqueueNDRangeKernel(command_queue, kernel, 3, null, new size_t[] { dim_x, dim_y, dim_z }, null, 0, null, event_kernel_executed);
             // A queued kernel keeps the weight buffer until it has run.
             Wrapper.clReleaseMemObject(kernel_buffer);
             if (error != ErrorCode.CL_SUCCESS)
@@ -796,12 +796,12 @@ namespace Diva.Compute
                 compute_job.Cleanup();
                 return VolumeStatus.UNAVAILABLE;
             }
-            compute_job.SetTerminationEvent(write_input_buffer_event[0]);
+            compute_job.SetTerminationEvent(event_kernel_executed[0]);
 
             // queue reading feature buffers immediately after the main kernel
             error = Wrapper.clEnqueueReadBuffer(command_queue, output_buffer._cl_buffer,
                 0u,
-                0, output_buffer.Size(), output_buffer._pointer_array, 1, write_input_buffer_event, read_output_buffer_event);
+                0, output_buffer.Size(), output_buffer._pointer_array, 1, event_kernel_executed, read_output_buffer_event);
 
             if (error != ErrorCode.CL_SUCCESS)
             {
