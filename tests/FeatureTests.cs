@@ -146,7 +146,7 @@ namespace Diva.Tests
             _context.ComputeFeaturePacket(v, FeatureType.MAXIMUM_3x3x3, volume_data => called = true);
             Wait(() => called);
 
-            Assert.Equal(1, v._feature_1);
+            Assert.Equal(1, v._number_of_feature_packets);
             KeyValuePair<FeatureType, byte[]> packet = Assert.Single(v._feature_packet);
             Assert.Equal(FeatureType.MAXIMUM_3x3x3, packet.Key);
             // A 16-bit brick gives an 8-bit feature: the maximum divided by 256, rounded and saturated.
@@ -158,7 +158,7 @@ namespace Diva.Tests
             // The brick's buffers go with the call, so even a slow feature's result is back by then
             _context.ComputeFeaturePacket(v, FeatureType.MEDIAN_7x7x7, null);
             byte[] returned = (byte[])v._brick_feature_data.Clone();
-            Wait(() => v._feature_1 == 2);
+            Wait(() => v._number_of_feature_packets == 2);
             Assert.Equal(v._feature_packet[1].Value, returned);
         }
 

@@ -731,14 +731,14 @@ namespace Diva.Compute {
         }
 
         /// <summary>
-        /// The packet is appended and _feature_1 is incremented before the callback runs, so the
-        /// callback sees both.
+        /// The packet is appended and _number_of_feature_packets is incremented before the
+        /// callback runs, so the callback sees both.
         /// </summary>
         private void SetFeaturePacketComputed(VolumeData volume_data, FeatureType feature_type, VolumeDataEventHandler host_callback) {
             AppendFeaturePacket(volume_data, feature_type);
             volume_data.SetFeatureComputed(feature_type);
 
-            volume_data._feature_1 = volume_data._feature_1 + 1;
+            volume_data._number_of_feature_packets = volume_data._number_of_feature_packets + 1;
 
             if(host_callback != null) {
                 host_callback(volume_data);

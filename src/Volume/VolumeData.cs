@@ -57,7 +57,7 @@ namespace Diva.Volume
         public uint _nominal_number_of_bricks;
         public int _brick_data_index;
         // Number of feature packets computed so far.
-        public int _feature_1;
+        public int _number_of_feature_packets;
 
         // Open files: one DICOM file of the series, or the TIFF file.
         public DicomFile _file_handles_dicom;
