@@ -516,16 +516,12 @@ namespace Diva.Compute
 
         private void SetFrameLoaded(Diva.Volume.Volume volume, uint frame, bool is_film)
         {
-            bool yes = true;
             volume._volume_data.SetLoaded();
             volume._volume_data._current_frame = frame;
             if (is_film)
             {
-                if (is_film == yes)
-                {
-                    // Trigger the event handler
-                    OnLoadFrame?.Invoke(volume, frame);
-                }
+                // Trigger the event handler
+                OnLoadFrame?.Invoke(volume, frame);
             }
             else
             {
@@ -719,8 +715,7 @@ namespace Diva.Compute
 
             // Set event
             cl_event[] execution_event = new cl_event[1];
-            HistogramComputeJob compute_job = null;
-            compute_job = new HistogramComputeJob(volume_data, SetHistogramComputed, memory_obj);
+            HistogramComputeJob compute_job = new HistogramComputeJob(volume_data, SetHistogramComputed, memory_obj);
 
             error_code = Wrapper.clEnqueueNDRangeKernel(
                 queue,

@@ -115,13 +115,11 @@ namespace Diva.Scene.Measure.OrientedLandmarks
         /// </summary>
         public Vector3[] GetOrientedLandmarksPositionsArray()
         {
-            Vector3[] oriented_landmarks_history = new Vector3[1];
             return _oriented_landmarks._volume_positions.ToArray();
         }
 
         public Quaternion[] GetOrientedLandmarksRotationsArray()
         {
-            Quaternion[] oriented_landmarks_history = new Quaternion[1];
             return _oriented_landmarks._local_rotations.ToArray();
         }
 
@@ -236,9 +234,8 @@ namespace Diva.Scene.Measure.OrientedLandmarks
                 _oriented_landmarks._oriented_landmarks_scripts.Add(oriented_landmarks_script);
 
                 // Modify the UI text
-                OrientedLandmarksScript measure_widget_script = go_sphere.GetComponent<OrientedLandmarksScript>();
                 GameObject text_go = go_sphere.GetComponent<SphereCameraLook2>()._text.gameObject;
-                text_go.GetComponent<UnityEngine.UI.Text>().text = measure_widget_script._oriented_landmarks_number.ToString();
+                text_go.GetComponent<UnityEngine.UI.Text>().text = oriented_landmarks_script._oriented_landmarks_number.ToString();
 
                 // Set the parent and transformation properties
                 go_sphere.transform.SetParent(_oriented_landmarks._root_go.transform);
