@@ -177,7 +177,7 @@ public class ProjectionsInstance : VRFunction {
     // would stay attached to the controller.
     _projection_avatar.transform.SetParent(this.transform);
 
-    GameObject _master_controller = Globals.GetMasterController();
+    GameObject master_controller = Globals.GetMasterController();
 
     // The three cases are separate ifs. Only the matching one hides the previous avatar and
     // attaches the new one to the master controller.
@@ -185,8 +185,8 @@ public class ProjectionsInstance : VRFunction {
       _projection_avatar.SetActive(false);
       _projection_avatar = _plane;
       _projection_avatar.SetActive(true);
-      _projection_avatar.transform.SetParent(_master_controller.transform);
-      _projection_avatar.transform.rotation = _master_controller.transform.rotation;
+      _projection_avatar.transform.SetParent(master_controller.transform);
+      _projection_avatar.transform.rotation = master_controller.transform.rotation;
       _projection_avatar.transform.localPosition = Vector3.zero;
       _projection_avatar.transform.localScale = 0.2f * Vector3.one;
     }
@@ -195,8 +195,8 @@ public class ProjectionsInstance : VRFunction {
       _projection_avatar.SetActive(false);
       _projection_avatar = _sphere;
       _projection_avatar.SetActive(true);
-      _projection_avatar.transform.SetParent(_master_controller.transform);
-      _projection_avatar.transform.rotation = _master_controller.transform.rotation;
+      _projection_avatar.transform.SetParent(master_controller.transform);
+      _projection_avatar.transform.rotation = master_controller.transform.rotation;
       _projection_avatar.transform.localPosition = Vector3.zero;
       _projection_avatar.transform.localScale = 0.1f * Vector3.one;
     }
@@ -205,8 +205,8 @@ public class ProjectionsInstance : VRFunction {
       _projection_avatar.SetActive(false);
       _projection_avatar = _cylinder;
       _projection_avatar.SetActive(true);
-      _projection_avatar.transform.SetParent(_master_controller.transform);
-      _projection_avatar.transform.rotation = _master_controller.transform.rotation;
+      _projection_avatar.transform.SetParent(master_controller.transform);
+      _projection_avatar.transform.rotation = master_controller.transform.rotation;
       _projection_avatar.transform.localPosition = new Vector3(0.0f, 0.0f, 0.0f);
       // The mesh is 1 unit along z, so this makes the cylinder 0.1 long and 0.05 in radius (0.5 x
       // 0.1) in controller space.
