@@ -28,28 +28,28 @@ namespace Diva.Compute {
                 case 1:
                     switch(compute_buffer._bits_per_sample) {
                         case 8:
-                            kernel = _histogram_kernels[0];
+                            kernel = _histogram_kernels[(int)VolumeType.UNSIGNED_BYTE_VOLUME];
                             break;
                         case 16:
-                            kernel = _histogram_kernels[4];
+                            kernel = _histogram_kernels[(int)VolumeType.UNSIGNED_SHORT_VOLUME];
                             break;
                     }
                     break;
                 case 2:
                     switch(compute_buffer._bits_per_sample) {
                         case 8:
-                            kernel = _histogram_kernels[1];
+                            kernel = _histogram_kernels[(int)VolumeType.RG_BYTE_VOLUME];
                             break;
                         case 16:
-                            kernel = _histogram_kernels[5];
+                            kernel = _histogram_kernels[(int)VolumeType.RG_SHORT_VOLUME];
                             break;
                     }
                     break;
                 case 3:
-                    kernel = _histogram_kernels[2];
+                    kernel = _histogram_kernels[(int)VolumeType.RGB_BYTE_VOLUME];
                     break;
                 case 4:
-                    kernel = _histogram_kernels[3];
+                    kernel = _histogram_kernels[(int)VolumeType.RGBA_BYTE_VOLUME];
                     break;
                 default:
                     Debug.LogError("Error in selecting the histogram kernel.");

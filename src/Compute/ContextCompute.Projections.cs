@@ -302,7 +302,7 @@ namespace Diva.Compute
             status = OpenCL.Wrapper.clEnqueueReadBuffer(
                 command_queue,
                 cl_projection_buffer,
-                0,
+                Bool.False,
                 0,
                 (uint)(sizeof(float) * volume_data._interactive_projection.Length),
                 interactive_projection_ptr,

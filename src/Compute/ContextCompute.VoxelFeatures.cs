@@ -444,7 +444,7 @@ namespace Diva.Compute
             
             // queue reading feature buffers immediately after the main kernel
             error = Wrapper.clEnqueueReadBuffer(command_queue, output_buffer._cl_buffer, 
-                0u,
+                Bool.False,
                 0, output_buffer.Size(), output_buffer._pointer_array, 1, event_kernel_executed, read_output_buffer_event);
 
             if (error != ErrorCode.CL_SUCCESS)
@@ -628,7 +628,7 @@ namespace Diva.Compute
 
             // queue reading feature buffers immediately after the main kernel
             error = Wrapper.clEnqueueReadBuffer(command_queue, output_buffer._cl_buffer,
-                0u,
+                Bool.False,
                 0, output_buffer.Size(), output_buffer._pointer_array, 1, event_kernel_executed, read_output_buffer_event);
 
             if (error != ErrorCode.CL_SUCCESS)
@@ -800,7 +800,7 @@ namespace Diva.Compute
 
             // queue reading feature buffers immediately after the main kernel
             error = Wrapper.clEnqueueReadBuffer(command_queue, output_buffer._cl_buffer,
-                0u,
+                Bool.False,
                 0, output_buffer.Size(), output_buffer._pointer_array, 1, event_kernel_executed, read_output_buffer_event);
 
             if (error != ErrorCode.CL_SUCCESS)
