@@ -200,11 +200,11 @@ namespace Diva.Compute
             uint depth;
             if (meta_data._is_hyperstack)
             {
-                depth = (uint)(meta_data._number_of_directories / meta_data._number_of_channels / meta_data._number_of_frames);
+                depth = meta_data._number_of_directories / meta_data._number_of_channels / meta_data._number_of_frames;
             }
             else
             {
-                depth = (uint)(meta_data._number_of_directories / meta_data._number_of_frames);
+                depth = meta_data._number_of_directories / meta_data._number_of_frames;
             }
             BrickInfo brick_info = new BrickInfo();
             Bricking.ComputeBrickInformation(meta_data._width, meta_data._height, depth, ref brick_info);
@@ -230,7 +230,7 @@ namespace Diva.Compute
             volume_data._voxel_size_x = 1.0f;
             volume_data._voxel_size_y = 1.0f;
             volume_data._voxel_size_z = 1.0f;
-            volume_data._number_of_channels = (uint)meta_data._number_of_channels;
+            volume_data._number_of_channels = meta_data._number_of_channels;
             volume_data._bits_per_sample = meta_data._bits_per_sample;
             volume_data._samples_per_pixel = meta_data._samples_per_pixel;
             volume_data._scanline_size = meta_data._scanline_size;
@@ -247,7 +247,7 @@ namespace Diva.Compute
             volume_data._normalized_log_feature_histogram = new float[256];
             volume_data._histogram_2d = new uint[256 * 256];
             volume_data._normalized_log_histogram_2d = new float[256 * 256];
-            volume_data._pixel_padding_value = (int)Diva.Utilities.Math.PowerOf2((int)volume_data._bits_per_sample);
+            volume_data._pixel_padding_value = (int)Diva.Utilities.Math.PowerOf2(volume_data._bits_per_sample);
             volume_data._tiff_metadata = meta_data;
             volume_data.SetMetadataLoaded();
             return VolumeStatus.SUCCESS;
@@ -305,11 +305,11 @@ namespace Diva.Compute
 
             if (meta_data._is_hyperstack)
             {
-                depth = (uint)(meta_data._number_of_directories / meta_data._number_of_channels / meta_data._number_of_frames);
+                depth = meta_data._number_of_directories / meta_data._number_of_channels / meta_data._number_of_frames;
             }
             else
             {
-                depth = (uint)(meta_data._number_of_directories / meta_data._number_of_frames);
+                depth = meta_data._number_of_directories / meta_data._number_of_frames;
             }
 
             BrickInfo brick_info = new BrickInfo();
@@ -336,7 +336,7 @@ namespace Diva.Compute
             volume_data._voxel_size_x = 1.0f;
             volume_data._voxel_size_y = 1.0f;
             volume_data._voxel_size_z = 1.0f;
-            volume_data._number_of_channels = (uint)meta_data._number_of_channels;
+            volume_data._number_of_channels = meta_data._number_of_channels;
             volume_data._bits_per_sample = meta_data._bits_per_sample;
             volume_data._samples_per_pixel = meta_data._samples_per_pixel;
             volume_data._scanline_size = meta_data._scanline_size;
@@ -353,7 +353,7 @@ namespace Diva.Compute
             volume_data._current_frame = 0;
             volume_data._image_data = image_data;
             volume_data._feature = feature_data;
-            volume_data._pixel_padding_value = (int)Diva.Utilities.Math.PowerOf2((int)volume_data._bits_per_sample);
+            volume_data._pixel_padding_value = (int)Diva.Utilities.Math.PowerOf2(volume_data._bits_per_sample);
             volume_data._tiff_metadata = meta_data;
             volume_data.SetMetadataLoaded();
 
@@ -492,9 +492,9 @@ namespace Diva.Compute
             volume_data._brick_data = null;
             volume_data._received_brick_data_list = new List<byte[]>();
             volume_data._interactive_projection = new float[262144];
-            volume_data._number_of_channels = (uint)meta_data._number_of_channels;
-            volume_data._bits_per_sample = (ushort)meta_data._bits_per_sample;
-            volume_data._samples_per_pixel = (ushort)meta_data._samples_per_pixel;
+            volume_data._number_of_channels = meta_data._number_of_channels;
+            volume_data._bits_per_sample = meta_data._bits_per_sample;
+            volume_data._samples_per_pixel = meta_data._samples_per_pixel;
             volume_data._nominal_number_of_bricks = number_of_bricks;
             volume_data._brick_info = brick_info;
             volume_data._number_of_frames = meta_data._number_of_frames;
@@ -678,14 +678,14 @@ namespace Diva.Compute
             // Memory handlers
             GCHandle volume_handle = compute_buffer._gc_handle;
 
-            histogram = new uint[compute_buffer._number_of_channels * Diva.Utilities.Math.PowerOf2((int)compute_buffer._bits_per_sample)];
+            histogram = new uint[compute_buffer._number_of_channels * Diva.Utilities.Math.PowerOf2(compute_buffer._bits_per_sample)];
             GCHandle histogram_handle = GCHandle.Alloc(histogram, GCHandleType.Pinned);
             IntPtr histogram_ptr = histogram_handle.AddrOfPinnedObject();
 
 
             ErrorCode error_code;
 
-            memory_obj = Wrapper.clCreateBuffer(context, cl_mem_flags.CL_MEM_READ_WRITE | cl_mem_flags.CL_MEM_COPY_HOST_PTR, (uint)(sizeof(uint) * histogram.Length), histogram_ptr, out error_code);
+            memory_obj = Wrapper.clCreateBuffer(context, cl_mem_flags.CL_MEM_READ_WRITE | cl_mem_flags.CL_MEM_COPY_HOST_PTR, sizeof(uint) * histogram.Length, histogram_ptr, out error_code);
             GCHandle memory_handle = GCHandle.Alloc(memory_obj, GCHandleType.Pinned);
 
 
@@ -701,12 +701,12 @@ namespace Diva.Compute
             IntPtr pixel_padding_value_ptr = pixel_padding_value_handle.AddrOfPinnedObject();
 
             // Set kernel arguments
-            error_code = Wrapper.clSetKernelArg(kernel, 0, (size_t)IntPtr.Size, volume_handle.AddrOfPinnedObject());
+            error_code = Wrapper.clSetKernelArg(kernel, 0, IntPtr.Size, volume_handle.AddrOfPinnedObject());
             error_code |= Wrapper.clSetKernelArg(kernel, 1, sizeof(uint), size_x_ptr);
             error_code |= Wrapper.clSetKernelArg(kernel, 2, sizeof(uint), size_y_ptr);
             error_code |= Wrapper.clSetKernelArg(kernel, 3, sizeof(uint), size_z_ptr);
             error_code |= Wrapper.clSetKernelArg(kernel, 4, sizeof(uint), pixel_padding_value_ptr);
-            error_code |= Wrapper.clSetKernelArg(kernel, 5, (size_t)IntPtr.Size, memory_handle.AddrOfPinnedObject());
+            error_code |= Wrapper.clSetKernelArg(kernel, 5, IntPtr.Size, memory_handle.AddrOfPinnedObject());
             memory_handle.Free();
             size_x_handle.Free();
             size_y_handle.Free();
@@ -722,7 +722,7 @@ namespace Diva.Compute
                 kernel,
                 3,
                 null,
-                new size_t[] { (size_t)size_x, (size_t)size_y, (size_t)size_z },
+                new size_t[] { size_x, size_y, size_z },
                 null,
                 0,
                 null,
@@ -739,7 +739,7 @@ namespace Diva.Compute
 
             cl_event[] read_histogram_event = new cl_event[1];
 
-            error_code = Wrapper.clEnqueueReadBuffer(queue, memory_obj, Bool.TRUE, 0, (uint)(sizeof(uint) * histogram.Length), histogram_ptr, 0, null, read_histogram_event);
+            error_code = Wrapper.clEnqueueReadBuffer(queue, memory_obj, Bool.TRUE, 0, sizeof(uint) * histogram.Length, histogram_ptr, 0, null, read_histogram_event);
             histogram_handle.Free();
             compute_job.SetTerminationEvent(read_histogram_event[0]);
 
