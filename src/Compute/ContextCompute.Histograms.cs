@@ -65,14 +65,14 @@ namespace Diva.Compute {
             // A fresh array replaces the caller's, with PowerOf2(bits) bins per channel. For
             // example, 2 channels at 8 bits gives 2 × 256 = 512 bins, and 1 channel at 16 bits
             // gives 65536.
-            histogram = new uint[compute_buffer._number_of_channels * Math.PowerOf2((int) compute_buffer._bits_per_sample)];
+            histogram = new uint[compute_buffer._number_of_channels * Math.PowerOf2(compute_buffer._bits_per_sample)];
             GCHandle histogram_handle = GCHandle.Alloc(histogram, GCHandleType.Pinned);
             IntPtr histogram_pointer = histogram_handle.AddrOfPinnedObject();
 
             ErrorCode status;
             // CL_MEM_COPY_HOST_PTR copies the freshly zeroed array to the device, so the kernel's
             // counts start from zero.
-            cl_mem histogram_buffer = Wrapper.clCreateBuffer(context, cl_mem_flags.CL_MEM_READ_WRITE | cl_mem_flags.CL_MEM_COPY_HOST_PTR, (size_t) (sizeof(uint) * histogram.Length), histogram_pointer, out status);
+            cl_mem histogram_buffer = Wrapper.clCreateBuffer(context, cl_mem_flags.CL_MEM_READ_WRITE | cl_mem_flags.CL_MEM_COPY_HOST_PTR, sizeof(uint) * histogram.Length, histogram_pointer, out status);
             // For a memory object, clSetKernelArg takes the address of the cl_mem handle itself,
             // so the handle value is pinned to get a stable address for that call.
             GCHandle histogram_buffer_handle = GCHandle.Alloc(histogram_buffer, GCHandleType.Pinned);
@@ -88,13 +88,13 @@ namespace Diva.Compute {
             IntPtr padding_pointer = padding_handle.AddrOfPinnedObject();
 
             /* Set the different arguments for the kernel */
-            status  = Wrapper.clSetKernelArg(kernel, 0, (size_t) IntPtr.Size, compute_buffer_handle.AddrOfPinnedObject());
+            status  = Wrapper.clSetKernelArg(kernel, 0, IntPtr.Size, compute_buffer_handle.AddrOfPinnedObject());
             // Size 4 matches the 32-bit dimension values the kernel receives.
-            status |= Wrapper.clSetKernelArg(kernel, 1, (size_t) 4, width_pointer);
-            status |= Wrapper.clSetKernelArg(kernel, 2, (size_t) 4, height_pointer);
-            status |= Wrapper.clSetKernelArg(kernel, 3, (size_t) 4, depth_pointer);
-            status |= Wrapper.clSetKernelArg(kernel, 4, (size_t) 4, padding_pointer);
-            status |= Wrapper.clSetKernelArg(kernel, 5, (size_t) IntPtr.Size, histogram_buffer_handle.AddrOfPinnedObject());
+            status |= Wrapper.clSetKernelArg(kernel, 1, 4, width_pointer);
+            status |= Wrapper.clSetKernelArg(kernel, 2, 4, height_pointer);
+            status |= Wrapper.clSetKernelArg(kernel, 3, 4, depth_pointer);
+            status |= Wrapper.clSetKernelArg(kernel, 4, 4, padding_pointer);
+            status |= Wrapper.clSetKernelArg(kernel, 5, IntPtr.Size, histogram_buffer_handle.AddrOfPinnedObject());
 
             // OpenCL copies argument values during clSetKernelArg, so these pinned handles can be
             // freed before the kernel is enqueued. The volume buffer's handle belongs to the
@@ -115,7 +115,7 @@ namespace Diva.Compute {
             // One work item per voxel across the whole volume. For example, 512 × 512 × 300 gives
             // 78,643,200 work items. No local size is given, so the OpenCL implementation picks
             // one.
-            status = Wrapper.clEnqueueNDRangeKernel(queue, kernel, 3, null, new size_t[] {(size_t) width, (size_t) height, (size_t) depth}, null, 0, null, exec_event);
+            status = Wrapper.clEnqueueNDRangeKernel(queue, kernel, 3, null, new size_t[] {width, height, depth}, null, 0, null, exec_event);
 
             if(status != ErrorCode.Success) {
                 Debug.LogError(status.ToString());
@@ -129,7 +129,7 @@ namespace Diva.Compute {
             cl_event[] read_event_histograms = new cl_event[1];
             // A blocking read returns only once the counts are in the pinned histogram array, so
             // the array is filled when this method returns.
-            status = Wrapper.clEnqueueReadBuffer(queue, histogram_buffer, Wrapper.CL_BLOCKING, (size_t) 0, (size_t) (sizeof(uint) * histogram.Length), histogram_pointer, 0, null, read_event_histograms);
+            status = Wrapper.clEnqueueReadBuffer(queue, histogram_buffer, Wrapper.CL_BLOCKING, 0, sizeof(uint) * histogram.Length, histogram_pointer, 0, null, read_event_histograms);
             histogram_handle.Free();
 
             compute_job.SetTerminationEvent(read_event_histograms[0]);
@@ -162,7 +162,7 @@ namespace Diva.Compute {
             int height = (int) compute_buffer._size_y;
             int depth = (int) compute_buffer._size_z;
 
-            uint power = Math.PowerOf2((int) compute_buffer._bits_per_sample);
+            uint power = Math.PowerOf2(compute_buffer._bits_per_sample);
 
             uint[] min_value = new uint[compute_buffer._number_of_channels];
             uint[] max_value = new uint[compute_buffer._number_of_channels];
@@ -194,7 +194,7 @@ namespace Diva.Compute {
             for(int i = 0; i < compute_buffer._number_of_channels; i++) {
                 // The scale maps the occupied range onto the full range. For example, at 8 bits
                 // with min 20 and max 220, the ratio is 255 / 200 = 1.275.
-                ratio[i] = max_value[i] > min_value[i] ? Mathf.Abs((power - 1.0f) / (float) (max_value[i] - min_value[i])) : 1.0f;
+                ratio[i] = max_value[i] > min_value[i] ? Mathf.Abs((power - 1.0f) / (max_value[i] - min_value[i])) : 1.0f;
             }
 
             // The histogram must be cleared here, because the device buffer below is initialized
@@ -247,18 +247,18 @@ namespace Diva.Compute {
             IntPtr histogram_pointer = histogram_handle.AddrOfPinnedObject();
 
             ErrorCode status;
-            cl_mem histogram_buffer = Wrapper.clCreateBuffer(context, cl_mem_flags.CL_MEM_READ_WRITE | cl_mem_flags.CL_MEM_COPY_HOST_PTR, (size_t) (sizeof(uint) * histogram.Length), histogram_pointer, out status);
+            cl_mem histogram_buffer = Wrapper.clCreateBuffer(context, cl_mem_flags.CL_MEM_READ_WRITE | cl_mem_flags.CL_MEM_COPY_HOST_PTR, sizeof(uint) * histogram.Length, histogram_pointer, out status);
             GCHandle histogram_buffer_handle = GCHandle.Alloc(histogram_buffer, GCHandleType.Pinned);
 
             GCHandle ratio_handle = GCHandle.Alloc(ratio, GCHandleType.Pinned);
             IntPtr ratio_pointer = ratio_handle.AddrOfPinnedObject();
             // The ratio and lower bound are copied to the device, one entry per channel.
-            cl_mem ratio_buffer = Wrapper.clCreateBuffer(context, cl_mem_flags.CL_MEM_READ_WRITE | cl_mem_flags.CL_MEM_COPY_HOST_PTR, (size_t) (sizeof(float) * ratio.Length), ratio_pointer, out status);
+            cl_mem ratio_buffer = Wrapper.clCreateBuffer(context, cl_mem_flags.CL_MEM_READ_WRITE | cl_mem_flags.CL_MEM_COPY_HOST_PTR, sizeof(float) * ratio.Length, ratio_pointer, out status);
             GCHandle ratio_buffer_handle = GCHandle.Alloc(ratio_buffer, GCHandleType.Pinned);
 
             GCHandle min_value_handle = GCHandle.Alloc(min_value, GCHandleType.Pinned);
             IntPtr min_value_pointer = min_value_handle.AddrOfPinnedObject();
-            cl_mem min_value_buffer = Wrapper.clCreateBuffer(context, cl_mem_flags.CL_MEM_READ_WRITE | cl_mem_flags.CL_MEM_COPY_HOST_PTR, (size_t) (sizeof(uint) * min_value.Length), min_value_pointer, out status);
+            cl_mem min_value_buffer = Wrapper.clCreateBuffer(context, cl_mem_flags.CL_MEM_READ_WRITE | cl_mem_flags.CL_MEM_COPY_HOST_PTR, sizeof(uint) * min_value.Length, min_value_pointer, out status);
             GCHandle min_value_buffer_handle = GCHandle.Alloc(min_value_buffer, GCHandleType.Pinned);
 
             GCHandle width_handle = GCHandle.Alloc(width, GCHandleType.Pinned);
@@ -269,15 +269,15 @@ namespace Diva.Compute {
             IntPtr depth_pointer = depth_handle.AddrOfPinnedObject();
 
             /* Set the different arguments for the kernel */
-            status  = Wrapper.clSetKernelArg(kernel, 0, (size_t) IntPtr.Size, compute_buffer_handle.AddrOfPinnedObject());
-            status |= Wrapper.clSetKernelArg(kernel, 1, (size_t) 4, width_pointer);
-            status |= Wrapper.clSetKernelArg(kernel, 2, (size_t) 4, height_pointer);
-            status |= Wrapper.clSetKernelArg(kernel, 3, (size_t) 4, depth_pointer);
+            status  = Wrapper.clSetKernelArg(kernel, 0, IntPtr.Size, compute_buffer_handle.AddrOfPinnedObject());
+            status |= Wrapper.clSetKernelArg(kernel, 1, 4, width_pointer);
+            status |= Wrapper.clSetKernelArg(kernel, 2, 4, height_pointer);
+            status |= Wrapper.clSetKernelArg(kernel, 3, 4, depth_pointer);
             // The argument order must match the stretch kernel: volume, width, height, depth,
             // ratio, min, histogram.
-            status |= Wrapper.clSetKernelArg(kernel, 4, (size_t) IntPtr.Size, ratio_buffer_handle.AddrOfPinnedObject());
-            status |= Wrapper.clSetKernelArg(kernel, 5, (size_t) IntPtr.Size, min_value_buffer_handle.AddrOfPinnedObject());
-            status |= Wrapper.clSetKernelArg(kernel, 6, (size_t) IntPtr.Size, histogram_buffer_handle.AddrOfPinnedObject());
+            status |= Wrapper.clSetKernelArg(kernel, 4, IntPtr.Size, ratio_buffer_handle.AddrOfPinnedObject());
+            status |= Wrapper.clSetKernelArg(kernel, 5, IntPtr.Size, min_value_buffer_handle.AddrOfPinnedObject());
+            status |= Wrapper.clSetKernelArg(kernel, 6, IntPtr.Size, histogram_buffer_handle.AddrOfPinnedObject());
 
             histogram_buffer_handle.Free();
             ratio_buffer_handle.Free();
@@ -301,7 +301,7 @@ namespace Diva.Compute {
                 stretch_job = new HistogramStretchJob(volume_data, new AsyncComputeJobEventCallback(SetFeatureHistogramStrechComputed), histogram_buffer, ratio_buffer, min_value_buffer);
             }
             
-            status = Wrapper.clEnqueueNDRangeKernel(queue, kernel, 3, null, new size_t[] {(size_t) width, (size_t) height, (size_t) depth}, null, 0, null, exec_event);
+            status = Wrapper.clEnqueueNDRangeKernel(queue, kernel, 3, null, new size_t[] {width, height, depth}, null, 0, null, exec_event);
 
             if(status != ErrorCode.Success) {
                 Debug.LogError(status.ToString());
@@ -316,7 +316,7 @@ namespace Diva.Compute {
 
             // The volume buffer is read back so the host copy holds what the kernel left in it.
             // Size() bytes go into _pointer_array.
-            status = Wrapper.clEnqueueReadBuffer(queue, compute_buffer._cl_buffer, Wrapper.CL_BLOCKING, (size_t) 0, (size_t) compute_buffer.Size(), compute_buffer._pointer_array, 0, null, read_event_outputs);
+            status = Wrapper.clEnqueueReadBuffer(queue, compute_buffer._cl_buffer, Wrapper.CL_BLOCKING, 0, compute_buffer.Size(), compute_buffer._pointer_array, 0, null, read_event_outputs);
 
             if(status != ErrorCode.Success) {
                 Debug.LogError(status.ToString());
@@ -327,7 +327,7 @@ namespace Diva.Compute {
 
             stretch_job.SetTerminationEvent(read_event_outputs[0]);
 
-            status = Wrapper.clEnqueueReadBuffer(queue, histogram_buffer, Wrapper.CL_BLOCKING, (size_t) 0, (size_t) (sizeof(uint) * histogram.Length), histogram_pointer, 0, null, read_event_outputs);
+            status = Wrapper.clEnqueueReadBuffer(queue, histogram_buffer, Wrapper.CL_BLOCKING, 0, sizeof(uint) * histogram.Length, histogram_pointer, 0, null, read_event_outputs);
             histogram_handle.Free();
 
             if(status != ErrorCode.Success) {
@@ -599,7 +599,7 @@ namespace Diva.Compute {
             GCHandle histogram_handle = GCHandle.Alloc(volume_data._histogram_2d, GCHandleType.Pinned);
             IntPtr histogram_pointer = histogram_handle.AddrOfPinnedObject();
 
-            cl_mem histogram_buffer = Wrapper.clCreateBuffer(context, cl_mem_flags.CL_MEM_READ_WRITE | cl_mem_flags.CL_MEM_COPY_HOST_PTR, (size_t) (sizeof(uint) * volume_data._histogram_2d.Length), histogram_pointer, out status);
+            cl_mem histogram_buffer = Wrapper.clCreateBuffer(context, cl_mem_flags.CL_MEM_READ_WRITE | cl_mem_flags.CL_MEM_COPY_HOST_PTR, sizeof(uint) * volume_data._histogram_2d.Length, histogram_pointer, out status);
             GCHandle histogram_buffer_handle = GCHandle.Alloc(histogram_buffer, GCHandleType.Pinned);
 
             GCHandle width_handle = GCHandle.Alloc(width, GCHandleType.Pinned);
@@ -610,14 +610,14 @@ namespace Diva.Compute {
             IntPtr depth_pointer = depth_handle.AddrOfPinnedObject();
 
             /* Set the different arguments for the kernel */
-            status =  Wrapper.clSetKernelArg(kernel, 0, (size_t) IntPtr.Size, compute_buffer_handle.AddrOfPinnedObject());
+            status =  Wrapper.clSetKernelArg(kernel, 0, IntPtr.Size, compute_buffer_handle.AddrOfPinnedObject());
             // The argument order must match the 2D kernel: first buffer, second buffer, width,
             // height, depth, histogram.
-            status |= Wrapper.clSetKernelArg(kernel, 1, (size_t) IntPtr.Size, filter_buffer_handle.AddrOfPinnedObject());
-            status |= Wrapper.clSetKernelArg(kernel, 2, (size_t) 4, width_pointer);
-            status |= Wrapper.clSetKernelArg(kernel, 3, (size_t) 4, height_pointer);
-            status |= Wrapper.clSetKernelArg(kernel, 4, (size_t) 4, depth_pointer);
-            status |= Wrapper.clSetKernelArg(kernel, 5, (size_t) IntPtr.Size, histogram_buffer_handle.AddrOfPinnedObject());
+            status |= Wrapper.clSetKernelArg(kernel, 1, IntPtr.Size, filter_buffer_handle.AddrOfPinnedObject());
+            status |= Wrapper.clSetKernelArg(kernel, 2, 4, width_pointer);
+            status |= Wrapper.clSetKernelArg(kernel, 3, 4, height_pointer);
+            status |= Wrapper.clSetKernelArg(kernel, 4, 4, depth_pointer);
+            status |= Wrapper.clSetKernelArg(kernel, 5, IntPtr.Size, histogram_buffer_handle.AddrOfPinnedObject());
 
             histogram_buffer_handle.Free();
             width_handle.Free();
@@ -627,7 +627,7 @@ namespace Diva.Compute {
             cl_event[] exec_event = new cl_event[1];
             HistogramComputeJob compute_job = new HistogramComputeJob(volume_data, new AsyncComputeJobEventCallback(SetHistogram2DComputed), histogram_buffer);
 
-            status = Wrapper.clEnqueueNDRangeKernel(queue, kernel, 3, null, new size_t[] {(size_t) width, (size_t) height, (size_t) depth}, null, 0, null, exec_event);
+            status = Wrapper.clEnqueueNDRangeKernel(queue, kernel, 3, null, new size_t[] {width, height, depth}, null, 0, null, exec_event);
 
             if(status != ErrorCode.Success) {
                 Debug.LogError(status.ToString());
@@ -639,7 +639,7 @@ namespace Diva.Compute {
             compute_job.SetTerminationEvent(exec_event[0]);
 
             cl_event[] read_event = new cl_event[1];
-            status = Wrapper.clEnqueueReadBuffer(queue, histogram_buffer, Wrapper.CL_BLOCKING, (size_t) 0, (size_t) (sizeof(uint) * volume_data._histogram_2d.Length), histogram_pointer, 0, null, read_event);
+            status = Wrapper.clEnqueueReadBuffer(queue, histogram_buffer, Wrapper.CL_BLOCKING, 0, sizeof(uint) * volume_data._histogram_2d.Length, histogram_pointer, 0, null, read_event);
             histogram_handle.Free();
 
             compute_job.SetTerminationEvent(read_event[0]);
