@@ -82,8 +82,8 @@ namespace Diva.Compute
             _compute_context.GetContextAndQueue(ref context, ref queue);
 
             GCHandle arguments_pin_handle = GCHandle.Alloc(arguments, GCHandleType.Pinned);
-            ErrorCode err = Wrapper.clSetKernelArg(kernel, 0, (size_t)IntPtr.Size, input_buffer._gc_handle.AddrOfPinnedObject());
-            err |= Wrapper.clSetKernelArg(kernel, 1, (size_t)IntPtr.Size, output_buffer._gc_handle.AddrOfPinnedObject());
+            ErrorCode err = Wrapper.clSetKernelArg(kernel, 0, IntPtr.Size, input_buffer._gc_handle.AddrOfPinnedObject());
+            err |= Wrapper.clSetKernelArg(kernel, 1, IntPtr.Size, output_buffer._gc_handle.AddrOfPinnedObject());
             for (int i = 0; i < arguments.Length; i++)
             {
                 err |= Wrapper.clSetKernelArg(kernel, (uint)(2 + i), sizeof(uint), Marshal.UnsafeAddrOfPinnedArrayElement(arguments, i));
@@ -104,7 +104,7 @@ namespace Diva.Compute
             }
             job.SetTerminationEvent(event_kernel_executed[0]);
 
-            err = Wrapper.clEnqueueReadBuffer(queue, output_buffer._cl_buffer, OpenCL.Bool.False, (size_t)0, output_buffer.Size(), output_buffer._pointer_array, 1, event_kernel_executed, event_data_read_to_pinned_host);
+            err = Wrapper.clEnqueueReadBuffer(queue, output_buffer._cl_buffer, OpenCL.Bool.False, 0, output_buffer.Size(), output_buffer._pointer_array, 1, event_kernel_executed, event_data_read_to_pinned_host);
             if (err != ErrorCode.Success)
             {
                 UnityEngine.Debug.LogError(err.ToString());

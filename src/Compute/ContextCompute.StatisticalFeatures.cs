@@ -80,8 +80,8 @@ namespace Diva.Compute{
 			System.Runtime.InteropServices.GCHandle n_neighbours_pin_handle = System.Runtime.InteropServices.GCHandle.Alloc(neighbours, System.Runtime.InteropServices.GCHandleType.Pinned);
 			IntPtr n_neighbours_pt = n_neighbours_pin_handle.AddrOfPinnedObject();
 			
-			err = Wrapper.clSetKernelArg(kernel, 0, (size_t)IntPtr.Size, gc_handle_input_buffer.AddrOfPinnedObject());
-			err |= Wrapper.clSetKernelArg(kernel, 1, (size_t)IntPtr.Size, gc_handle_output_buffer.AddrOfPinnedObject());
+			err = Wrapper.clSetKernelArg(kernel, 0, IntPtr.Size, gc_handle_input_buffer.AddrOfPinnedObject());
+			err |= Wrapper.clSetKernelArg(kernel, 1, IntPtr.Size, gc_handle_output_buffer.AddrOfPinnedObject());
 			err |= Wrapper.clSetKernelArg(kernel, 2, sizeof(uint), brick_size_x_pt);
 			err |= Wrapper.clSetKernelArg(kernel, 3, sizeof(uint), brick_size_y_pt);
 			err |= Wrapper.clSetKernelArg(kernel, 4, sizeof(uint), brick_size_z_pt);
@@ -122,7 +122,7 @@ namespace Diva.Compute{
 			// This read is non-blocking. It waits on event_kernel_executed, so the output copy
 			// begins only after the kernel has finished, and it signals
 			// event_data_read_to_pinned_host when the host array holds the result.
-			err |= Wrapper.clEnqueueReadBuffer(queue, output_buffer._cl_buffer, OpenCL.Bool.False, (size_t)0, output_buffer.Size(), output_buffer._pointer_array, 1, event_kernel_executed, event_data_read_to_pinned_host);
+			err |= Wrapper.clEnqueueReadBuffer(queue, output_buffer._cl_buffer, OpenCL.Bool.False, 0, output_buffer.Size(), output_buffer._pointer_array, 1, event_kernel_executed, event_data_read_to_pinned_host);
 
 			if(err != ErrorCode.Success)
 			{
@@ -214,8 +214,8 @@ namespace Diva.Compute{
 			System.Runtime.InteropServices.GCHandle output_buffer_is_8_bits_pin_handle = System.Runtime.InteropServices.GCHandle.Alloc(output_buffer_is_8_bits, System.Runtime.InteropServices.GCHandleType.Pinned);
 			IntPtr output_buffer_is_8_bits_pt = output_buffer_is_8_bits_pin_handle.AddrOfPinnedObject();
 			
-			err = Wrapper.clSetKernelArg(kernel, 0, (size_t)IntPtr.Size, gc_handle_input_buffer.AddrOfPinnedObject());
-			err |= Wrapper.clSetKernelArg(kernel, 1, (size_t)IntPtr.Size, gc_handle_output_buffer.AddrOfPinnedObject());
+			err = Wrapper.clSetKernelArg(kernel, 0, IntPtr.Size, gc_handle_input_buffer.AddrOfPinnedObject());
+			err |= Wrapper.clSetKernelArg(kernel, 1, IntPtr.Size, gc_handle_output_buffer.AddrOfPinnedObject());
 			err |= Wrapper.clSetKernelArg(kernel, 2, sizeof(uint), brick_size_x_pt);
 			err |= Wrapper.clSetKernelArg(kernel, 3, sizeof(uint), brick_size_y_pt);
 			err |= Wrapper.clSetKernelArg(kernel, 4, sizeof(uint), brick_size_z_pt);
@@ -241,7 +241,7 @@ namespace Diva.Compute{
 			}
 			job.SetTerminationEvent(event_kernel_executed[0]);
 
-			err |= Wrapper.clEnqueueReadBuffer(queue, output_buffer._cl_buffer, OpenCL.Bool.False, (size_t)0, output_buffer.Size(), output_buffer._pointer_array, 1, event_kernel_executed, event_data_read_to_pinned_host);
+			err |= Wrapper.clEnqueueReadBuffer(queue, output_buffer._cl_buffer, OpenCL.Bool.False, 0, output_buffer.Size(), output_buffer._pointer_array, 1, event_kernel_executed, event_data_read_to_pinned_host);
 
 			if(err != ErrorCode.Success)
 			{
@@ -327,8 +327,8 @@ namespace Diva.Compute{
 			System.Runtime.InteropServices.GCHandle output_buffer_is_8_bits_pin_handle = System.Runtime.InteropServices.GCHandle.Alloc(output_buffer_is_8_bits, System.Runtime.InteropServices.GCHandleType.Pinned);
 			IntPtr output_buffer_is_8_bits_pt = output_buffer_is_8_bits_pin_handle.AddrOfPinnedObject();
 			
-			err = Wrapper.clSetKernelArg(kernel, 0, (size_t)IntPtr.Size, gc_handle_input_buffer.AddrOfPinnedObject());
-			err |= Wrapper.clSetKernelArg(kernel, 1, (size_t)IntPtr.Size, gc_handle_output_buffer.AddrOfPinnedObject());
+			err = Wrapper.clSetKernelArg(kernel, 0, IntPtr.Size, gc_handle_input_buffer.AddrOfPinnedObject());
+			err |= Wrapper.clSetKernelArg(kernel, 1, IntPtr.Size, gc_handle_output_buffer.AddrOfPinnedObject());
 			err |= Wrapper.clSetKernelArg(kernel, 2, sizeof(uint), brick_size_x_pt);
 			err |= Wrapper.clSetKernelArg(kernel, 3, sizeof(uint), brick_size_y_pt);
 			err |= Wrapper.clSetKernelArg(kernel, 4, sizeof(uint), brick_size_z_pt);
@@ -354,7 +354,7 @@ namespace Diva.Compute{
 			}
 			job.SetTerminationEvent(event_kernel_executed[0]);
 
-			err |= Wrapper.clEnqueueReadBuffer(queue, output_buffer._cl_buffer, OpenCL.Bool.False, (size_t)0, output_buffer.Size(), output_buffer._pointer_array, 1, event_kernel_executed, event_data_read_to_pinned_host);
+			err |= Wrapper.clEnqueueReadBuffer(queue, output_buffer._cl_buffer, OpenCL.Bool.False, 0, output_buffer.Size(), output_buffer._pointer_array, 1, event_kernel_executed, event_data_read_to_pinned_host);
 
 			if(err != ErrorCode.Success)
 			{

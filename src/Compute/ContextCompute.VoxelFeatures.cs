@@ -403,12 +403,12 @@ namespace Diva.Compute
             // Buffer arguments pass the address of a handle with pointer size. Scalars pass
             // sizeof(int), which matches the 4-byte uint dimensions. The codes are ORed, so a
             // nonzero result shows that some call failed, not which one.
-            error = Wrapper.clSetKernelArg(kernel, 0u, (size_t)IntPtr.Size, input_gc_handle.AddrOfPinnedObject());
-            error |= Wrapper.clSetKernelArg(kernel, 1u, (size_t)IntPtr.Size, output_gc_handle.AddrOfPinnedObject());
-            error |= Wrapper.clSetKernelArg(kernel, 2u, (size_t)sizeof(int), dim_x_ptr);
-            error |= Wrapper.clSetKernelArg(kernel, 3u, (size_t)sizeof(int), dim_y_ptr);
-            error |= Wrapper.clSetKernelArg(kernel, 4u, (size_t)sizeof(int), dim_z_ptr);
-            error |= Wrapper.clSetKernelArg(kernel, 5u, (size_t)sizeof(int), feature_count_ptr);
+            error = Wrapper.clSetKernelArg(kernel, 0u, IntPtr.Size, input_gc_handle.AddrOfPinnedObject());
+            error |= Wrapper.clSetKernelArg(kernel, 1u, IntPtr.Size, output_gc_handle.AddrOfPinnedObject());
+            error |= Wrapper.clSetKernelArg(kernel, 2u, sizeof(int), dim_x_ptr);
+            error |= Wrapper.clSetKernelArg(kernel, 3u, sizeof(int), dim_y_ptr);
+            error |= Wrapper.clSetKernelArg(kernel, 4u, sizeof(int), dim_z_ptr);
+            error |= Wrapper.clSetKernelArg(kernel, 5u, sizeof(int), feature_count_ptr);
 
             // clSetKernelArg copies argument values when it is called, so the pins can be released
             // before the kernel runs.
@@ -569,7 +569,7 @@ namespace Diva.Compute
             GCHandle kernel_ptr_gc_handle = GCHandle.Alloc(kernel_ptr, GCHandleType.Pinned);
             cl_mem kernel_buffer = Wrapper.clCreateBuffer(compute_context,
                 cl_mem_flags.CL_MEM_READ_WRITE | cl_mem_flags.CL_MEM_COPY_HOST_PTR,
-                (size_t)(4 * kernel_ptr.Length), kernel_ptr_gc_handle.AddrOfPinnedObject(), out error);
+                4 * kernel_ptr.Length, kernel_ptr_gc_handle.AddrOfPinnedObject(), out error);
             kernel_ptr_gc_handle.Free();
             GCHandle kernel_buffer_gc_handle = GCHandle.Alloc(kernel_buffer, GCHandleType.Pinned);
             
@@ -582,18 +582,18 @@ namespace Diva.Compute
             IntPtr kernel_size_ptr = kernel_size_gc_handle.AddrOfPinnedObject();
 
             // set parameters in order
-            error = Wrapper.clSetKernelArg(kernel, 0u, (size_t)IntPtr.Size, input_gc_handle.AddrOfPinnedObject());
-            error |= Wrapper.clSetKernelArg(kernel, 1u, (size_t)IntPtr.Size, output_gc_handle.AddrOfPinnedObject());
-            error |= Wrapper.clSetKernelArg(kernel, 2u, (size_t)sizeof(int), dim_x_ptr);
-            error |= Wrapper.clSetKernelArg(kernel, 3u, (size_t)sizeof(int), dim_y_ptr);
-            error |= Wrapper.clSetKernelArg(kernel, 4u, (size_t)sizeof(int), dim_z_ptr);
+            error = Wrapper.clSetKernelArg(kernel, 0u, IntPtr.Size, input_gc_handle.AddrOfPinnedObject());
+            error |= Wrapper.clSetKernelArg(kernel, 1u, IntPtr.Size, output_gc_handle.AddrOfPinnedObject());
+            error |= Wrapper.clSetKernelArg(kernel, 2u, sizeof(int), dim_x_ptr);
+            error |= Wrapper.clSetKernelArg(kernel, 3u, sizeof(int), dim_y_ptr);
+            error |= Wrapper.clSetKernelArg(kernel, 4u, sizeof(int), dim_z_ptr);
             // Edge length and weight sum are passed as 4-byte scalars.
-            error |= Wrapper.clSetKernelArg(kernel, 5u, (size_t)sizeof(int), kernel_dim_ptr);
-            error |= Wrapper.clSetKernelArg(kernel, 6u, (size_t)sizeof(int), kernel_size_ptr);
+            error |= Wrapper.clSetKernelArg(kernel, 5u, sizeof(int), kernel_dim_ptr);
+            error |= Wrapper.clSetKernelArg(kernel, 6u, sizeof(int), kernel_size_ptr);
             // The weight buffer is passed like the data buffers, as the address of its handle with
             // pointer size.
-            error |= Wrapper.clSetKernelArg(kernel, 7u, (size_t)IntPtr.Size, kernel_buffer_gc_handle.AddrOfPinnedObject());
-            error |= Wrapper.clSetKernelArg(kernel, 8u, (size_t)sizeof(int), feature_count_ptr);
+            error |= Wrapper.clSetKernelArg(kernel, 7u, IntPtr.Size, kernel_buffer_gc_handle.AddrOfPinnedObject());
+            error |= Wrapper.clSetKernelArg(kernel, 8u, sizeof(int), feature_count_ptr);
 
             dim_x_gc_handle.Free();
             dim_y_gc_handle.Free();
@@ -746,7 +746,7 @@ namespace Diva.Compute
             GCHandle kernel_ptr_gc_handle = GCHandle.Alloc(kernel_ptr, GCHandleType.Pinned);
             cl_mem kernel_buffer = Wrapper.clCreateBuffer(compute_context,
                 cl_mem_flags.CL_MEM_READ_WRITE | cl_mem_flags.CL_MEM_COPY_HOST_PTR,
-                (size_t)(4 * kernel_ptr.Length), kernel_ptr_gc_handle.AddrOfPinnedObject(), out error);
+                4 * kernel_ptr.Length, kernel_ptr_gc_handle.AddrOfPinnedObject(), out error);
             kernel_ptr_gc_handle.Free();
             GCHandle kernel_buffer_gc_handle = GCHandle.Alloc(kernel_buffer, GCHandleType.Pinned);
 
@@ -759,15 +759,15 @@ namespace Diva.Compute
             IntPtr kernel_size_ptr = kernel_size_gc_handle.AddrOfPinnedObject();
 
             // set parameters in order
-            error = Wrapper.clSetKernelArg(kernel, 0u, (size_t)IntPtr.Size, input_gc_handle.AddrOfPinnedObject());
-            error |= Wrapper.clSetKernelArg(kernel, 1u, (size_t)IntPtr.Size, output_gc_handle.AddrOfPinnedObject());
-            error |= Wrapper.clSetKernelArg(kernel, 2u, (size_t)sizeof(int), dim_x_ptr);
-            error |= Wrapper.clSetKernelArg(kernel, 3u, (size_t)sizeof(int), dim_y_ptr);
-            error |= Wrapper.clSetKernelArg(kernel, 4u, (size_t)sizeof(int), dim_z_ptr);
-            error |= Wrapper.clSetKernelArg(kernel, 5u, (size_t)sizeof(int), kernel_dim_ptr);
-            error |= Wrapper.clSetKernelArg(kernel, 6u, (size_t)sizeof(int), kernel_size_ptr);
-            error |= Wrapper.clSetKernelArg(kernel, 7u, (size_t)IntPtr.Size, kernel_buffer_gc_handle.AddrOfPinnedObject());
-            error |= Wrapper.clSetKernelArg(kernel, 8u, (size_t)sizeof(int), feature_count_ptr);
+            error = Wrapper.clSetKernelArg(kernel, 0u, IntPtr.Size, input_gc_handle.AddrOfPinnedObject());
+            error |= Wrapper.clSetKernelArg(kernel, 1u, IntPtr.Size, output_gc_handle.AddrOfPinnedObject());
+            error |= Wrapper.clSetKernelArg(kernel, 2u, sizeof(int), dim_x_ptr);
+            error |= Wrapper.clSetKernelArg(kernel, 3u, sizeof(int), dim_y_ptr);
+            error |= Wrapper.clSetKernelArg(kernel, 4u, sizeof(int), dim_z_ptr);
+            error |= Wrapper.clSetKernelArg(kernel, 5u, sizeof(int), kernel_dim_ptr);
+            error |= Wrapper.clSetKernelArg(kernel, 6u, sizeof(int), kernel_size_ptr);
+            error |= Wrapper.clSetKernelArg(kernel, 7u, IntPtr.Size, kernel_buffer_gc_handle.AddrOfPinnedObject());
+            error |= Wrapper.clSetKernelArg(kernel, 8u, sizeof(int), feature_count_ptr);
 
             dim_x_gc_handle.Free();
             dim_y_gc_handle.Free();
