@@ -175,7 +175,7 @@ namespace Diva.Compute
                 OpenCL.cl_mem_flags.COPY_HOSTPTR |
                 OpenCL.cl_mem_flags.HOST_READ_ONLY |
                  OpenCL.cl_mem_flags.WRITE_ONLY,
-                (UInt32)(sizeof(float) * volume_data._interactive_projection.Length),
+                sizeof(float) * volume_data._interactive_projection.Length,
                 interactive_projection_ptr,
                 out status);
             
@@ -189,21 +189,21 @@ namespace Diva.Compute
             // Argument indices 0 to 13 and their sizes must match the kernel signature in order.
             // Errors are OR-ed together because Success is zero, so any failure leaves status
             // non-zero without saying which call failed.
-            status  = OpenCL.Wrapper.clSetKernelArg(kernel, 0, (uint)System.IntPtr.Size, data_ptr);
-            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 1, (uint)System.IntPtr.Size, sampler_ptr);
-            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 2, (uint)16, origin_ptr);
-            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 3, (uint)16, direction_ptr);
-            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 4, (uint)16, up_ptr);
-            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 5, (uint)16, right_ptr);
-            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 6, (uint)16, view_size_ptr);
-            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 7, (uint)4, min_ptr);
-            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 8, (uint)4, max_ptr);
-            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 9, (uint)System.IntPtr.Size, tf_ptr);
-            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 10, (uint)System.IntPtr.Size, tf_sampler_ptr);
+            status  = OpenCL.Wrapper.clSetKernelArg(kernel, 0, System.IntPtr.Size, data_ptr);
+            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 1, System.IntPtr.Size, sampler_ptr);
+            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 2, 16, origin_ptr);
+            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 3, 16, direction_ptr);
+            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 4, 16, up_ptr);
+            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 5, 16, right_ptr);
+            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 6, 16, view_size_ptr);
+            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 7, 4, min_ptr);
+            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 8, 4, max_ptr);
+            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 9, System.IntPtr.Size, tf_ptr);
+            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 10, System.IntPtr.Size, tf_sampler_ptr);
             // Width and height are passed as 4-byte floats, not integers.
-            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 11, (uint)4, pw_handle.AddrOfPinnedObject());
-            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 12, (uint)4, ph_handle.AddrOfPinnedObject());
-            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 13, (uint)System.IntPtr.Size, cl_projection_buffer_handle.AddrOfPinnedObject());
+            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 11, 4, pw_handle.AddrOfPinnedObject());
+            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 12, 4, ph_handle.AddrOfPinnedObject());
+            status |= OpenCL.Wrapper.clSetKernelArg(kernel, 13, System.IntPtr.Size, cl_projection_buffer_handle.AddrOfPinnedObject());
             
             // Free some parameters.
             sampler_handle.Free();
@@ -304,7 +304,7 @@ namespace Diva.Compute
                 cl_projection_buffer,
                 Bool.False,
                 0,
-                (uint)(sizeof(float) * volume_data._interactive_projection.Length),
+                sizeof(float) * volume_data._interactive_projection.Length,
                 interactive_projection_ptr,
                 1,
                 h_event,
@@ -520,7 +520,7 @@ namespace Diva.Compute
                 description.image_width = 256;
                 description.image_height = 1;
                 description.image_depth = 0;
-                description.image_array_size = (OpenCL.size_t)volume_data._number_of_channels;
+                description.image_array_size = volume_data._number_of_channels;
                 description.image_row_pitch = 256 * 4 * sizeof(float);
                 description.image_slice_pitch = 256 * 4 * sizeof(float);
                 description.num_mip_levels = 0;
@@ -538,11 +538,9 @@ namespace Diva.Compute
 
                 OpenCL.cl_mem cl_image = OpenCL.Wrapper.clCreateImage(
                     context,
-                    (cl_mem_flags)(
-                        cl_mem_flags.COPY_HOSTPTR |
-                        cl_mem_flags.READ_ONLY |
-                        cl_mem_flags.HOST_WRITE_ONLY
-                    ),
+                    cl_mem_flags.COPY_HOSTPTR |
+                    cl_mem_flags.READ_ONLY |
+                    cl_mem_flags.HOST_WRITE_ONLY,
                     ref format,
                     ref description,
                     h.AddrOfPinnedObject(),
